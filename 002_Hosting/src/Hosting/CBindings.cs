@@ -1,0 +1,5 @@
+using ObjCRuntime;
+using CoreFoundation;
+using Foundation;
+namespace Xamarin.Hosting.Bindings {
+}

@@ -1,0 +1,5 @@
+namespace Mono.Unix.Native {
+	internal enum Errno : int {
+		EINTR = 4,
+	}
+}
