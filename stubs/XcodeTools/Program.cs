@@ -12,6 +12,8 @@ namespace XcodeTools {
 				return DeviceCtl.Run (args [2..]);
 			if (args.Length >= 1 && args [0] == "open")
 				return Open.Run (args [1..]);
+			if (args.Length >= 1 && args [0] == "osascript")
+				return Open.RunOsaScript (args [1..]);
 			Console.Error.WriteLine ("xcrun: error: unable to find utility \"{0}\", not a developer tool or in PATH", args.Length > 1 ? args [1] : string.Empty);
 			return 72;
 		}

@@ -98,6 +98,67 @@ namespace Xamarin.Hosting {
 
 		static bool Sierra { get; set; }
 
+		static bool? use_sim_ctl;
+		static bool? use_device_ctl;
+
+		public static bool UseSimCtl {
+			get { return use_sim_ctl ?? XcodeLocator.XcodeVersion?.Major >= 15; }
+			set { use_sim_ctl = value; }
+		}
+
+		public static bool UseDeviceCtl {
+			get { return use_device_ctl ?? XcodeLocator.XcodeVersion?.Major >= 15; }
+			set { use_device_ctl = value; }
+		}
+
+		public static bool UseAMDevice { get; set; } = true;
+
+		public static void SetXcodeLocation (string developerDir)
+		{
+			// developerDir is Xcode.app/Contents/Developer
+			XcodeLocator.Initialize (Path.GetDirectoryName (Path.GetDirectoryName (developerDir)));
+		}
+
+		public static bool TryParseBool (string value, out bool result)
+		{
+			switch (value?.ToLowerInvariant ()) {
+			case null: case "": case "true": case "yes": case "1":
+				result = true;
+				return true;
+			case "false": case "no": case "0":
+				result = false;
+				return true;
+			}
+			result = false;
+			return false;
+		}
+
+		public static Dictionary<string, string> ComputeCtlEnvironment (Dictionary<string, string> environment, string prefix)
+		{
+			var rv = new Dictionary<string, string> ();
+			if (environment is not null) {
+				foreach (var kvp in environment)
+					rv [prefix + kvp.Key] = kvp.Value;
+			}
+			return rv;
+		}
+
+		public static async Task<bool> UseDeviceCtlForDevice (string deviceName)
+		{
+			if (!UseDeviceCtl)
+				return false;
+			var device = await DeviceDiscovery.FindDeviceAsync (deviceName);
+			return device.SupportsDeviceCtl;
+		}
+
+		// provideAssets: the assets provider needs Xcode's plug-in frameworks; useCoreSimulator: the simulator is driven through CoreSimulator.
+		public static void Initialize (bool provideAssets, bool useCoreSimulator)
+		{
+			if (!provideAssets && !useCoreSimulator)
+				return;
+			Initialize (XcodeLocator.XcodeLocation, provideAssets);
+		}
+
 		public static void Initialize (string xcode_location = null, bool enable_xcode_plugins = false)
 		{
 			if (IntPtr.Size != 8)
@@ -679,7 +740,7 @@ namespace Xamarin.Hosting {
 		{
 			IntPtr err = IntPtr.Zero;
 			var launchOptions = new NSMutableDictionary ();
-			var device = config.Device;
+			var device = (SimDevice) config.Device;
 			var stdoutPath = config.StdoutPath;
 			var stderrPath = config.StderrPath;
 			var arguments = config.Arguments;
@@ -687,7 +748,7 @@ namespace Xamarin.Hosting {
 			var bundleIdentifier = config.AppBundle.BundleIdentifier;
 
 			if (config.AppBundle.IsWatchOSApp && config.WatchDevice != null)
-				device = config.WatchDevice;
+				device = (SimDevice) config.WatchDevice;
 
 			if (!string.IsNullOrEmpty (stdoutPath))
 				launchOptions.Add ((NSString) "stdout", (NSString) stdoutPath);
@@ -739,7 +800,7 @@ namespace Xamarin.Hosting {
 		public static async Task LaunchApplicationInSimulatorAsync (SimulatorLaunchConfig config)
 		{
 			if (!config.DontLaunch) {
-				await LaunchSimulatorAsync (config.WatchDevice ?? config.Device);
+				await LaunchSimulatorAsync ((SimDevice) (config.WatchDevice ?? config.Device));
 			}
 
 			if (!config.DontInstall) {
@@ -759,7 +820,7 @@ namespace Xamarin.Hosting {
 
 			PrepareAppLaunch (config.Environment);
 
-			if (config.WatchDevice != null && config.WatchDevice.SimRuntime.OSVersion.Major < 7) {
+			if (config.WatchDevice != null && ((SimDevice) config.WatchDevice).SimRuntime.OSVersion.Major < 7) {
 				// watch simulators older than watchOS 7 use the watch launch mechanism.
 				await LaunchWatchOSAppAsync (config);
 			} else {
@@ -789,14 +850,14 @@ namespace Xamarin.Hosting {
 		{
 			var booted = false;
 			var bootedWatch = false;
-			var device = config.Device;
+			var device = (SimDevice) config.Device;
 			var isWatchInstall = config.WatchDevice != null;
 			IntPtr error = IntPtr.Zero;
 			var isXcode11 = XcodeLocator.XcodeVersion.Major >= 11;
 
 			booted = BootDevice (device).HasValue;
 			if (isWatchInstall && isXcode11)
-				bootedWatch = BootDevice (config.WatchDevice).HasValue;
+				bootedWatch = BootDevice ((SimDevice) config.WatchDevice).HasValue;
 
 			// This only works for watchOS 5 and lower apps.
 			// (Since watchOS 6 watch apps are standalone)
@@ -808,7 +869,7 @@ namespace Xamarin.Hosting {
 					// Install the container app to the iOS simulator
 					// and the extension to the watch simulator.
 					InstallApplicationInSimulator (device, config.AppBundle.ContainerBundle, config.FixWeakSystemLibraryReferences, true);
-					InstallApplicationInSimulator (config.WatchDevice, config.AppBundle, config.FixWeakSystemLibraryReferences);
+					InstallApplicationInSimulator ((SimDevice) config.WatchDevice, config.AppBundle, config.FixWeakSystemLibraryReferences);
 				} else {
 					InstallApplicationInSimulator (device, config.AppBundle.ContainerBundle, config.FixWeakSystemLibraryReferences);
 				}
@@ -833,7 +894,7 @@ namespace Xamarin.Hosting {
 			if (booted)
 				ShutdownDevice (device);
 			if (bootedWatch)
-				ShutdownDevice (config.WatchDevice);
+				ShutdownDevice ((SimDevice) config.WatchDevice);
 		}
 
 		static void ShutdownDevice (SimDevice device)
@@ -998,6 +1059,16 @@ namespace Xamarin.Hosting {
 			shmdt (ptr);
 		}
 
+		public static async Task LaunchSimulatorAsync (ISimulatedDevice device)
+		{
+			if (device is SimDevice simdevice) {
+				await LaunchSimulatorAsync (simdevice);
+				return;
+			}
+			await DisableSimulatorWatchdogsAsync (device);
+			await SimulatorApplication.LaunchAsync (device);
+		}
+
 		public static async Task LaunchSimulatorAsync (SimDevice device)
 		{
 			await DisableSimulatorWatchdogsAsync (device);
@@ -1009,7 +1080,7 @@ namespace Xamarin.Hosting {
 			}
 		}
 
-		public static async Task DisableSimulatorWatchdogsAsync (SimDevice device)
+		public static async Task DisableSimulatorWatchdogsAsync (ISimulatedDevice device)
 		{
 			bool needs_write = false;
 

@@ -64,7 +64,7 @@ namespace Xamarin.Installation {
 
 		static async Task ExecuteWithSessionAsync (string? deviceName, Executor action)
 		{
-			var iphone = (RealDevice) await DeviceDiscovery.FindDeviceAsync (deviceName);
+			var iphone = await DeviceDiscovery.FindDeviceWithAMDeviceAsync (deviceName);
 			iphone.StartSession ();
 			await action (iphone);
 			try {

@@ -9,6 +9,7 @@ namespace Xamarin.Hosting {
 	public interface IDevice
 	{
 		string DescriptiveName { get; }
+		string Name { get; }
 
 		bool SupportsFeature (string service);
 		Task<DTXConnection> GetPrimaryInstrumentsServerAsync();

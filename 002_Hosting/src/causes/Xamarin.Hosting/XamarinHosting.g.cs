@@ -252,5 +252,6 @@ namespace System.Runtime.CompilerServices {
 	internal sealed class NullableAttribute : Attribute {
 		public readonly byte[] NullableFlags;
 		public NullableAttribute (byte a) { NullableFlags =  new byte [] { a }; }
+		public NullableAttribute (byte[] a) { NullableFlags = a; }
 	}
 }

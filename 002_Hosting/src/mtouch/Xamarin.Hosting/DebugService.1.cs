@@ -11,7 +11,7 @@ using Foundation;
 using ObjCRuntime;
 
 namespace Xamarin.Hosting {
-	public class DebugService {
+	public partial class DebugService {
 		[DllImport (Constants.libSystemLibrary, EntryPoint="read", SetLastError=true)]
 		static extern nint read (int fd, byte[] buf, nint count);
 

@@ -612,10 +612,10 @@ namespace Xamarin.Launcher {
 				d.PasswordProtected = device.PasswordProtected;
 				d.ProductionSOC = device.ProductionSOC;
 				d.ProductType = device.ProductType;
-				d.ProductVersion = device.ProductVersion;
+				d.ProductVersion = device.ProductVersionAsString;
 				d.SerialNumber = device.SerialNumber;
 				d.TotalDataCapacity = device.TotalDataCapacity;
-				d.UniqueChipID = device.UniqueChipID;
+				d.UniqueChipID = (ulong?) device.UniqueChipID;
 				d.WiFiAddress = device.WiFiAddress;
 				d.WirelessHosts = device.WirelessHosts;
 				d.IsUsableForDebugging = device.IsUsable;

@@ -18,7 +18,7 @@ using Xamarin.Hosting.Bindings;
 using Xamarin.Localization.Mlaunch;
 
 namespace Xamarin.Hosting {
-	public class RealDevice : IDevice, IDisposable {
+	public class RealDevice : IRealDevice, IDisposable {
 		public nint AMDevice { get; private set; }
 		uint? connection_id;
 
@@ -196,6 +196,16 @@ namespace Xamarin.Hosting {
 
 		public bool IsIOS {
 			get { return (DeviceClass == "iPod" || DeviceClass == "iPhone" || DeviceClass == "iPad"); }
+		}
+
+		// devicectl works with devices running iOS 17+, and comes with Xcode 15+.
+		public bool SupportsDeviceCtl {
+			get { return ProductVersion.Major >= 17 && XcodeLocator.XcodeVersion.Major >= 15; }
+		}
+
+		public Version GetProductVersion ()
+		{
+			return ProductVersion;
 		}
 
 		public bool IsWatchOS {
@@ -618,6 +628,14 @@ namespace Xamarin.Hosting {
 
 		public Task CreateTcpTunnel (LaunchConfig config)
 		{
+			var tunnels = new List<Task> ();
+			foreach (var spec in config.TcpTunnels)
+				tunnels.Add (CreateTcpTunnel (spec));
+			return Task.WhenAll (tunnels);
+		}
+
+		Task CreateTcpTunnel (TcpTunnelSpec config)
+		{
 			var rv = new TaskCompletionSource<bool> ();
 			Services.Log (1, "Creating USB tunnel between the port {0} on the device and the port {1} on the mac.", config.DevicePort, config.MacPort);
 			var thread = new Thread (() => {
@@ -684,7 +702,7 @@ namespace Xamarin.Hosting {
 			return rv;
 		}
 
-		void Tunnel (IPhoneUsbStream usbStream, LaunchConfig config)
+		void Tunnel (IPhoneUsbStream usbStream, TcpTunnelSpec config)
 		{
 			var server = new TcpListener (IPAddress.Loopback, (int) config.MacPort);
 			server.Start ();

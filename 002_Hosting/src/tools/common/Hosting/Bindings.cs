@@ -15,7 +15,7 @@ namespace Xamarin.Hosting.Bindings {
 	// SimDevice.h
 
 	[Register ("SimDevice", true)]
-	public class SimDevice : NSObject, IDumpable, Hosting.IDevice {
+	public class SimDevice : NSObject, IDumpable, Hosting.IDevice, ISimulatedDevice {
 
 		public void Dump (string indent)
 		{
@@ -134,6 +134,12 @@ namespace Xamarin.Hosting.Bindings {
 		Task IDevice.MountDeveloperDiskImageAsync ()
 		{
 			return Task.FromResult (true);
+		}
+
+		Task<SimDeviceTypeInfo> ISimulatedDevice.GetDeviceTypeAsync ()
+		{
+			var type = DeviceType;
+			return Task.FromResult (new SimDeviceTypeInfo { Identifier = type.Identifier, Name = type.Name, ProductFamilyId = type.ProductFamilyId });
 		}
 
 		public Task CreateTcpTunnel (LaunchConfig config)

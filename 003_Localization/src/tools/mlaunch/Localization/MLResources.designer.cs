@@ -96,6 +96,12 @@ namespace Xamarin.Localization.Mlaunch {
             }
         }
         
+        public static string HE1800 {
+            get {
+                return ResourceManager.GetString("HE1800", resourceCulture);
+            }
+        }
+        
         public static string ML0002 {
             get {
                 return ResourceManager.GetString("ML0002", resourceCulture);
@@ -120,6 +126,12 @@ namespace Xamarin.Localization.Mlaunch {
             }
         }
         
+        public static string ML0012 {
+            get {
+                return ResourceManager.GetString("ML0012", resourceCulture);
+            }
+        }
+        
         public static string ML0014 {
             get {
                 return ResourceManager.GetString("ML0014", resourceCulture);
@@ -135,6 +147,12 @@ namespace Xamarin.Localization.Mlaunch {
         public static string ML0016 {
             get {
                 return ResourceManager.GetString("ML0016", resourceCulture);
+            }
+        }
+        
+        public static string ML0017 {
+            get {
+                return ResourceManager.GetString("ML0017", resourceCulture);
             }
         }
         
@@ -180,9 +198,27 @@ namespace Xamarin.Localization.Mlaunch {
             }
         }
         
+        public static string ML0038 {
+            get {
+                return ResourceManager.GetString("ML0038", resourceCulture);
+            }
+        }
+        
+        public static string ML0040 {
+            get {
+                return ResourceManager.GetString("ML0040", resourceCulture);
+            }
+        }
+        
         public static string ML0041 {
             get {
                 return ResourceManager.GetString("ML0041", resourceCulture);
+            }
+        }
+        
+        public static string ML0042 {
+            get {
+                return ResourceManager.GetString("ML0042", resourceCulture);
             }
         }
         
@@ -219,6 +255,12 @@ namespace Xamarin.Localization.Mlaunch {
         public static string ML0050 {
             get {
                 return ResourceManager.GetString("ML0050", resourceCulture);
+            }
+        }
+        
+        public static string ML0051 {
+            get {
+                return ResourceManager.GetString("ML0051", resourceCulture);
             }
         }
         
@@ -594,6 +636,12 @@ namespace Xamarin.Localization.Mlaunch {
             }
         }
         
+        public static string ML1221 {
+            get {
+                return ResourceManager.GetString("ML1221", resourceCulture);
+            }
+        }
+        
         public static string ML1400 {
             get {
                 return ResourceManager.GetString("ML1400", resourceCulture);
@@ -645,6 +693,36 @@ namespace Xamarin.Localization.Mlaunch {
         public static string ML1406 {
             get {
                 return ResourceManager.GetString("ML1406", resourceCulture);
+            }
+        }
+        
+        public static string ML1801 {
+            get {
+                return ResourceManager.GetString("ML1801", resourceCulture);
+            }
+        }
+        
+        public static string ML1802 {
+            get {
+                return ResourceManager.GetString("ML1802", resourceCulture);
+            }
+        }
+        
+        public static string ML1803 {
+            get {
+                return ResourceManager.GetString("ML1803", resourceCulture);
+            }
+        }
+        
+        public static string ML1804 {
+            get {
+                return ResourceManager.GetString("ML1804", resourceCulture);
+            }
+        }
+        
+        public static string ML1805 {
+            get {
+                return ResourceManager.GetString("ML1805", resourceCulture);
             }
         }
         

@@ -1,0 +1,377 @@
+// Stand-in for Xcode's devicectl (xcrun devicectl): the subcommands mlaunch uses, over the devices of DeviceState.
+// Each writes devicectl's JSON (info, and result or error) to the file given with --json-output.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+
+namespace XcodeTools {
+	static class DeviceCtl {
+		class DeviceCtlException : Exception {
+			public int ExitCode { get; }
+
+			public DeviceCtlException (string message, int exitCode = 1)
+				: base (message)
+			{
+				ExitCode = exitCode;
+			}
+		}
+
+		static readonly string [] commands = {
+			"list devices", "device install app", "device uninstall app", "device info apps", "device info processes",
+			"device info files", "device info lockState", "device copy from", "device process launch", "device process signal",
+		};
+		static readonly string [] value_options = {
+			"--device", "--json-output", "--bundle-id", "--domain-type", "--source", "--destination", "--pid", "--signal", "--filter",
+		};
+		static readonly string [] flag_options = { "--console", "--terminate-existing" };
+
+		static Dictionary<string, string> options;
+		static HashSet<string> flags;
+		static List<string> positional;
+
+		public static int Run (string [] args)
+		{
+			var command = commands.FirstOrDefault (v => args.Take (v.Count (c => c == ' ') + 1).SequenceEqual (v.Split (' ')));
+			JsonNode result = null;
+			DeviceCtlException error = null;
+			try {
+				if (command is null)
+					throw new DeviceCtlException ($"Unknown subcommand '{string.Join (" ", args.TakeWhile (v => !v.StartsWith ("-")))}'.", 64);
+				ParseOptions (args.Skip (command.Count (c => c == ' ') + 1).ToList (), command == "device process launch");
+				result = Execute (command);
+			} catch (DeviceCtlException e) {
+				error = e;
+				Console.Error.WriteLine ($"ERROR: {e.Message}");
+			}
+			if (options is not null && options.TryGetValue ("--json-output", out var jsonPath))
+				WriteJson (jsonPath, args, command, result, error);
+			return error?.ExitCode ?? 0;
+		}
+
+		// A launch passes the arguments after the bundle identifier, that are not devicectl's own options, to the app.
+		static void ParseOptions (List<string> args, bool isLaunch)
+		{
+			options = new Dictionary<string, string> ();
+			flags = new HashSet<string> ();
+			positional = new List<string> ();
+			var terminated = false;
+			for (var i = 0; i < args.Count; i++) {
+				var arg = args [i];
+				if (!terminated && arg == "--") {
+					terminated = true;
+				} else if (!terminated && value_options.Contains (arg)) {
+					if (i + 1 == args.Count)
+						throw new DeviceCtlException ($"Missing value for '{arg}'.", 64);
+					options [arg] = args [++i];
+				} else if (!terminated && flag_options.Contains (arg)) {
+					flags.Add (arg);
+				} else if (!terminated && arg.StartsWith ("-") && !(isLaunch && positional.Count > 0)) {
+					throw new DeviceCtlException ($"Unknown option '{arg}'.", 64);
+				} else {
+					positional.Add (arg);
+				}
+			}
+		}
+
+		static string GetOption (string name)
+		{
+			if (!options.TryGetValue (name, out var value))
+				throw new DeviceCtlException ($"Missing expected argument '{name}'.", 64);
+			return value;
+		}
+
+		static void CheckPositional (int count, string description)
+		{
+			if (positional.Count < count)
+				throw new DeviceCtlException ($"Missing expected argument '<{description}>'.", 64);
+			if (positional.Count > count)
+				throw new DeviceCtlException ($"Unexpected argument '{positional [count]}'.", 64);
+		}
+
+		static JsonNode Execute (string command)
+		{
+			if (command == "list devices") {
+				CheckPositional (0, "");
+				return ListDevices ();
+			}
+			var name = GetOption ("--device");
+			var device = DeviceState.Find (name) ?? throw new DeviceCtlException ($"The specified device was not found: '{name}'.");
+			switch (command) {
+			case "device install app":
+				CheckPositional (1, "path");
+				return InstallApp (device, positional [0]);
+			case "device uninstall app":
+				CheckPositional (1, "bundle-identifier");
+				return UninstallApp (device, positional [0]);
+			case "device info apps":
+				CheckPositional (0, "");
+				return ListApps (device);
+			case "device info processes":
+				CheckPositional (0, "");
+				return ListProcesses (device);
+			case "device info files":
+				CheckPositional (0, "");
+				return ListFiles (device);
+			case "device info lockState":
+				CheckPositional (0, "");
+				Console.WriteLine ($"{device.Name}: {(device.IsLocked ? "locked" : "unlocked")}");
+				return new JsonObject { ["passcodeRequired"] = device.IsLocked, ["unlockedSinceBoot"] = true };
+			case "device copy from":
+				CheckPositional (0, "");
+				return CopyFrom (device);
+			case "device process launch":
+				if (positional.Count == 0)
+					CheckPositional (1, "bundle-identifier-or-path");
+				return Launch (device, positional [0], positional.Skip (1).ToList ());
+			default:
+				CheckPositional (0, "");
+				return SignalProcess (device);
+			}
+		}
+
+		static JsonNode ListDevices ()
+		{
+			var devices = new JsonArray ();
+			foreach (var device in DeviceState.GetAll ()) {
+				var properties = device.Properties.DeepClone ().AsObject ();
+				properties.Remove ("lockState");
+				properties ["deviceProperties"] ["ddiServicesAvailable"] = true;
+				properties ["deviceProperties"] ["bootState"] = "booted";
+				properties ["connectionProperties"] ["tunnelState"] = "connected";
+				devices.Add (properties);
+				Console.WriteLine ($"{device.Name}\t{device.Identifier}\tavailable (paired)\t{properties ["hardwareProperties"] ["marketingName"]}");
+			}
+			return new JsonObject { ["devices"] = devices };
+		}
+
+		static string GetUrl (string path, bool directory = false)
+		{
+			return new Uri (directory ? path + "/" : path).AbsoluteUri;
+		}
+
+		static JsonNode InstallApp (DeviceState device, string path)
+		{
+			path = Path.GetFullPath (path.TrimEnd ('/'));
+			var bundleId = Directory.Exists (path) ? AppRunner.GetBundleIdentifier (path) : null;
+			if (string.IsNullOrEmpty (bundleId))
+				throw new DeviceCtlException ($"The item at '{path}' is not a valid bundle.");
+			var dir = Path.Combine (device.AppsPath, bundleId);
+			if (Directory.Exists (dir))
+				Directory.Delete (dir, true);
+			var installed = Path.Combine (dir, Path.GetFileName (path));
+			CopyDirectory (path, installed);
+			Console.WriteLine ($"App installed: bundleID: {bundleId} installationURL: {GetUrl (installed, true)}");
+			return new JsonObject {
+				["installedApplications"] = new JsonArray (new JsonObject { ["bundleID"] = bundleId, ["installationURL"] = GetUrl (installed, true) }),
+			};
+		}
+
+		static void CopyDirectory (string source, string destination)
+		{
+			Directory.CreateDirectory (destination);
+			foreach (var dir in Directory.GetDirectories (source, "*", SearchOption.AllDirectories))
+				Directory.CreateDirectory (Path.Combine (destination, Path.GetRelativePath (source, dir)));
+			foreach (var file in Directory.GetFiles (source, "*", SearchOption.AllDirectories))
+				File.Copy (file, Path.Combine (destination, Path.GetRelativePath (source, file)), true);
+		}
+
+		static JsonNode UninstallApp (DeviceState device, string bundleId)
+		{
+			if (device.FindApp (bundleId) is null)
+				throw new DeviceCtlException ($"The app '{bundleId}' is not installed on the device '{device.Name}'.");
+			Directory.Delete (Path.Combine (device.AppsPath, bundleId), true);
+			Console.WriteLine ($"App uninstalled: {bundleId}");
+			return new JsonObject { ["uninstalledApplications"] = new JsonArray (new JsonObject { ["bundleID"] = bundleId }) };
+		}
+
+		static JsonNode ListApps (DeviceState device)
+		{
+			var apps = new JsonArray ();
+			options.TryGetValue ("--bundle-id", out var filter);
+			foreach (var app in device.GetApps ()) {
+				var info = State.ReadPlist (Path.Combine (app, "Info.plist"));
+				var bundleId = State.GetString (info, "CFBundleIdentifier");
+				if (filter is not null && filter != bundleId)
+					continue;
+				var name = State.GetString (info, "CFBundleDisplayName") ?? State.GetString (info, "CFBundleName") ?? Path.GetFileNameWithoutExtension (app);
+				apps.Add (new JsonObject {
+					["bundleIdentifier"] = bundleId,
+					["name"] = name,
+					["version"] = State.GetString (info, "CFBundleShortVersionString"),
+					["bundleVersion"] = State.GetString (info, "CFBundleVersion"),
+					["url"] = GetUrl (app, true),
+				});
+				Console.WriteLine ($"{name}\t{bundleId}");
+			}
+			return new JsonObject { ["apps"] = apps };
+		}
+
+		// --filter takes the one form of NSPredicate that is used: "executable.path == '<path>'".
+		static JsonNode ListProcesses (DeviceState device)
+		{
+			string path = null;
+			if (options.TryGetValue ("--filter", out var filter)) {
+				var match = Regex.Match (filter, @"^\s*executable\.path\s*==\s*'(.*)'\s*$");
+				if (!match.Success)
+					throw new DeviceCtlException ($"Unsupported filter: {filter}", 64);
+				path = match.Groups [1].Value;
+			}
+			var processes = new JsonArray ();
+			foreach (var record in device.GetProcesses ()) {
+				var executable = (string) record ["executable"];
+				if (path is not null && path != executable)
+					continue;
+				processes.Add (new JsonObject { ["processIdentifier"] = (int) record ["processIdentifier"], ["executable"] = GetUrl (executable) });
+				Console.WriteLine ($"{record ["processIdentifier"]}\t{executable}");
+			}
+			return new JsonObject { ["runningProcesses"] = processes };
+		}
+
+		static string GetDomainPath (DeviceState device)
+		{
+			var domain = GetOption ("--domain-type");
+			if (domain != "systemCrashLogs")
+				throw new DeviceCtlException ($"Unsupported domain type: '{domain}'.");
+			return device.CrashesPath;
+		}
+
+		static JsonNode ListFiles (DeviceState device)
+		{
+			var root = GetDomainPath (device);
+			var files = new JsonArray ();
+			if (Directory.Exists (root)) {
+				foreach (var entry in Directory.GetFileSystemEntries (root, "*", SearchOption.AllDirectories).OrderBy (v => v, StringComparer.Ordinal)) {
+					var isDirectory = Directory.Exists (entry);
+					var name = Path.GetRelativePath (root, entry);
+					var resources = new JsonObject { ["isDirectory"] = isDirectory };
+					if (!isDirectory)
+						resources ["fileSize"] = new FileInfo (entry).Length;
+					files.Add (new JsonObject { ["name"] = name, ["resources"] = resources });
+					Console.WriteLine (name);
+				}
+			}
+			return new JsonObject { ["files"] = files };
+		}
+
+		static JsonNode CopyFrom (DeviceState device)
+		{
+			var root = GetDomainPath (device);
+			var sourceName = GetOption ("--source");
+			var destination = Path.GetFullPath (GetOption ("--destination"));
+			var source = Path.GetFullPath (Path.Combine (root, sourceName));
+			var copied = new JsonArray ();
+			if (Directory.Exists (source) || (sourceName == "." && !Directory.Exists (root))) {
+				Directory.CreateDirectory (destination);
+				if (Directory.Exists (source)) {
+					CopyDirectory (source, destination);
+					foreach (var file in Directory.GetFiles (source, "*", SearchOption.AllDirectories))
+						copied.Add (Path.GetRelativePath (root, file));
+				}
+			} else if (File.Exists (source)) {
+				var target = Directory.Exists (destination) ? Path.Combine (destination, Path.GetFileName (source)) : destination;
+				File.Copy (source, target, true);
+				copied.Add (Path.GetRelativePath (root, source));
+			} else {
+				throw new DeviceCtlException ($"The file '{sourceName}' does not exist on the device '{device.Name}'.");
+			}
+			Console.WriteLine ($"Copied {copied.Count} file(s) to {destination}");
+			return new JsonObject { ["source"] = sourceName, ["destination"] = GetUrl (destination), ["files"] = copied };
+		}
+
+		static JsonNode Launch (DeviceState device, string bundleId, List<string> arguments)
+		{
+			var app = device.FindApp (bundleId) ?? throw new DeviceCtlException ($"The app '{bundleId}' is not installed on the device '{device.Name}'.");
+			if (device.IsLocked)
+				throw new DeviceCtlException ($"Unable to launch '{bundleId}' because the device '{device.Name}' is locked.");
+			var executable = AppRunner.FindExecutable (app) ?? throw new DeviceCtlException ($"The app '{bundleId}' has no executable that can run on this machine.");
+			if (flags.Contains ("--terminate-existing")) {
+				foreach (var record in device.GetProcesses ().Where (v => (string) v ["bundleIdentifier"] == bundleId)) {
+					DeviceState.Signal ((int) record ["processIdentifier"], 9);
+					device.RemoveProcess ((int) record ["processIdentifier"]);
+				}
+			}
+
+			const string prefix = "DEVICECTL_CHILD_";
+			var psi = new ProcessStartInfo ("/bin/sh") { UseShellExecute = false, WorkingDirectory = app };
+			foreach (var name in psi.Environment.Keys.Where (v => v.StartsWith (prefix, StringComparison.Ordinal)).ToList ()) {
+				psi.Environment [name.Substring (prefix.Length)] = psi.Environment [name];
+				psi.Environment.Remove (name);
+			}
+			// Without a console the app's output goes to the device's log; with one it goes to devicectl's output.
+			var console = flags.Contains ("--console");
+			psi.ArgumentList.Add ("-c");
+			psi.ArgumentList.Add (console ? "shift; exec \"$@\" </dev/null" : "log=$1; shift; exec \"$@\" </dev/null >>\"$log\" 2>&1");
+			psi.ArgumentList.Add ("sh");
+			psi.ArgumentList.Add (device.SyslogPath);
+			psi.ArgumentList.Add (executable);
+			foreach (var arg in arguments)
+				psi.ArgumentList.Add (arg);
+			using var process = Process.Start (psi);
+			device.AddProcess (process, executable, bundleId);
+			var processInfo = new JsonObject { ["processIdentifier"] = process.Id, ["executable"] = GetUrl (executable) };
+			if (!console) {
+				Console.WriteLine ($"Launched application with {bundleId} bundle identifier.");
+				return new JsonObject { ["process"] = processInfo };
+			}
+
+			process.WaitForExit ();
+			device.RemoveProcess (process.Id);
+			// A process killed by a signal has the exit code 128 + the signal, as the shell reports it.
+			var termination = new JsonObject ();
+			if (process.ExitCode > 128 && process.ExitCode < 128 + 65) {
+				termination ["terminatingSignal"] = process.ExitCode - 128;
+				WriteCrashLog (device, bundleId, executable, process.ExitCode - 128);
+			} else {
+				termination ["exitCode"] = process.ExitCode;
+			}
+			return new JsonObject { ["process"] = processInfo, ["terminationResult"] = termination };
+		}
+
+		static void WriteCrashLog (DeviceState device, string bundleId, string executable, int signal)
+		{
+			Directory.CreateDirectory (device.CrashesPath);
+			var name = Path.GetFileName (executable);
+			var log = new JsonObject { ["app_name"] = name, ["bundleID"] = bundleId, ["timestamp"] = DateTime.UtcNow.ToString ("yyyy-MM-ddTHH:mm:ssZ"), ["signal"] = signal };
+			File.WriteAllText (Path.Combine (device.CrashesPath, $"{name}-{DateTime.Now:yyyy-MM-dd-HHmmss}.ips"), log.ToJsonString () + "\n");
+		}
+
+		static JsonNode SignalProcess (DeviceState device)
+		{
+			if (!int.TryParse (GetOption ("--pid"), out var pid) || !int.TryParse (GetOption ("--signal"), out var signal))
+				throw new DeviceCtlException ("The values of '--pid' and '--signal' must be numbers.", 64);
+			if (!device.GetProcesses ().Any (v => (int) v ["processIdentifier"] == pid))
+				throw new DeviceCtlException ($"The process {pid} was not found on the device '{device.Name}'.");
+			if (!DeviceState.Signal (pid, signal))
+				throw new DeviceCtlException ($"Could not send the signal {signal} to the process {pid}.");
+			Console.WriteLine ($"Signal {signal} sent to the process {pid}.");
+			return new JsonObject { ["process"] = new JsonObject { ["processIdentifier"] = pid }, ["signal"] = signal };
+		}
+
+		static void WriteJson (string path, string [] args, string command, JsonNode result, DeviceCtlException error)
+		{
+			var info = new JsonObject {
+				["arguments"] = new JsonArray (new [] { "devicectl" }.Concat (args).Select (v => (JsonNode) v).ToArray ()),
+				["commandType"] = "devicectl." + (command ?? "unknown").Replace (' ', '.'),
+				["jsonVersion"] = 2,
+				["outcome"] = error is null ? "success" : "failed",
+			};
+			var json = new JsonObject { ["info"] = info };
+			if (error is null) {
+				json ["result"] = result;
+			} else {
+				json ["error"] = new JsonObject {
+					["code"] = error.ExitCode == 64 ? 1 : 1000,
+					["domain"] = "com.apple.dt.CoreDeviceError",
+					["userInfo"] = new JsonObject { ["NSLocalizedDescription"] = new JsonObject { ["string"] = error.Message } },
+				};
+			}
+			File.WriteAllText (path, json.ToJsonString (new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+		}
+	}
+}
