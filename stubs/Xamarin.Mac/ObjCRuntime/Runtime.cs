@@ -37,9 +37,12 @@ namespace ObjCRuntime {
 	}
 
 	public static class PlatformHelper {
+		// The stand-in answers as macOS 14.5, the oldest macOS that runs the stand-in Xcode 16.
+		static readonly Version SystemVersion = new Version (14, 5);
+
 		public static bool CheckSystemVersion (int major, int minor)
 		{
-			return OperatingSystem.IsMacOSVersionAtLeast (major, minor);
+			return SystemVersion >= new Version (major, minor);
 		}
 	}
 
