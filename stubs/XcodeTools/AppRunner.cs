@@ -22,7 +22,7 @@ namespace XcodeTools {
 			if (string.IsNullOrEmpty (name))
 				return null;
 			var path = Path.Combine (bundlePath, name);
-			if (!File.Exists (path) || (File.GetUnixFileMode (path) & UnixFileMode.UserExecute) == 0)
+			if (!File.Exists (path) || OperatingSystem.IsWindows () || (File.GetUnixFileMode (path) & UnixFileMode.UserExecute) == 0)
 				return null;
 			var magic = new byte [4];
 			using (var fs = File.OpenRead (path))

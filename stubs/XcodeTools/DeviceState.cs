@@ -4,6 +4,7 @@
 // the apps launched without a console). When <state>/Devices does not exist, it is created from DeviceDefaults.json.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -85,7 +86,7 @@ namespace XcodeTools {
 			long startTime;
 			try {
 				startTime = process.StartTime.ToUniversalTime ().Ticks;
-			} catch (InvalidOperationException) {
+			} catch (Exception e) when (e is InvalidOperationException || e is Win32Exception) {
 				return;
 			}
 			Directory.CreateDirectory (ProcessesPath);
@@ -130,9 +131,7 @@ namespace XcodeTools {
 				using var process = Process.GetProcessById (pid);
 				if (process.HasExited || Math.Abs (process.StartTime.ToUniversalTime ().Ticks - startTime) >= TimeSpan.TicksPerSecond)
 					return false;
-			} catch (ArgumentException) {
-				return false;
-			} catch (InvalidOperationException) {
+			} catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is Win32Exception) {
 				return false;
 			}
 			var stat = $"/proc/{pid}/stat";

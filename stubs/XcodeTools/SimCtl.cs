@@ -533,8 +533,9 @@ namespace XcodeTools {
 				File.Delete (pidFile);
 
 			if (!console) {
-				// The app keeps running after simctl exits: a background `simctl launch --console` is its parent and reaps it.
-				var keeperArgs = new List<string> { typeof (SimCtl).Assembly.Location, "xcrun", "simctl", "launch", "--console" };
+				// The app keeps running after simctl exits: a background `simctl launch --console`, in a session of its own
+				// (as the apps of a simulator are), is its parent and reaps it.
+				var keeperArgs = new List<string> { Environment.ProcessPath, typeof (SimCtl).Assembly.Location, "xcrun", "simctl", "launch", "--console" };
 				if (stdout is not null)
 					keeperArgs.Add ("--stdout=" + stdout);
 				if (stderr is not null)
@@ -544,7 +545,7 @@ namespace XcodeTools {
 				keeperArgs.Add (device.UDID);
 				keeperArgs.Add (bundleId);
 				keeperArgs.AddRange (appArgs);
-				using var keeper = AppRunner.StartProcess (Environment.ProcessPath, keeperArgs, null, "/dev/null", "/dev/null");
+				using var keeper = AppRunner.StartProcess ("setsid", keeperArgs, null, "/dev/null", "/dev/null");
 				while (!File.Exists (pidFile)) {
 					if (keeper.HasExited && !File.Exists (pidFile))
 						throw new SimCtlException (4, $"The request to open \"{bundleId}\" failed.");

@@ -22,12 +22,24 @@ namespace Xamarin.Launcher.Tests {
 
 		public int Run (params string [] args)
 		{
-			var psi = new ProcessStartInfo ("dotnet") {
+			return Start ("dotnet", Path.Combine (AppContext.BaseDirectory, "mlaunch.dll"), args);
+		}
+
+		// The stand-in xcrun, to look at the state that a job left.
+		public int Xcrun (params string [] args)
+		{
+			return Start (Path.Combine (Root, "stubs", "bin", "xcrun"), null, args);
+		}
+
+		int Start (string program, string first, string [] args)
+		{
+			var psi = new ProcessStartInfo (program) {
 				RedirectStandardOutput = true,
 				RedirectStandardError = true,
 				RedirectStandardInput = true,
 			};
-			psi.ArgumentList.Add (Path.Combine (AppContext.BaseDirectory, "mlaunch.dll"));
+			if (first is not null)
+				psi.ArgumentList.Add (first);
 			foreach (var arg in args)
 				psi.ArgumentList.Add (arg);
 			psi.Environment ["PATH"] = Path.Combine (Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable ("PATH");

@@ -96,7 +96,7 @@ namespace Xamarin.Hosting {
 		//
 		public static bool Initialized { get; private set; }
 
-		static bool Sierra { get; set; }
+		static bool Sierra { get; set; } = PlatformHelper.CheckSystemVersion (10, 12);
 
 		static bool? use_sim_ctl;
 		static bool? use_device_ctl;

@@ -53,6 +53,8 @@ namespace Foundation {
 
 		public static NSNumber FromInt32 (int value) => new NSNumber (value);
 
+		public static NSNumber FromInt64 (long value) => new NSNumber ((object) value);
+
 		public static NSNumber FromFloat (float value) => new NSNumber ((object) value);
 
 		internal bool IsReal => value is double || value is float;

@@ -1,0 +1,292 @@
+// Stands in for the device's debugserver (gdb-remote, com.apple.debugserver): it launches an installed app's executable
+// as a host process (recorded as the device's process, as devicectl records its launches), holds it until the client
+// continues, relays its output in O packets and reports its exit (W) or the signal that ended it (X). Detached, the
+// output goes to the device's log. Only the device's recorded processes can be attached to and killed.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+
+using XcodeTools;
+
+namespace MobileDeviceStandIn {
+	// A process that the debugserver launched.
+	class Inferior {
+		public static readonly Dictionary<int, Inferior> All = new Dictionary<int, Inferior> ();
+
+		readonly DeviceState device;
+		readonly string name;
+		readonly Thread [] readers;
+		Action<byte []> output;
+		Action<string> exited;
+
+		public Process Process { get; }
+
+		public Inferior (DeviceState device, Process process, string executable)
+		{
+			this.device = device;
+			Process = process;
+			name = Path.GetFileName (executable);
+			lock (All)
+				All [process.Id] = this;
+			readers = new [] { Read (process.StandardOutput.BaseStream), Read (process.StandardError.BaseStream) };
+			new Thread (Wait) { IsBackground = true }.Start ();
+		}
+
+		Thread Read (Stream stream)
+		{
+			var thread = new Thread (() => {
+				var buffer = new byte [4096];
+				int read;
+				while ((read = stream.Read (buffer)) > 0) {
+					lock (this) {
+						if (output is not null) {
+							output (buffer [..read]);
+						} else {
+							using var log = new FileStream (device.SyslogPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+							log.Write (buffer, 0, read);
+						}
+					}
+				}
+			});
+			thread.IsBackground = true;
+			thread.Start ();
+			return thread;
+		}
+
+		// The stop packet: W and the exit code, or X and the signal (the exit code of a process killed by a signal is 128 + the signal).
+		void Wait ()
+		{
+			Process.WaitForExit ();
+			foreach (var reader in readers)
+				reader.Join ();
+			device.RemoveProcess (Process.Id);
+			var code = Process.ExitCode;
+			var packet = code > 128 && code < 128 + 65 ? $"X{code - 128:x2}" : $"W{code & 0xFF:x2}";
+			Host.Log (device, "debugserver", packet [0] == 'X' ? $"{name}[{Process.Id}] was terminated by signal {code - 128}" : $"{name}[{Process.Id}] exited with code {code}");
+			lock (this) {
+				exited?.Invoke (packet);
+				Follow (null, null);
+			}
+			lock (All)
+				All.Remove (Process.Id);
+		}
+
+		public void Follow (Action<byte []> output, Action<string> exited)
+		{
+			lock (this) {
+				this.output = output;
+				this.exited = exited;
+			}
+		}
+
+		// The process waits for a line on its input before it runs.
+		public void Resume ()
+		{
+			try {
+				Process.StandardInput.WriteLine ();
+				Process.StandardInput.Close ();
+			} catch (Exception e) when (e is IOException || e is InvalidOperationException || e is ObjectDisposedException) {
+				// Already running, or gone.
+			}
+		}
+	}
+
+	class DebugServer {
+		const int SIGKILL = 9;
+		const int SIGSTOP = 19;
+		const int SIGCONT = 18;
+
+		readonly DeviceState device;
+		readonly Stream stream;
+		readonly Dictionary<string, string> environment = new Dictionary<string, string> ();
+		Inferior inferior;
+		int pid;
+		string launch_error;
+
+		public DebugServer (DeviceState device, Stream stream)
+		{
+			this.device = device;
+			this.stream = stream;
+		}
+
+		// Every packet the server sends is preceded by the acknowledgement, in one write.
+		void Send (string packet)
+		{
+			var checksum = packet.Sum (c => (int) c) & 0xFF;
+			var data = Encoding.ASCII.GetBytes ($"+${packet}#{checksum:x2}");
+			try {
+				lock (stream)
+					stream.Write (data);
+			} catch (Exception e) when (e is IOException || e is ObjectDisposedException) {
+				// The client went away.
+			}
+		}
+
+		string Receive ()
+		{
+			int c;
+			while ((c = stream.ReadByte ()) != '$') {
+				if (c == -1)
+					return null;
+			}
+			var packet = new StringBuilder ();
+			while ((c = stream.ReadByte ()) != '#') {
+				if (c == -1)
+					return null;
+				packet.Append ((char) c);
+			}
+			stream.ReadByte ();
+			stream.ReadByte ();
+			return packet.ToString ();
+		}
+
+		public void Run ()
+		{
+			try {
+				string packet;
+				while ((packet = Receive ()) is not null) {
+					string reply;
+					try {
+						reply = packet.Length == 0 ? string.Empty : Handle (packet);
+					} catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException) {
+						reply = "E01";
+					}
+					if (reply is not null)
+						Send (reply);
+					else
+						lock (stream)
+							stream.WriteByte ((byte) '+');
+					if (packet == "k")
+						return;
+				}
+			} finally {
+				// Without a client, the output of a launched process goes to the device's log.
+				inferior?.Follow (null, null);
+			}
+		}
+
+		string Handle (string packet)
+		{
+			if (packet.StartsWith ("QEnvironmentHexEncoded:", StringComparison.Ordinal)) {
+				var variable = Encoding.UTF8.GetString (Convert.FromHexString (packet.Substring (packet.IndexOf (':') + 1))).Split ('=', 2);
+				environment [variable [0]] = variable.Length > 1 ? variable [1] : string.Empty;
+				return "OK";
+			}
+			if (packet.StartsWith ('A'))
+				return Launch (packet.Substring (1));
+			if (packet.StartsWith ("vAttach;", StringComparison.Ordinal))
+				return Attach (int.Parse (packet.Substring (8), NumberStyles.HexNumber));
+			if (packet.StartsWith ("vKill;", StringComparison.Ordinal))
+				return Kill (int.Parse (packet.Substring (6), NumberStyles.HexNumber)) ? "OK" : "E01";
+			switch (packet [0]) {
+			case 'c':
+			case 'C':
+				Continue (true);
+				return null;
+			case 'D':
+				Continue (false);
+				return "OK";
+			case 'k':
+				return Kill (pid) ? "X09" : "E01";
+			}
+			switch (packet) {
+			case "qLaunchSuccess":
+				return launch_error ?? "OK";
+			case "qProcessInfo":
+				if (pid == 0)
+					return "E01";
+				// The client reads a reply in pieces of 30 bytes, and would wait for more after one of exactly that size.
+				var info = $"pid:{pid:x};parent-pid:{Environment.ProcessId:x};ptrsize:8;endian:little;";
+				return (info.Length + 4) % 30 == 0 ? info + "ostype:ios;" : info;
+			}
+			return string.Empty;
+		}
+
+		// A<length>,<index>,<hex>,…: argv[0] is the installed app bundle.
+		string Launch (string arguments)
+		{
+			var fields = arguments.Split (',');
+			var argv = new List<string> ();
+			for (var i = 2; i < fields.Length; i += 3)
+				argv.Add (Encoding.UTF8.GetString (Convert.FromHexString (fields [i])));
+			if (argv.Count == 0)
+				return "E01";
+			var app = argv [0];
+			var executable = AppRunner.FindExecutable (app);
+			if (device.IsLocked) {
+				launch_error = "ELocked";
+			} else if (executable is null) {
+				launch_error = "EThe app has no executable that can run on this machine";
+			} else {
+				var psi = new ProcessStartInfo ("/bin/sh") { UseShellExecute = false, WorkingDirectory = app, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+				// Once the client is gone, writing to its output does not end the app.
+				psi.ArgumentList.Add ("-c");
+				psi.ArgumentList.Add ("trap '' PIPE; read _ && exec \"$@\" </dev/null");
+				psi.ArgumentList.Add ("sh");
+				psi.ArgumentList.Add (executable);
+				foreach (var arg in argv.Skip (1))
+					psi.ArgumentList.Add (arg);
+				foreach (var kvp in environment)
+					psi.Environment [kvp.Key] = kvp.Value;
+				Process process;
+				try {
+					process = Process.Start (psi);
+				} catch (System.ComponentModel.Win32Exception e) {
+					launch_error = "E" + e.Message;
+					return "OK";
+				}
+				var bundleId = AppRunner.GetBundleIdentifier (app);
+				device.AddProcess (process, executable, bundleId);
+				Host.Log (device, "debugserver", $"Launched {bundleId} ({Path.GetFileName (executable)}[{process.Id}])");
+				inferior = new Inferior (device, process, executable);
+				pid = process.Id;
+			}
+			return "OK";
+		}
+
+		// Only a process the device runs (one the stand-ins launched) can be attached to; it stops until continued.
+		string Attach (int target)
+		{
+			if (!device.GetProcesses ().Any (v => (int) v ["processIdentifier"] == target))
+				return "E01";
+			pid = target;
+			lock (Inferior.All)
+				Inferior.All.TryGetValue (target, out inferior);
+			DeviceState.Signal (target, SIGSTOP);
+			return "T11";
+		}
+
+		// Continued, the output and the exit of a launched process come to the client; detached, the process runs on its own.
+		void Continue (bool follow)
+		{
+			if (inferior is not null) {
+				if (follow)
+					inferior.Follow (data => Send ("O" + Convert.ToHexStringLower (data)), Send);
+				else
+					inferior.Follow (null, null);
+				inferior.Resume ();
+			}
+			if (pid != 0)
+				DeviceState.Signal (pid, SIGCONT);
+		}
+
+		bool Kill (int target)
+		{
+			if (target == 0 || !device.GetProcesses ().Any (v => (int) v ["processIdentifier"] == target))
+				return false;
+			Inferior launched;
+			lock (Inferior.All)
+				Inferior.All.TryGetValue (target, out launched);
+			launched?.Follow (null, null);
+			DeviceState.Signal (target, SIGKILL);
+			device.RemoveProcess (target);
+			Host.Log (device, "debugserver", $"Killed the process {target}");
+			return true;
+		}
+	}
+}
