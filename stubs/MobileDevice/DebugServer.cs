@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
@@ -101,14 +102,17 @@ namespace MobileDeviceStandIn {
 		const int SIGSTOP = 19;
 		const int SIGCONT = 18;
 
+		static readonly List<DebugServer> active = new List<DebugServer> ();
+
 		readonly DeviceState device;
-		readonly Stream stream;
+		readonly NetworkStream stream;
 		readonly Dictionary<string, string> environment = new Dictionary<string, string> ();
 		Inferior inferior;
 		int pid;
 		string launch_error;
+		volatile bool handling;
 
-		public DebugServer (DeviceState device, Stream stream)
+		public DebugServer (DeviceState device, NetworkStream stream)
 		{
 			this.device = device;
 			this.stream = stream;
@@ -127,13 +131,30 @@ namespace MobileDeviceStandIn {
 			}
 		}
 
+		bool IsBusy => handling || stream.Socket.Available > 0;
+
+		// A real device carries out the requests it received after the client is gone: this one, before the process exits.
+		internal static void Drain ()
+		{
+			var deadline = DateTime.UtcNow.AddSeconds (5);
+			while (DateTime.UtcNow < deadline) {
+				lock (active) {
+					if (!active.Any (v => v.IsBusy))
+						return;
+				}
+				Thread.Sleep (10);
+			}
+		}
+
 		string Receive ()
 		{
 			int c;
+			handling = false;
 			while ((c = stream.ReadByte ()) != '$') {
 				if (c == -1)
 					return null;
 			}
+			handling = true;
 			var packet = new StringBuilder ();
 			while ((c = stream.ReadByte ()) != '#') {
 				if (c == -1)
@@ -147,6 +168,8 @@ namespace MobileDeviceStandIn {
 
 		public void Run ()
 		{
+			lock (active)
+				active.Add (this);
 			try {
 				string packet;
 				while ((packet = Receive ()) is not null) {
@@ -165,6 +188,9 @@ namespace MobileDeviceStandIn {
 						return;
 				}
 			} finally {
+				handling = false;
+				lock (active)
+					active.Remove (this);
 				// Without a client, the output of a launched process goes to the device's log.
 				inferior?.Follow (null, null);
 			}

@@ -39,6 +39,13 @@ namespace MobileDeviceStandIn {
 
 		static readonly Dictionary<IntPtr, object> objects = new Dictionary<IntPtr, object> ();
 		static readonly Dictionary<IntPtr, byte []> profiles = new Dictionary<IntPtr, byte []> ();
+		static readonly ExitHandler exit_handler = OnExit;
+		static volatile bool exiting;
+
+		delegate void ExitHandler (IntPtr arg);
+
+		[DllImport ("libc")]
+		static extern int __cxa_atexit (IntPtr function, IntPtr arg, IntPtr dso);
 
 		// Lockdown keys ("domain/key" outside the default domain) and where device.json keeps their values.
 		static readonly Dictionary<string, string> lockdown = new Dictionary<string, string> {
@@ -58,8 +65,10 @@ namespace MobileDeviceStandIn {
 
 		public static void Initialize ()
 		{
-			var library = NativeLibrary.Load (Path.Combine (Path.GetDirectoryName (typeof (Host).Assembly.Location), "libMobileDevice.so"));
+			// Opened as the project opens the framework, which NSApplication.Init maps to libMobileDevice.so.
+			var library = Dlfcn.dlopen ("/System/Library/PrivateFrameworks/MobileDevice.framework/MobileDevice", 0);
 			var register = (delegate* unmanaged<IntPtr, IntPtr, int>) NativeLibrary.GetExport (library, "MobileDeviceStandIn_Register");
+			*(IntPtr*) NativeLibrary.GetExport (library, "kCFBooleanTrue") = NSNumber.FromBoolean (true).Handle;
 			foreach (var method in typeof (Host).Assembly.GetTypes ().SelectMany (v => v.GetMethods (BindingFlags.Static | BindingFlags.NonPublic))) {
 				if (!method.IsDefined (typeof (UnmanagedCallersOnlyAttribute)))
 					continue;
@@ -69,6 +78,17 @@ namespace MobileDeviceStandIn {
 				if (registered == 0)
 					throw new EntryPointNotFoundException ($"libMobileDevice.so has no function '{method.Name}'.");
 			}
+			// The process ends through exit (3) or by returning from Main: either way the devices finish what they were asked.
+			AppDomain.CurrentDomain.ProcessExit += (sender, e) => OnExit (IntPtr.Zero);
+			__cxa_atexit (Marshal.GetFunctionPointerForDelegate (exit_handler), IntPtr.Zero, IntPtr.Zero);
+		}
+
+		static void OnExit (IntPtr arg)
+		{
+			if (exiting)
+				return;
+			exiting = true;
+			DebugServer.Drain ();
 		}
 
 		// The handles given out (devices, connections, services, …) are unique addresses.
@@ -103,8 +123,6 @@ namespace MobileDeviceStandIn {
 				node = node? [name];
 			return node;
 		}
-
-		static bool IsConnected (DeviceState device) => (string) Find (device.Properties, "deviceProperties.bootState") != "shutdown";
 
 		static bool IsPaired (DeviceState device) => (string) Find (device.Properties, "connectionProperties.pairingState") == "paired";
 
@@ -156,7 +174,7 @@ namespace MobileDeviceStandIn {
 		static void Notify (Notification subscription, IntPtr callback, IntPtr context)
 		{
 			var info = stackalloc IntPtr [2];
-			foreach (var device in DeviceState.GetAll ().Where (IsConnected)) {
+			foreach (var device in DeviceState.GetAll ().Where (v => !v.IsShutDown)) {
 				if (!subscription.Active)
 					break;
 				info [0] = Add (new DeviceRef { Identifier = device.Identifier });
@@ -180,7 +198,7 @@ namespace MobileDeviceStandIn {
 		static int AMDeviceConnect (IntPtr device)
 		{
 			var d = Get<DeviceRef> (device);
-			if (d?.State is not DeviceState state || !IsConnected (state))
+			if (d?.State is not DeviceState state || state.IsShutDown)
 				return UnknownError;
 			d.Connected = true;
 			return 0;
@@ -209,7 +227,7 @@ namespace MobileDeviceStandIn {
 		static int AMDeviceIsPaired (IntPtr device) => GetState (device) is DeviceState d && IsPaired (d) ? 1 : 0;
 
 		[UnmanagedCallersOnly]
-		static byte AMDeviceIsValid (IntPtr device) => (byte) (GetState (device) is DeviceState d && IsConnected (d) ? 1 : 0);
+		static byte AMDeviceIsValid (IntPtr device) => (byte) (GetState (device) is DeviceState d && !d.IsShutDown ? 1 : 0);
 
 		// A device of the state folder has no paired companion.
 		[UnmanagedCallersOnly]

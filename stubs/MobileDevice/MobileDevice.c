@@ -32,6 +32,9 @@ FUNCTIONS (FORWARD)
 
 const double MobileDeviceVersionNumber = 1643.1;
 
+// CoreFoundation's true, which RealDevice looks up in the process: a handle of the managed stand-in, set at start.
+const void *kCFBooleanTrue;
+
 int MobileDeviceStandIn_Register (const char *name_, fn_t fn)
 {
 	FUNCTIONS (REGISTER)

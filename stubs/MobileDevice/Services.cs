@@ -77,7 +77,7 @@ namespace MobileDeviceStandIn {
 			return 0;
 		}
 
-		static void Start (Service service, Action<Stream> serve)
+		static void Start (Service service, Action<NetworkStream> serve)
 		{
 			var fds = stackalloc int [2];
 			if (socketpair (1 /* AF_UNIX */, 1 /* SOCK_STREAM */, 0, fds) != 0)

@@ -9,6 +9,7 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 
 namespace XcodeTools {
 	static class DeviceCtl {
@@ -102,6 +103,8 @@ namespace XcodeTools {
 			}
 			var name = GetOption ("--device");
 			var device = DeviceState.Find (name) ?? throw new DeviceCtlException ($"The specified device was not found: '{name}'.");
+			if (device.IsShutDown)
+				throw new DeviceCtlException ($"The device '{device.Name}' is not connected.");
 			switch (command) {
 			case "device install app":
 				CheckPositional (1, "path");
@@ -141,11 +144,11 @@ namespace XcodeTools {
 			foreach (var device in DeviceState.GetAll ()) {
 				var properties = device.Properties.DeepClone ().AsObject ();
 				properties.Remove ("lockState");
-				properties ["deviceProperties"] ["ddiServicesAvailable"] = true;
-				properties ["deviceProperties"] ["bootState"] = "booted";
-				properties ["connectionProperties"] ["tunnelState"] = "connected";
+				properties ["deviceProperties"] ["ddiServicesAvailable"] ??= false;
+				properties ["deviceProperties"] ["bootState"] ??= "booted";
+				properties ["connectionProperties"] ["tunnelState"] = device.IsShutDown ? "disconnected" : "connected";
 				devices.Add (properties);
-				Console.WriteLine ($"{device.Name}\t{device.Identifier}\tavailable (paired)\t{properties ["hardwareProperties"] ["marketingName"]}");
+				Console.WriteLine ($"{device.Name}\t{device.Identifier}\t{(device.IsShutDown ? "unavailable" : "available (paired)")}\t{properties ["hardwareProperties"] ["marketingName"]}");
 			}
 			return new JsonObject { ["devices"] = devices };
 		}
@@ -305,6 +308,8 @@ namespace XcodeTools {
 			}
 			// Without a console the app's output goes to the device's log; with one it goes to devicectl's output.
 			var console = flags.Contains ("--console");
+			psi.RedirectStandardOutput = console;
+			psi.RedirectStandardError = console;
 			psi.ArgumentList.Add ("-c");
 			psi.ArgumentList.Add (console ? "shift; exec \"$@\" </dev/null" : "log=$1; shift; exec \"$@\" </dev/null >>\"$log\" 2>&1");
 			psi.ArgumentList.Add ("sh");
@@ -320,8 +325,14 @@ namespace XcodeTools {
 				return new JsonObject { ["process"] = processInfo };
 			}
 
+			var relays = new [] {
+				process.StandardOutput.BaseStream.CopyToAsync (Console.OpenStandardOutput ()),
+				process.StandardError.BaseStream.CopyToAsync (Console.OpenStandardError ()),
+			};
 			process.WaitForExit ();
 			device.RemoveProcess (process.Id);
+			// Processes that the app started may keep its output open after it ends: only the output of the app is waited for.
+			Task.WaitAny (Task.WhenAll (relays), Task.Delay (1000));
 			// A process killed by a signal has the exit code 128 + the signal, as the shell reports it.
 			var termination = new JsonObject ();
 			if (process.ExitCode > 128 && process.ExitCode < 128 + 65) {

@@ -1,7 +1,8 @@
 // Stand-in for the devices that Xcode's devicectl sees. Each device is a folder <state>/Devices/<identifier>/ with
-// device.json (devicectl's description of the device, plus "lockState": "locked" or "unlocked"), apps/<bundle id>/<App>.app
-// (the installed copies), processes/<pid> (the apps it runs), crashes/ (the system crash logs) and syslog (the output of
-// the apps launched without a console). When <state>/Devices does not exist, it is created from DeviceDefaults.json.
+// device.json (devicectl's description of the device, deviceProperties.bootState "shutdown" for a device that is off,
+// plus "lockState": "locked" or "unlocked"), apps/<bundle id>/<App>.app (the installed copies), processes/<pid> (the apps
+// it runs), crashes/ (the system crash logs) and syslog (the output of the apps launched without a console).
+// When <state>/Devices does not exist, it is created from DeviceDefaults.json.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -31,6 +32,7 @@ namespace XcodeTools {
 		public string Name => (string) Properties ["deviceProperties"] ["name"];
 		public string Udid => (string) Properties ["hardwareProperties"] ["udid"];
 		public bool IsLocked => (string) Properties ["lockState"] == "locked";
+		public bool IsShutDown => (string) Properties ["deviceProperties"] ["bootState"] == "shutdown";
 		public string AppsPath => Path.Combine (Folder, "apps");
 		public string ProcessesPath => Path.Combine (Folder, "processes");
 		public string CrashesPath => Path.Combine (Folder, "crashes");
@@ -103,7 +105,9 @@ namespace XcodeTools {
 
 		public void RemoveProcess (int pid)
 		{
-			File.Delete (Path.Combine (ProcessesPath, pid.ToString ()));
+			var path = Path.Combine (ProcessesPath, pid.ToString ());
+			if (File.Exists (path))
+				File.Delete (path);
 		}
 
 		// The recorded processes that still run; the records of the others are removed.

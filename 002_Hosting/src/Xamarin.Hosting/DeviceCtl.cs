@@ -44,14 +44,14 @@ namespace Xamarin.Hosting {
 			psi.ArgumentList.Add ("devicectl");
 			foreach (var arg in args)
 				psi.ArgumentList.Add (arg ?? string.Empty);
+			var commandLine = string.Join (" ", psi.ArgumentList);
 			psi.ArgumentList.Add ("--json-output");
 			psi.ArgumentList.Add (jsonPath);
 			if (environment is not null) {
 				foreach (var kvp in environment)
 					psi.Environment [kvp.Key] = kvp.Value;
 			}
-			var commandLine = string.Join (" ", psi.ArgumentList);
-			Services.Log (1, "Executing: xcrun {0}", commandLine);
+			Services.Log (1, "Executing: xcrun {0} --json-output {1}", commandLine, jsonPath);
 
 			var relay = suspended == true;
 			var output = new StringBuilder ();

@@ -670,7 +670,8 @@ namespace Xamarin.Launcher {
 			if (min_level > Verbosity)
 				return;
 
-			Console.WriteLine (message, args);
+			// Without arguments the message is not a format: it may hold devicectl's JSON output.
+			Console.WriteLine (args.Length == 0 ? message : string.Format (message, args));
 		}
 
 		static Task<ISimulatedDevice> GetSimulatorDeviceAsync ()

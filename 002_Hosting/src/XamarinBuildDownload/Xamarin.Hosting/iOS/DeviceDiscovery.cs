@@ -107,9 +107,13 @@ namespace Xamarin.Hosting {
 				}
 			};
 			Services.InvokeOnRunLoop (() => {
-				var rv = MobileDevice.AMDeviceNotificationSubscribe (callback, 0, 0, IntPtr.Zero, out notification);
-				if (rv != 0)
-					done.TrySetException (new MobileDeviceException ((uint) rv, "AMDeviceNotificationSubscribe"));
+				try {
+					var rv = MobileDevice.AMDeviceNotificationSubscribe (callback, 0, 0, IntPtr.Zero, out notification);
+					if (rv != 0)
+						done.TrySetException (new MobileDeviceException (rv, "AMDeviceNotificationSubscribe"));
+				} catch (Exception e) {
+					done.TrySetException (e);
+				}
 			});
 			await Task.WhenAny (done.Task, Task.Delay (timeout));
 			lock (done)
