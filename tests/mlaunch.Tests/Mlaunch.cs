@@ -11,6 +11,7 @@ namespace Xamarin.Launcher.Tests {
 
 		public int ExitCode;
 		public string Output, Error;
+		Process process;
 
 		static string FindRoot ()
 		{
@@ -44,7 +45,8 @@ namespace Xamarin.Launcher.Tests {
 				psi.ArgumentList.Add (arg);
 			psi.Environment ["PATH"] = Path.Combine (Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable ("PATH");
 			psi.Environment ["XCODE_STUB_STATE"] = State;
-			using var p = Process.Start (psi);
+			using var p = process = Process.Start (psi);
+			p.StandardInput.Close ();
 			var stderr = p.StandardError.ReadToEndAsync ();
 			Output = p.StandardOutput.ReadToEnd ();
 			p.WaitForExit ();
@@ -67,6 +69,11 @@ namespace Xamarin.Launcher.Tests {
 			File.WriteAllText (exe, script ?? "#!/bin/sh\necho \"args: $*\"\necho \"env: $MLAUNCH_TEST\"\nexit 3\n");
 			File.SetUnixFileMode (exe, (UnixFileMode) 0x1ED);
 			return app;
+		}
+
+		public void Kill ()
+		{
+			process?.Kill (true);
 		}
 
 		public void Dispose ()
