@@ -54,6 +54,7 @@ namespace Xamarin.Launcher.Tests {
 			Assert.Contains ("The app 'com.example.hello' exited with exit code 3", mlaunch.Output);
 			Assert.Equal (3, mlaunch.Run ("--launchdev=" + app, iPhone, "--wait-for-exit", "--", "tail"));
 			Assert.Contains ("args: --app-arg tail\n", mlaunch.Output);
+			Assert.Equal (3, mlaunch.Run ("--debugdev=com.example.hello", iPhone, "--wait-for-exit"));
 		}
 
 		internal static int Launch (Mlaunch mlaunch, params string [] options)
@@ -105,9 +106,11 @@ namespace Xamarin.Launcher.Tests {
 		}
 
 		[Fact]
-		public void UnknownDevice ()
+		public void DeviceLookup ()
 		{
 			using var mlaunch = new Mlaunch ();
+			Assert.Equal (1, mlaunch.Run ("--isappinstalled=com.example.hello", "--devname=00008110-001A2B3C4D5E801E"));
+			Assert.Contains ("is not installed", mlaunch.Output);
 			Assert.NotEqual (0, mlaunch.Run ("--isappinstalled=com.example.hello", "--devname=No Such Device"));
 			Assert.Contains ("error HE0007: Could not connect to the device 'No Such Device'", mlaunch.Error);
 		}

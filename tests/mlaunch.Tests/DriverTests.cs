@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 
 using Xunit;
@@ -43,6 +44,36 @@ namespace Xamarin.Launcher.Tests {
 			using var mlaunch = new Mlaunch ();
 			Assert.NotEqual (0, mlaunch.Run (args));
 			Assert.Contains (error, mlaunch.Error);
+		}
+
+		static string CreateXcode (Mlaunch mlaunch, string version)
+		{
+			var xcode = Path.Combine (mlaunch.State, "Xcode.app");
+			Directory.CreateDirectory (Path.Combine (xcode, "Contents", "MacOS"));
+			Directory.CreateDirectory (Path.Combine (xcode, "Contents", "Developer"));
+			File.WriteAllText (Path.Combine (xcode, "Contents", "MacOS", "Xcode"), "");
+			if (version is not null)
+				File.WriteAllText (Path.Combine (xcode, "Contents", "version.plist"), $"<plist version=\"1.0\"><dict><key>CFBundleShortVersionString</key><string>{version}</string></dict></plist>");
+			return xcode;
+		}
+
+		[Fact]
+		public void XcodeErrors ()
+		{
+			using var mlaunch = new Mlaunch ();
+			Assert.NotEqual (0, mlaunch.Run ("--sdkroot=/", "--listdev"));
+			Assert.Contains ("error ML0057:", mlaunch.Error);
+			Assert.NotEqual (0, mlaunch.Run ("--sdkroot=" + CreateXcode (mlaunch, null) + "/Contents/Developer", "--listdev"));
+			Assert.Contains ("error ML0058:", mlaunch.Error);
+		}
+
+		[Fact]
+		public void XcodeBefore15UsesAMDevice ()
+		{
+			using var mlaunch = new Mlaunch ();
+			Assert.Equal (0, mlaunch.Run ("--sdkroot=" + CreateXcode (mlaunch, "14.3"), "--listdev", "--output-format=xml", "--timeout=1"));
+			// the extra data that only the MobileDevice framework gives
+			Assert.Contains ("<IsLocked>False</IsLocked>", mlaunch.Output);
 		}
 
 		static Driver.Action Select (params Driver.Action [] actions)

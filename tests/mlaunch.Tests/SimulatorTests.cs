@@ -61,6 +61,7 @@ namespace Xamarin.Launcher.Tests {
 		[Theory]
 		[InlineData ("error ML0069:", "--launchsim=/no/such/App.app")]
 		[InlineData ("error ML1216:", "--launchsimbundleid=com.example.hello", "--device=:v2:udid=NO-SUCH-UDID")]
+		[InlineData ("error ML1216:", "--launchsimulator", "--device=:v2:color=red")]
 		[InlineData ("error ML1210:", "--launchsimbundleid=com.example.notinstalled", "--device=" + Device)]
 		public void SimulatorErrors (string error, params string [] args)
 		{

@@ -536,7 +536,7 @@ namespace Xamarin.Launcher {
 				if (rdevice is null)
 					rdevice = await DeviceDiscovery.FindDeviceWithAMDeviceAsync (device.Name, false, false);
 				return await LaunchOrDebugUsingAMDevice (action, rdevice);
-			} else if (action == Action.LaunchDeviceBundleId) {
+			} else if (action == Action.LaunchDeviceBundleId || action == Action.DebugDevice) {
 				config.AppBundle = new IdBasedAppBundle (app_path);
 			} else {
 				config.AppBundle = new PlistBasedAppBundle (app_path);
@@ -582,7 +582,7 @@ namespace Xamarin.Launcher {
 
 			config2.Device = (IRealDevice) device;
 
-			if (action == Action.LaunchDeviceBundleId) {
+			if (action == Action.LaunchDeviceBundleId || action == Action.DebugDevice) {
 				if (launch_today_view_for_extensions) {
 					await Services.LaunchTodayViewForExtensionsAsync (launch_observer, device, app_path);
 				} else if (app_path != "none") {
