@@ -44,8 +44,7 @@ namespace Xamarin.Installation {
 			if (File.Exists (Path.Combine ("/Library/Frameworks/Xamarin.iOS.framework/Versions/Current", "fast-install-mode")))
 				throw ErrorHelper.CreateError (1034, MLResources.ML1034, Path.Combine ("/Library/Frameworks/Xamarin.iOS.framework/Versions/Current", "fast-install-mode"));
 
-			// devicectl does not go through MobileDevice.framework, so its version does not matter then.
-			if (!(deltaConnection && Services.UseDeviceCtl) && MobileDevice.MobileDeviceVersionNumber < 757.1) {
+			if (MobileDevice.MobileDeviceVersionNumber < 757.1) {
 				Console.WriteLine ($"Using delta install mode because the version of the installed MobileDevice.framework is {MobileDevice.MobileDeviceVersionNumber}.");
 				return UploadModes.Delta;
 			}
