@@ -481,11 +481,12 @@ namespace Xamarin.Hosting {
 		}
 
 		// Runs a tool of Xcode's (of the Xcode in use) or of the system; each line of output that the callbacks
-		// do not take is kept in the result.
+		// do not take is kept in the result. Its stdin is closed: mlaunch's own stdin is read by mlaunch.
 		internal static async Task<RunResult> RunAsync (string tool, IEnumerable<string> args, Dictionary<string, string> environment = null, Func<string, bool> onOutput = null, Func<string, bool> onError = null)
 		{
 			var psi = new ProcessStartInfo (tool) {
 				UseShellExecute = false,
+				RedirectStandardInput = true,
 				RedirectStandardOutput = true,
 				RedirectStandardError = true,
 			};
@@ -515,6 +516,7 @@ namespace Xamarin.Hosting {
 				}
 			};
 			process.Start ();
+			process.StandardInput.Close ();
 			process.BeginOutputReadLine ();
 			process.BeginErrorReadLine ();
 			await process.WaitForExitAsync ().ConfigureAwait (false);

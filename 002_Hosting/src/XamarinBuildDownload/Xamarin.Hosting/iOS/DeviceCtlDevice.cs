@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 
 using Xamarin.Hosting.Bindings;
 using Xamarin.Localization.Mlaunch;
+using Xamarin.Utils;
 
 namespace Xamarin.Hosting {
 	// A device as listed by 'xcrun devicectl list devices' (one element of result.devices).
@@ -12,21 +13,22 @@ namespace Xamarin.Hosting {
 
 		internal DeviceCtlDevice (JsonElement device)
 		{
-			DeviceIdentifier = GetString (device, "identifier");
-			Name = GetString (device, "deviceProperties", "name");
-			ProductVersion = GetString (device, "deviceProperties", "osVersionNumber");
-			BuildVersion = GetString (device, "deviceProperties", "osBuildUpdate");
-			developer_mode_status = GetString (device, "deviceProperties", "developerModeStatus");
-			UDID = GetString (device, "hardwareProperties", "udid");
-			DeviceClass = GetString (device, "hardwareProperties", "deviceType");
-			Platform = GetString (device, "hardwareProperties", "platform");
-			ProductType = GetString (device, "hardwareProperties", "productType");
-			SerialNumber = GetString (device, "hardwareProperties", "serialNumber");
-			HardwareModel = GetString (device, "hardwareProperties", "hardwareModel");
-			CPUArchitecture = GetString (device, "hardwareProperties", "cpuType", "name");
-			if (Find (device, out var ecid, "hardwareProperties", "ecid") && ecid.ValueKind == JsonValueKind.Number)
-				UniqueChipID = ecid.GetUInt64 ();
-			switch (GetString (device, "connectionProperties", "transportType")) {
+			DeviceIdentifier = device.GetStringProperty ("identifier");
+			Name = device.GetStringProperty ("deviceProperties", "name");
+			ProductVersion = device.GetStringProperty ("deviceProperties", "osVersionNumber");
+			BuildVersion = device.GetStringProperty ("deviceProperties", "osBuildUpdate");
+			developer_mode_status = device.GetStringProperty ("deviceProperties", "developerModeStatus");
+			UDID = device.GetStringProperty ("hardwareProperties", "udid");
+			DeviceClass = device.GetStringProperty ("hardwareProperties", "deviceType");
+			Platform = device.GetStringProperty ("hardwareProperties", "platform");
+			ProductType = device.GetStringProperty ("hardwareProperties", "productType");
+			SerialNumber = device.GetStringProperty ("hardwareProperties", "serialNumber");
+			HardwareModel = device.GetStringProperty ("hardwareProperties", "hardwareModel");
+			CPUArchitecture = device.GetStringProperty ("hardwareProperties", "cpuType", "name");
+			var ecid = device.FindProperty ("hardwareProperties", "ecid");
+			if (ecid?.ValueKind == JsonValueKind.Number)
+				UniqueChipID = ecid.Value.GetUInt64 ();
+			switch (device.GetStringProperty ("connectionProperties", "transportType")) {
 			case "wired":
 				InterfaceType = Hosting.InterfaceType.Usb;
 				break;
@@ -34,7 +36,7 @@ namespace Xamarin.Hosting {
 				InterfaceType = Hosting.InterfaceType.Wifi;
 				break;
 			}
-			var pairingState = GetString (device, "connectionProperties", "pairingState");
+			var pairingState = device.GetStringProperty ("connectionProperties", "pairingState");
 			if (pairingState is not null)
 				IsPaired = pairingState == "paired";
 		}
@@ -55,8 +57,6 @@ namespace Xamarin.Hosting {
 		public bool? IsPaired { get; }
 
 		public bool IsIOS => Platform == "iOS";
-
-		public bool SupportsDeviceCtl => GetProductVersion ().Major >= 17;
 
 		public Version GetProductVersion ()
 		{
@@ -101,23 +101,6 @@ namespace Xamarin.Hosting {
 		public async Task<IDevice> LookupWatchDeviceAsync ()
 		{
 			return await DeviceDiscovery.FindDeviceAsync (v => v.CompanionIdentifier == UDID);
-		}
-
-		static bool Find (JsonElement element, out JsonElement value, params string [] path)
-		{
-			value = element;
-			foreach (var name in path) {
-				if (value.ValueKind != JsonValueKind.Object || !value.TryGetProperty (name, out value))
-					return false;
-			}
-			return true;
-		}
-
-		static string GetString (JsonElement element, params string [] path)
-		{
-			if (Find (element, out var value, path) && value.ValueKind == JsonValueKind.String)
-				return value.GetString ();
-			return null;
 		}
 	}
 }

@@ -16,7 +16,7 @@ namespace Xamarin.Hosting {
 		public static async Task<IRealDevice> FindDeviceAsync (string name, bool nullIfNotFound = false, bool skipWireless = false, bool requireAMDevice = false)
 		{
 			if (Services.UseDeviceCtl && !requireAMDevice) {
-				var device = (await GetDeviceCtlDevicesAsync ()).FirstOrDefault (v => IsMatch (name, v.Name, v.UDID, v.DeviceIdentifier) && !(skipWireless && v.InterfaceType == InterfaceType.Wifi));
+				IRealDevice device = (await GetDeviceCtlDevicesAsync ()).FirstOrDefault (v => IsMatch (name, v.Name, v.UDID, v.DeviceIdentifier) && !(skipWireless && v.InterfaceType == InterfaceType.Wifi));
 				if (!Services.UseAMDevice || device?.SupportsDeviceCtl == true) {
 					if (device is null && !nullIfNotFound)
 						throw CreateNotFoundError (name);

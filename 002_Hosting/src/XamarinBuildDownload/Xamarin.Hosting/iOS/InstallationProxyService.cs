@@ -5,7 +5,6 @@ using System.Text;
 
 using CoreFoundation;
 using Foundation;
-using ObjCRuntime;
 
 namespace Xamarin.Hosting {
 	// The device's installation proxy, through MobileDevice's own install/uninstall/lookup functions.
@@ -82,8 +81,7 @@ namespace Xamarin.Hosting {
 
 		NSDictionary LookupApplicationInfo (string bundleId)
 		{
-			Check (MobileDevice.AMDeviceLookupApplications (device.AMDevice, IntPtr.Zero, out var apps), "AMDeviceLookupApplications");
-			return Runtime.GetNSObject<NSDictionary> (apps)? [bundleId] as NSDictionary;
+			return device.LookupApplications ()? [bundleId] as NSDictionary;
 		}
 
 		public string LookupApplication (string bundleId)

@@ -198,11 +198,6 @@ namespace Xamarin.Hosting {
 			get { return (DeviceClass == "iPod" || DeviceClass == "iPhone" || DeviceClass == "iPad"); }
 		}
 
-		// devicectl works with devices running iOS 17+, and comes with Xcode 15+.
-		public bool SupportsDeviceCtl {
-			get { return ProductVersion.Major >= 17 && XcodeLocator.XcodeVersion.Major >= 15; }
-		}
-
 		public Version GetProductVersion ()
 		{
 			return ProductVersion;
