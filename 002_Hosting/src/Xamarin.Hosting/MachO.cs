@@ -6,12 +6,7 @@ using System.Text;
 namespace Xamarin.Hosting {
 	public static class MachO {
 		public enum LoadCommands : uint {
-			LoadDylib = 0xc,
-			IdDylib = 0xd,
 			LoadWeakDylib = 0x80000018,
-			ReexportDylib = 0x8000001f,
-			LazyLoadDylib = 0x20,
-			LoadUpwardDylib = 0x80000023,
 		}
 
 		const uint MH_MAGIC = 0xfeedface;
@@ -67,23 +62,13 @@ namespace Xamarin.Hosting {
 				reader.BaseStream.Position = position;
 				var command = (LoadCommands) ReadUInt32 (reader, swap);
 				var size = ReadUInt32 (reader, swap);
-				LoadCommand lc;
-				switch (command) {
-				case LoadCommands.LoadDylib:
-				case LoadCommands.IdDylib:
-				case LoadCommands.LoadWeakDylib:
-				case LoadCommands.ReexportDylib:
-				case LoadCommands.LazyLoadDylib:
-				case LoadCommands.LoadUpwardDylib:
+				var lc = new LoadCommand ();
+				if (command == LoadCommands.LoadWeakDylib) {
 					var nameOffset = ReadUInt32 (reader, swap);
 					reader.BaseStream.Position = position + nameOffset;
 					var bytes = reader.ReadBytes ((int) (size - nameOffset));
 					var length = Array.IndexOf (bytes, (byte) 0);
 					lc = new DylibLoadCommand { name = Encoding.UTF8.GetString (bytes, 0, length < 0 ? bytes.Length : length) };
-					break;
-				default:
-					lc = new LoadCommand ();
-					break;
 				}
 				lc.Command = command;
 				file.load_commands.Add (lc);

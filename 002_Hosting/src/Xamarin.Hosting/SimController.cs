@@ -281,7 +281,7 @@ namespace Xamarin.Hosting {
 		static SimCtlDevice CreateDevice (SimList list, DeviceEntry entry)
 		{
 			var type = list.DeviceTypes.FirstOrDefault (t => t.Info.Identifier == entry.DeviceType)?.Info ?? new SimDeviceTypeInfo { Identifier = entry.DeviceType };
-			return new SimCtlDevice (entry.UDID, entry.Name, entry.Runtime, type, entry.DataPath, entry.LogPath);
+			return new SimCtlDevice (entry.UDID, entry.Name, type, entry.DataPath);
 		}
 
 		static string PlatformOf (AppleDeviceFamily family)

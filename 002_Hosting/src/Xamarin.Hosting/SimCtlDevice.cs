@@ -8,22 +8,18 @@ using Xamarin.MacDev;
 namespace Xamarin.Hosting {
 	// A simulator driven through `xcrun simctl` (Xcode 15 and later).
 	public class SimCtlDevice : ISimulatedDevice {
-		public SimCtlDevice (string udid, string name, string runtimeIdentifier, SimDeviceTypeInfo deviceType, string dataPath, string logPath)
+		public SimCtlDevice (string udid, string name, SimDeviceTypeInfo deviceType, string dataPath)
 		{
 			UDID = udid;
 			Name = name;
-			RuntimeIdentifier = runtimeIdentifier;
 			DeviceType = deviceType;
 			DataPath = dataPath;
-			LogPath = logPath;
 		}
 
 		public string UDID { get; }
 		public string Name { get; }
-		public string RuntimeIdentifier { get; }
 		public SimDeviceTypeInfo DeviceType { get; }
 		public string DataPath { get; }
-		public string LogPath { get; }
 
 		public string DescriptiveName => Name;
 

@@ -23,9 +23,6 @@ namespace Xamarin.Debugging {
 		public FailedInstallException (uint code, string function)
 			: base (string.Format ("Installation failed with error 0x{0:X} ({1}).", code, function))
 		{
-			Code = code;
 		}
-
-		public uint Code { get; }
 	}
 }

@@ -6,7 +6,7 @@ using Foundation;
 using ObjCRuntime;
 
 namespace Xamarin.Hosting {
-	public static partial class MobileDevice {
+	public static class MobileDevice {
 		const string Library = "/System/Library/PrivateFrameworks/MobileDevice.framework/MobileDevice";
 
 		public const int kCFPropertyListXMLFormat = 100;

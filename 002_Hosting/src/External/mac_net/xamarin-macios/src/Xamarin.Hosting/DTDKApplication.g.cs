@@ -9,9 +9,6 @@ namespace Xamarin.Hosting.Bindings {
 	[Register ("DTDKApplication", true)]
 	public class DTDKApplication : DTDKApplicationItemBase {
 		static readonly IntPtr selBundleIdentifierHandle = Selector.GetHandle ("bundleIdentifier");
-		static readonly IntPtr selExecutableNameHandle = Selector.GetHandle ("executableName");
-		static readonly IntPtr selIsFairPlayEncryptedHandle = Selector.GetHandle ("isFairPlayEncrypted");
-		static readonly IntPtr selPlistHandle = Selector.GetHandle ("plist");
 		static readonly IntPtr class_ptr = Class.GetHandle ("DTDKApplication");
 		public override IntPtr ClassHandle { get { return class_ptr; } }
 		[EditorBrowsable (EditorBrowsableState.Advanced)]
@@ -42,36 +39,6 @@ namespace Xamarin.Hosting.Bindings {
 					return CFString.FromHandle (Messaging.IntPtr_objc_msgSend (this.Handle, selBundleIdentifierHandle));
 				} else {
 					return CFString.FromHandle (Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selBundleIdentifierHandle));
-				}
-			}
-		}
-		virtual public string ExecutableName {
-			[Export ("executableName")]
-			get {
-				if (IsDirectBinding) {
-					return CFString.FromHandle (Messaging.IntPtr_objc_msgSend (this.Handle, selExecutableNameHandle));
-				} else {
-					return CFString.FromHandle (Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selExecutableNameHandle));
-				}
-			}
-		}
-		virtual public bool IsFairPlayEncrypted {
-			[Export ("isFairPlayEncrypted")]
-			get {
-				if (IsDirectBinding) {
-					return Messaging.bool_objc_msgSend (this.Handle, selIsFairPlayEncryptedHandle);
-				} else {
-					return Messaging.bool_objc_msgSendSuper (this.SuperHandle, selIsFairPlayEncryptedHandle);
-				}
-			}
-		}
-		virtual public NSDictionary PList {
-			[Export ("plist")]
-			get {
-				if (IsDirectBinding) {
-					return Runtime.GetNSObject<NSDictionary> (Messaging.IntPtr_objc_msgSend (this.Handle, selPlistHandle));
-				} else {
-					return Runtime.GetNSObject<NSDictionary> (Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selPlistHandle));
 				}
 			}
 		}

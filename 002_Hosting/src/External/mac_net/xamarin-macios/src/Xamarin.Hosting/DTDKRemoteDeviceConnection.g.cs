@@ -8,10 +8,8 @@ using Messaging = CoreSimulator.Messaging;
 namespace Xamarin.Hosting.Bindings {
 	[Register ("DTDKRemoteDeviceConnection", true)]
 	public class DTDKRemoteDeviceConnection : NSObject {
-		static readonly IntPtr selCompanionIdentifierHandle = Selector.GetHandle ("companionIdentifier");
 		static readonly IntPtr selConnectionForDeviceRef_Handle = Selector.GetHandle ("connectionForDeviceRef:");
 		static readonly IntPtr selIdentifierHandle = Selector.GetHandle ("identifier");
-		static readonly IntPtr selStartServiceBrowsersHandle = Selector.GetHandle ("startServiceBrowsers");
 		static readonly IntPtr class_ptr = Class.GetHandle ("DTDKRemoteDeviceConnection");
 		public override IntPtr ClassHandle { get { return class_ptr; } }
 		[EditorBrowsable (EditorBrowsableState.Advanced)]
@@ -39,21 +37,6 @@ namespace Xamarin.Hosting.Bindings {
 		public static DTDKRemoteDeviceConnection ConnectionForDeviceRef (nint am_device_handle)
 		{
 			return Runtime.GetNSObject<DTDKRemoteDeviceConnection> (Messaging.IntPtr_objc_msgSend_IntPtr (class_ptr, selConnectionForDeviceRef_Handle, am_device_handle));
-		}
-		[Export ("startServiceBrowsers")]
-		public static void StartServiceBrowsers ()
-		{
-			Messaging.void_objc_msgSend (class_ptr, selStartServiceBrowsersHandle);
-		}
-		virtual public string CompanionIdentifier {
-			[Export ("companionIdentifier")]
-			get {
-				if (IsDirectBinding) {
-					return CFString.FromHandle (Messaging.IntPtr_objc_msgSend (this.Handle, selCompanionIdentifierHandle));
-				} else {
-					return CFString.FromHandle (Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selCompanionIdentifierHandle));
-				}
-			}
 		}
 		virtual public string Identifier {
 			[Export ("identifier")]

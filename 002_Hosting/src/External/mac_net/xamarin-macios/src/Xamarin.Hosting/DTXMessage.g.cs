@@ -10,11 +10,9 @@ namespace Xamarin.Hosting.Bindings {
 	public partial class DTXMessage : NSObject {
 		static readonly IntPtr selErrorHandle = Selector.GetHandle ("error");
 		static readonly IntPtr selErrorStatusHandle = Selector.GetHandle ("errorStatus");
-		static readonly IntPtr selMessageTypeHandle = Selector.GetHandle ("messageType");
 		static readonly IntPtr selMessageWithSelector_ObjectArguments_Handle = Selector.GetHandle ("messageWithSelector:objectArguments:");
 		static readonly IntPtr selMessageWithSelector_TypesAndArguments_Handle = Selector.GetHandle ("messageWithSelector:typesAndArguments:");
 		static readonly IntPtr selObjectHandle = Selector.GetHandle ("object");
-		static readonly IntPtr selOrderedValuesHandle = Selector.GetHandle ("orderedValues");
 		static readonly IntPtr class_ptr = Class.GetHandle ("DTXMessage");
 		public override IntPtr ClassHandle { get { return class_ptr; } }
 		[EditorBrowsable (EditorBrowsableState.Advanced)]
@@ -37,13 +35,6 @@ namespace Xamarin.Hosting.Bindings {
 		protected internal DTXMessage (IntPtr handle) : base (handle)
 		{
 			IsDirectBinding = GetType ().Assembly == Messaging.this_assembly;
-		}
-		[Export ("messageWithSelector:objectArguments:")]
-		public static DTXMessage MessageWithSelector (Selector selector, IntPtr zero)
-		{
-			if (selector == null)
-				throw new ArgumentNullException (nameof (selector));
-			return Runtime.GetNSObject<DTXMessage> (Messaging.IntPtr_objc_msgSend_IntPtr_IntPtr (class_ptr, selMessageWithSelector_ObjectArguments_Handle, selector.Handle, zero));
 		}
 		[Export ("messageWithSelector:objectArguments:")]
 		public static DTXMessage MessageWithSelector (Selector selector, string arg1, IntPtr zero)
@@ -71,28 +62,6 @@ namespace Xamarin.Hosting.Bindings {
 			return __ret;
 		}
 		[Export ("messageWithSelector:objectArguments:")]
-		public static DTXMessage MessageWithSelector (Selector selector, string devicePath, string bundleIdentifier, NSDictionary environment, string [] arguments, NSDictionary options, IntPtr zero)
-		{
-			if (selector == null)
-				throw new ArgumentNullException (nameof (selector));
-			if (devicePath == null)
-				throw new ArgumentNullException (nameof (devicePath));
-			if (bundleIdentifier == null)
-				throw new ArgumentNullException (nameof (bundleIdentifier));
-			var nsenvironment = environment.GetNonNullHandle (nameof (environment));
-			if (arguments == null)
-				throw new ArgumentNullException (nameof (arguments));
-			var nsoptions = options.GetNonNullHandle (nameof (options));
-			var nsdevicePath = CFString.CreateNative (devicePath);
-			var nsbundleIdentifier = CFString.CreateNative (bundleIdentifier);
-			var nsa_arguments = NSArray.FromStrings (arguments);
-			var __ret = Runtime.GetNSObject<DTXMessage> (Messaging.IntPtr_objc_msgSend_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr (class_ptr, selMessageWithSelector_ObjectArguments_Handle, selector.Handle, nsdevicePath, nsbundleIdentifier, nsenvironment, nsa_arguments.Handle, nsoptions, zero));
-			CFString.ReleaseNative (nsdevicePath);
-			CFString.ReleaseNative (nsbundleIdentifier);
-			nsa_arguments.Dispose ();
-			return __ret;
-		}
-		[Export ("messageWithSelector:objectArguments:")]
 		public static DTXMessage MessageWithSelector (Selector selector, NSNumber pid, IntPtr zero)
 		{
 			if (selector == null)
@@ -106,13 +75,6 @@ namespace Xamarin.Hosting.Bindings {
 			if (selector == null)
 				throw new ArgumentNullException (nameof (selector));
 			return Runtime.GetNSObject<DTXMessage> (Messaging.IntPtr_objc_msgSend_IntPtr_IntPtr_IntPtr_IntPtr (class_ptr, selMessageWithSelector_ObjectArguments_Handle, selector.Handle, arg1, arg2, zero));
-		}
-		[Export ("messageWithSelector:typesAndArguments:")]
-		public static DTXMessage MessageWithSelector (Selector selector, int t1, NSObject p1, int t2, NSObject p2, int t3, NSObject p3, int t4, NSObject p4, int t5, NSObject p5, int t0, NSObject p0)
-		{
-			if (selector == null)
-				throw new ArgumentNullException (nameof (selector));
-			return Runtime.GetNSObject<DTXMessage> (Messaging.IntPtr_objc_msgSend_IntPtr_int_IntPtr_int_IntPtr_int_IntPtr_int_IntPtr_int_IntPtr_int_IntPtr (class_ptr, selMessageWithSelector_TypesAndArguments_Handle, selector.Handle, t1, p1.GetHandle (), t2, p2.GetHandle (), t3, p3.GetHandle (), t4, p4.GetHandle (), t5, p5.GetHandle (), t0, p0.GetHandle ()));
 		}
 		[Export ("messageWithSelector:typesAndArguments:")]
 		public static DTXMessage MessageWithSelector (Selector selector, int t1, NSObject p1, int t2, int p2, int t3, NSObject p3, int t4, NSObject p4, int t5, NSObject p5, int t0, NSObject p0)
@@ -141,16 +103,6 @@ namespace Xamarin.Hosting.Bindings {
 				}
 			}
 		}
-		virtual public int MessageType {
-			[Export ("messageType")]
-			get {
-				if (IsDirectBinding) {
-					return Messaging.int_objc_msgSend (this.Handle, selMessageTypeHandle);
-				} else {
-					return Messaging.int_objc_msgSendSuper (this.SuperHandle, selMessageTypeHandle);
-				}
-			}
-		}
 		virtual public NSObject Object {
 			[Export ("object")]
 			get {
@@ -158,16 +110,6 @@ namespace Xamarin.Hosting.Bindings {
 					return Runtime.GetNSObject (Messaging.IntPtr_objc_msgSend (this.Handle, selObjectHandle));
 				} else {
 					return Runtime.GetNSObject (Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selObjectHandle));
-				}
-			}
-		}
-		virtual public NSObject OrderedValues {
-			[Export ("orderedValues")]
-			get {
-				if (IsDirectBinding) {
-					return Runtime.GetNSObject (Messaging.IntPtr_objc_msgSend (this.Handle, selOrderedValuesHandle));
-				} else {
-					return Runtime.GetNSObject (Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selOrderedValuesHandle));
 				}
 			}
 		}
