@@ -36,8 +36,7 @@ namespace Xamarin.Hosting {
 		{
 			var jsonPath = Path.GetTempFileName ();
 			var arguments = new List<string> { "devicectl" };
-			foreach (var arg in args)
-				arguments.Add (arg ?? string.Empty);
+			arguments.AddRange (args);
 			var commandLine = string.Join (" ", arguments);
 			arguments.Add ("--json-output");
 			arguments.Add (jsonPath);

@@ -107,13 +107,9 @@ namespace Xamarin.Hosting {
 				}
 			};
 			Services.InvokeOnRunLoop (() => {
-				try {
-					var rv = MobileDevice.AMDeviceNotificationSubscribe (callback, 0, 0, IntPtr.Zero, out notification);
-					if (rv != 0)
-						done.TrySetException (new MobileDeviceException (rv, "AMDeviceNotificationSubscribe"));
-				} catch (Exception e) {
-					done.TrySetException (e);
-				}
+				var rv = MobileDevice.AMDeviceNotificationSubscribe (callback, 0, 0, IntPtr.Zero, out notification);
+				if (rv != 0)
+					done.TrySetException (new MobileDeviceException (rv, "AMDeviceNotificationSubscribe"));
 			});
 			await Task.WhenAny (done.Task, Task.Delay (timeout));
 			lock (done)
