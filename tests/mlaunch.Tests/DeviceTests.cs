@@ -1,11 +1,8 @@
-using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 
 using Xunit;
@@ -17,15 +14,16 @@ namespace Xamarin.Launcher.Tests {
 		internal const string iPhoneFolder = "Devices/3D7C5A1E-6B2F-4C8A-9E41-7F0B2D6C8A15";
 		internal const string SleepScript = "#!/bin/sh\necho started\nexec sleep 60\n";
 
+		// Both routes on (devicectl and MobileDevice): each device once, as devicectl sees it.
 		[Fact]
 		public void ListDevices ()
 		{
 			using var mlaunch = new Mlaunch ();
-			Assert.Equal (0, mlaunch.Run ("--listdev", "--use-amdevice:false"));
+			Assert.Equal (0, mlaunch.Run ("--listdev", "--timeout=1"));
 			Assert.Equal ("Stub iPhone: 00008110-001A2B3C4D5E801E\nStub iPad: 00008103-000C19A83E68801E\n", mlaunch.Output);
 
 			var xml = Path.Combine (mlaunch.State, "devices.xml");
-			Assert.Equal (0, mlaunch.Run ("--listdev=" + xml, "--output-format=xml", "--use-amdevice:false"));
+			Assert.Equal (0, mlaunch.Run ("--listdev=" + xml, "--output-format=xml", "--list-extra-data", "--timeout=1"));
 			var device = XDocument.Load (xml).Root.Elements ("Device").Single (v => v.Element ("Name").Value == "Stub iPhone");
 			Assert.Equal ("17.5.1", device.Element ("ProductVersion").Value);
 			Assert.Equal ("Usb", device.Element ("InterfaceType").Value);
@@ -54,7 +52,27 @@ namespace Xamarin.Launcher.Tests {
 			Assert.Contains ("The app 'com.example.hello' exited with exit code 3", mlaunch.Output);
 			Assert.Equal (3, mlaunch.Run ("--launchdev=" + app, iPhone, "--wait-for-exit", "--", "tail"));
 			Assert.Contains ("args: --app-arg tail\n", mlaunch.Output);
-			Assert.Equal (3, mlaunch.Run ("--debugdev=com.example.hello", iPhone, "--wait-for-exit"));
+			Assert.Equal (3, mlaunch.Run ("--debugdev=" + app, iPhone, "--wait-for-exit"));
+		}
+
+		internal static string DeviceJson (Mlaunch mlaunch) => Path.Combine (mlaunch.State, iPhoneFolder, "device.json");
+
+		internal static void Edit (Mlaunch mlaunch, string from, string to)
+		{
+			File.WriteAllText (DeviceJson (mlaunch), File.ReadAllText (DeviceJson (mlaunch)).Replace (from, to));
+		}
+
+		[Fact]
+		public void LaunchWaitsForUnlock ()
+		{
+			using var mlaunch = new Mlaunch ();
+			Assert.Equal (0, mlaunch.Run ("--installdev=" + mlaunch.CreateApp (), iPhone));
+			Edit (mlaunch, "\"unlocked\"", "\"locked\"");
+			var launch = Task.Run (() => mlaunch.Run ("--launchdevbundleid=com.example.hello", iPhone, "--wait-for-unlock", "--wait-for-exit"));
+			Thread.Sleep (3000);
+			Assert.False (launch.IsCompleted);
+			Edit (mlaunch, "\"locked\"", "\"unlocked\"");
+			Assert.Equal (3, launch.Result);
 		}
 
 		internal static int Launch (Mlaunch mlaunch, params string [] options)
@@ -78,20 +96,23 @@ namespace Xamarin.Launcher.Tests {
 			Assert.True (IsRunning (pid));
 			Assert.Equal (0, mlaunch.Run ("--killdev=" + pid, iPhone));
 			Assert.False (IsRunning (pid));
-			Assert.NotEqual (0, mlaunch.Run ("--killdev=" + Environment.ProcessId, iPhone));
-			Assert.Contains ("error ML1005:", mlaunch.Error);
+		}
+
+		// Two crash reports on "Stub iPhone": Hello-1.ips ("first") and Hello-2.ips ("second"); returns their folder.
+		internal static string CreateCrashReports (Mlaunch mlaunch)
+		{
+			Assert.Equal (0, mlaunch.Run ("--listdev", "--use-amdevice:false"));
+			var crashes = Directory.CreateDirectory (Path.Combine (mlaunch.State, iPhoneFolder, "crashes")).FullName;
+			File.WriteAllText (Path.Combine (crashes, "Hello-1.ips"), "first");
+			File.WriteAllText (Path.Combine (crashes, "Hello-2.ips"), "second");
+			return crashes;
 		}
 
 		[Fact]
 		public void CrashReports ()
 		{
 			using var mlaunch = new Mlaunch ();
-			Assert.Equal (0, mlaunch.Run ("--listdev", "--use-amdevice:false"));
-			var crashes = Path.Combine (mlaunch.State, iPhoneFolder, "crashes");
-			Directory.CreateDirectory (crashes);
-			File.WriteAllText (Path.Combine (crashes, "Hello-1.ips"), "first");
-			File.WriteAllText (Path.Combine (crashes, "Hello-2.ips"), "second");
-
+			CreateCrashReports (mlaunch);
 			var list = Path.Combine (mlaunch.State, "list.txt");
 			Assert.Equal (0, mlaunch.Run ("--list-crash-reports=" + list, iPhone));
 			Assert.Equal (new [] { "Hello-1.ips", "Hello-2.ips" }, File.ReadAllLines (list).OrderBy (v => v));

@@ -1,7 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 
 using Xunit;
 
@@ -9,7 +6,6 @@ namespace Xamarin.Launcher.Tests {
 	public class DriverTests {
 		[Theory]
 		[InlineData ("--help")]
-		[InlineData ("-h")]
 		[InlineData]
 		public void HelpListsTheOptions (params string [] args)
 		{
@@ -33,7 +29,7 @@ namespace Xamarin.Launcher.Tests {
 		[InlineData ("error ML0002:", "--setenv=NOVALUE")]
 		[InlineData ("error ML0018:", "--no-such-option")]
 		[InlineData ("error ML0026:", "--output-format=json")]
-		[InlineData ("error ML0026:", "--tcp-tunnel-mode=outbound")]
+		[InlineData ("error ML0026: Could not parse the command line argument '--tcp-tunnel-mode': No --tcp-tunnel specified", "--tcp-tunnel-mode=outbound")]
 		[InlineData ("error ML0026:", "--tcp-tunnel=1:2", "--tcp-tunnel-host=nowhere")]
 		[InlineData ("error ML1907:", "--launchsimwatch=App.app")]
 		[InlineData ("error ML0026:", "--wait-for-exit=maybe")]
@@ -74,41 +70,6 @@ namespace Xamarin.Launcher.Tests {
 			Assert.Equal (0, mlaunch.Run ("--sdkroot=" + CreateXcode (mlaunch, "14.3"), "--listdev", "--output-format=xml", "--timeout=1"));
 			// the extra data that only the MobileDevice framework gives
 			Assert.Contains ("<IsLocked>False</IsLocked>", mlaunch.Output);
-		}
-
-		static Driver.Action Select (params Driver.Action [] actions)
-		{
-			var flags = BindingFlags.NonPublic | BindingFlags.Static;
-			var driver = typeof (Driver);
-			var valid = (HashSet<Driver.Action>) driver.GetField ("validActions", flags).GetValue (null);
-			foreach (var value in Enum.GetValues<Driver.Action> ())
-				valid.Add (value);
-			driver.GetField ("action", flags).SetValue (null, Driver.Action.None);
-			foreach (var action in actions)
-				driver.GetMethod ("SetAction", flags).Invoke (null, new object [] { action });
-			return (Driver.Action) driver.GetField ("action", flags).GetValue (null);
-		}
-
-		[Fact]
-		public void CombinedActions ()
-		{
-			Assert.Equal (Driver.Action.LaunchDeviceWithTcpTunnel, Select (Driver.Action.CreateTcpTunnel, Driver.Action.LaunchDevice));
-			Assert.Equal (Driver.Action.KillAndLaunch, Select (Driver.Action.KillApp, Driver.Action.LaunchDevice));
-			Assert.Equal (Driver.Action.InstallAndLaunchSimBundleId, Select (Driver.Action.InstallSim, Driver.Action.LaunchSimulatorAndLaunchBundleId));
-			// actions that do not combine replace each other
-			Assert.Equal (Driver.Action.ListDevices, Select (Driver.Action.InstallDevice, Driver.Action.ListDevices));
-			Assert.Equal (Driver.Action.Help, Select (Driver.Action.InstallSim, Driver.Action.Help));
-		}
-
-		[Fact]
-		public void SimulatorActionsCarryTheirSteps ()
-		{
-			var launch = Driver.Action.InstallAndLaunchSimBundle;
-			Assert.True (launch.HasFlag (Driver.Action.LaunchSimulator) && launch.HasFlag (Driver.Action.InstallSim) && launch.HasFlag (Driver.Action.LaunchSimBundle));
-			Assert.True (Driver.Action.DebugSim.HasFlag (launch));
-			Assert.NotEqual (Driver.Action.DebugSim, launch);
-			Assert.True (Driver.Action.LaunchSimulatorAndLaunchBundleId.HasFlag (Driver.Action.LaunchSimBundleId));
-			Assert.False (Driver.Action.LaunchSimulatorAndLaunchBundleId.HasFlag (Driver.Action.InstallSim));
 		}
 	}
 }

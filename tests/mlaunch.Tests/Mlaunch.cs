@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.IO;
 
 namespace Xamarin.Launcher.Tests {
-	// Runs the built mlaunch with the stand-ins of stubs/ first on PATH and a state folder of its own.
+	// Runs the built mlaunch with the stand-ins of stubs/ first on PATH, and a state folder of its own that also holds its TMPDIR.
 	class Mlaunch : IDisposable {
 		public static readonly string Root = FindRoot ();
 		public readonly string State = Directory.CreateTempSubdirectory ("mlaunch-state").FullName;
@@ -45,6 +45,7 @@ namespace Xamarin.Launcher.Tests {
 				psi.ArgumentList.Add (arg);
 			psi.Environment ["PATH"] = Path.Combine (Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable ("PATH");
 			psi.Environment ["XCODE_STUB_STATE"] = State;
+			psi.Environment ["TMPDIR"] = Directory.CreateDirectory (Path.Combine (State, "tmp")).FullName;
 			using var p = process = Process.Start (psi);
 			p.StandardInput.Close ();
 			var stderr = p.StandardError.ReadToEndAsync ();

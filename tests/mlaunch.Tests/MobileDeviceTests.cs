@@ -1,10 +1,9 @@
-using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 
@@ -16,8 +15,6 @@ namespace Xamarin.Launcher.Tests {
 	// The jobs that go through the MobileDevice framework (AMDevice), against its stand-in.
 	public class MobileDeviceTests {
 		const string NoDeviceCtl = "--use-device-ctl:false";
-
-		static string DeviceJson (Mlaunch mlaunch) => Path.Combine (mlaunch.State, iPhoneFolder, "device.json");
 
 		[Fact]
 		public void ListDevicesWithExtraData ()
@@ -32,7 +29,7 @@ namespace Xamarin.Launcher.Tests {
 		}
 
 		[Fact]
-		public void InstallListAndKillApps ()
+		public void InstallListKillAndUninstallApps ()
 		{
 			using var mlaunch = new Mlaunch ();
 			var app = mlaunch.CreateApp ("com.example.sleep", SleepScript);
@@ -44,6 +41,65 @@ namespace Xamarin.Launcher.Tests {
 			Assert.Contains ($"<integer>{pid}</integer>", mlaunch.Error + mlaunch.Output);
 			Assert.Equal (0, mlaunch.Run ("--killdev=" + app, iPhone));
 			Assert.False (IsRunning (pid));
+			pid = Launch (mlaunch);
+			Assert.Equal (0, mlaunch.Run ("--killdev=" + pid, iPhone, NoDeviceCtl));
+			Assert.False (IsRunning (pid));
+			Assert.Equal (0, mlaunch.Run ("--uninstalldevbundleid=com.example.sleep", iPhone, NoDeviceCtl));
+			Assert.Equal (1, mlaunch.Run ("--isappinstalled=com.example.sleep", iPhone, NoDeviceCtl));
+		}
+
+		[Fact]
+		public void LaunchWaitsForExit ()
+		{
+			using var mlaunch = new Mlaunch ();
+			var app = mlaunch.CreateApp ();
+			Assert.Equal (0, mlaunch.Run ("--installdev=" + app, iPhone, NoDeviceCtl));
+			Assert.Equal (0, mlaunch.Run ("--launchdev=" + app, iPhone, NoDeviceCtl, "--argument=first", "--setenv=MLAUNCH_TEST=value", "--wait-for-exit"));
+			Assert.Contains ("args: first\nenv: value\n", mlaunch.Output);
+			Assert.Contains ("Application 'com.example.hello' terminated (with exit code '3'", mlaunch.Output);
+		}
+
+		// "Stub iPad" is reached over Wi-Fi.
+		[Fact]
+		public void LaunchOnWirelessDevice ()
+		{
+			using var mlaunch = new Mlaunch ();
+			Assert.Equal (0, mlaunch.Run ("--installdev=" + mlaunch.CreateApp (), "--devname=Stub iPad", NoDeviceCtl));
+			Assert.Equal (0, mlaunch.Run ("--launchdevbundleid=com.example.hello", "--devname=Stub iPad", NoDeviceCtl, "--wait-for-exit"));
+			Assert.Contains ("terminated (with exit code '3'", mlaunch.Output);
+		}
+
+		// lldb's commands file connects to the debugserver's forwarded port and attaches to the launched app.
+		[Fact]
+		public void DebugPreparesLldb ()
+		{
+			using var mlaunch = new Mlaunch ();
+			var app = mlaunch.CreateApp ();
+			Assert.Equal (0, mlaunch.Run ("--installdev=" + app, iPhone, NoDeviceCtl));
+			Assert.Equal (0, mlaunch.Run ("--debugdev=" + app, iPhone, NoDeviceCtl));
+			var file = Regex.Match (mlaunch.Output, "You must now execute:\nlldb -s (.+)\n").Groups [1].Value;
+			var commands = File.ReadAllText (file);
+			File.Delete (file);
+			Assert.Matches ("script mtouch_connect_url=\"connect://127.0.0.1:[0-9]+\"\n", commands);
+			Assert.Contains ("attach " + Regex.Match (mlaunch.Output, "with pid ([0-9]+)").Groups [1].Value + "\n", commands);
+		}
+
+		[Fact]
+		public void CrashReports ()
+		{
+			using var mlaunch = new Mlaunch ();
+			var crashes = CreateCrashReports (mlaunch);
+			var list = Path.Combine (mlaunch.State, "list.txt");
+			Assert.Equal (0, mlaunch.Run ("--list-crash-reports=" + list, iPhone, NoDeviceCtl));
+			Assert.Equal (new [] { "Hello-1.ips", "Hello-2.ips" }, File.ReadAllLines (list).Order ());
+
+			var one = Path.Combine (mlaunch.State, "one.ips");
+			Assert.Equal (0, mlaunch.Run ("--download-crash-report=Hello-2.ips", "--download-crash-report-to=" + one, "--delete-crash-report", iPhone, NoDeviceCtl));
+			Assert.Equal ("second", File.ReadAllText (one));
+			var all = Directory.CreateDirectory (Path.Combine (mlaunch.State, "all")).FullName;
+			Assert.Equal (0, mlaunch.Run ("--download-crash-reports-to=" + all, "--delete-crash-report", iPhone, NoDeviceCtl));
+			Assert.Equal ("first", File.ReadAllText (Path.Combine (all, "Hello-1.ips")));
+			Assert.Empty (Directory.GetFiles (crashes));
 		}
 
 		[Fact]
@@ -73,30 +129,50 @@ namespace Xamarin.Launcher.Tests {
 		{
 			using var mlaunch = new Mlaunch ();
 			Assert.Equal (0, mlaunch.Run ("--listdev", "--use-amdevice:false"));
-			File.WriteAllText (DeviceJson (mlaunch), File.ReadAllText (DeviceJson (mlaunch)).Replace ("\"paired\"", "\"unpaired\""));
+			Edit (mlaunch, "\"paired\"", "\"unpaired\"");
 			Assert.NotEqual (0, mlaunch.Run ("--installdev=" + mlaunch.CreateApp (), iPhone, NoDeviceCtl));
 			Assert.Contains ("error ML1900:", mlaunch.Error);
+		}
+
+		// A tunnel from a device port (a listener here: the stand-in's device ports are this machine's) to a Mac port;
+		// bytes cross it both ways, then both ends close, which ends it.
+		static int Tunnel (Mlaunch mlaunch, params string [] options)
+		{
+			using var server = new TcpListener (IPAddress.Loopback, 0);
+			server.Start ();
+			var macPort = FreePort ();
+			var run = Task.Run (() => mlaunch.Run (options.Append ($"--tcp-tunnel={((IPEndPoint) server.LocalEndpoint).Port}:{macPort}").ToArray ()));
+			try {
+				using (var client = Connect (macPort))
+				using (var device = server.AcceptTcpClient ()) {
+					client.GetStream ().Write (Encoding.ASCII.GetBytes ("ping"));
+					Assert.Equal ("ping", Read (device.GetStream (), 4));
+					device.GetStream ().Write (Encoding.ASCII.GetBytes ("pong"));
+					Assert.Equal ("pong", Read (client.GetStream (), 4));
+				}
+				Assert.True (run.Wait (30000));
+				return run.Result;
+			} finally {
+				if (!run.IsCompleted)
+					mlaunch.Kill ();
+			}
 		}
 
 		[Fact]
 		public void TcpTunnel ()
 		{
 			using var mlaunch = new Mlaunch ();
-			using var server = new TcpListener (IPAddress.Loopback, 0);
-			server.Start ();
-			var devicePort = ((IPEndPoint) server.LocalEndpoint).Port;
-			var macPort = FreePort ();
-			var tunnel = Task.Run (() => mlaunch.Run ($"--tcp-tunnel={devicePort}:{macPort}", iPhone));
-			try {
-				using var client = Connect (macPort);
-				using var device = server.AcceptTcpClient ();
-				client.GetStream ().Write (Encoding.ASCII.GetBytes ("ping"));
-				Assert.Equal ("ping", Read (device.GetStream (), 4));
-				device.GetStream ().Write (Encoding.ASCII.GetBytes ("pong"));
-				Assert.Equal ("pong", Read (client.GetStream (), 4));
-			} finally {
-				mlaunch.Kill ();
-			}
+			Assert.Equal (0, Tunnel (mlaunch, iPhone));
+		}
+
+		[Fact]
+		public void LaunchWithTcpTunnel ()
+		{
+			using var mlaunch = new Mlaunch ();
+			var app = mlaunch.CreateApp ();
+			Assert.Equal (0, mlaunch.Run ("--installdev=" + app, iPhone));
+			Assert.Equal (0, Tunnel (mlaunch, "--launchdev=" + app, iPhone));
+			Assert.Contains ("The app 'com.example.hello' launched with pid", mlaunch.Output);
 		}
 
 		static int FreePort ()

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -24,15 +25,30 @@ namespace Xamarin.Launcher.Tests {
 			Assert.True (Directory.Exists (device.Element ("DataPath").Value));
 		}
 
+		// Installed and launched in one run; --quiet-simulator leaves the Simulator app closed.
 		[Fact]
-		public void InstallThenLaunchByBundleId ()
+		public void InstallAndLaunchByBundleId ()
 		{
 			using var mlaunch = new Mlaunch ();
-			var app = mlaunch.CreateApp ();
 			var stdout = Path.Combine (mlaunch.State, "stdout.txt");
-			Assert.Equal (0, mlaunch.Run ("--installsim=" + app, "--device=" + Device));
-			Assert.Equal (0, mlaunch.Run ("--launchsimbundleid=com.example.hello", "--device=" + Device, "--argument=first", "--setenv=MLAUNCH_TEST=value", "--stdout=" + stdout, "--wait-for-exit"));
+			Assert.Equal (0, mlaunch.Run ("--installsim=" + mlaunch.CreateApp (), "--launchsimbundleid=com.example.hello", "--device=" + Device, "--quiet-simulator", "--argument=first", "--setenv=MLAUNCH_TEST=value", "--stdout=" + stdout, "--wait-for-exit"));
 			Assert.Equal ("args: first\nenv: value\n", File.ReadAllText (stdout));
+			Assert.False (File.Exists (Path.Combine (mlaunch.State, "CoreSimulator", "Simulator.devices")));
+		}
+
+		// The app waits, stopped, for a debugger to resume it.
+		[Fact]
+		public void DebugSimLeavesTheAppStopped ()
+		{
+			using var mlaunch = new Mlaunch ();
+			Assert.Equal (0, mlaunch.Run ("--debugsim=" + mlaunch.CreateApp (), "--device=" + Device, "--wait-for-exit=false"));
+			var pidFile = Directory.GetFiles (mlaunch.State, "com.example.hello.pid", SearchOption.AllDirectories).Single ();
+			using var app = Process.GetProcessById (int.Parse (File.ReadAllText (pidFile).Split (' ') [0]));
+			try {
+				Assert.Equal ('T', File.ReadAllText ($"/proc/{app.Id}/stat").Split (") ") [1] [0]);
+			} finally {
+				app.Kill ();
+			}
 		}
 
 		[Fact]
