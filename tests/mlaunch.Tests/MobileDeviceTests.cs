@@ -107,7 +107,11 @@ namespace Xamarin.Launcher.Tests {
 		{
 			using var mlaunch = new Mlaunch ();
 			Assert.Equal (0, mlaunch.Run ("--installdev=" + mlaunch.CreateApp (), iPhone, NoDeviceCtl));
-			Assert.Equal (0, mlaunch.Run ("--logdev", iPhone));
+			var log = Task.Run (() => mlaunch.Run ("--logdev", iPhone));
+			// the log is followed until mlaunch is stopped
+			Assert.False (log.Wait (3000));
+			mlaunch.Kill ();
+			log.Wait ();
 			Assert.Contains ("installd", mlaunch.Output);
 			Assert.Contains ("Installed com.example.hello", mlaunch.Output);
 		}

@@ -465,7 +465,7 @@ namespace Xamarin.Hosting {
 				}
 				if (received > 0)
 					sb.Append (Encoding.UTF8.GetString (buffer, 0, received));
-			} while (received == buffer.Length);
+			} while (received > 0 && (sb.ToString ().IndexOf ('#') is var hash && (hash < 0 || sb.Length < hash + 3)));
 			
 			if (sb [0] != '$')
 				throw ErrorHelper.CreateError (1105, Xamarin.Localization.Mlaunch.MLResources.ML1105);

@@ -86,6 +86,7 @@ namespace Xamarin.Launcher {
 
 		public static void Exit (int code = 0)
 		{
+			DebugService.DetachAll ();
 			exit (code);
 		}
 
@@ -536,7 +537,7 @@ namespace Xamarin.Launcher {
 				if (rdevice is null)
 					rdevice = await DeviceDiscovery.FindDeviceWithAMDeviceAsync (device.Name, false, false);
 				return await LaunchOrDebugUsingAMDevice (action, rdevice);
-			} else if (action == Action.LaunchDeviceBundleId || action == Action.DebugDevice) {
+			} else if (action == Action.LaunchDeviceBundleId) {
 				config.AppBundle = new IdBasedAppBundle (app_path);
 			} else {
 				config.AppBundle = new PlistBasedAppBundle (app_path);
@@ -582,7 +583,7 @@ namespace Xamarin.Launcher {
 
 			config2.Device = (IRealDevice) device;
 
-			if (action == Action.LaunchDeviceBundleId || action == Action.DebugDevice) {
+			if (action == Action.LaunchDeviceBundleId) {
 				if (launch_today_view_for_extensions) {
 					await Services.LaunchTodayViewForExtensionsAsync (launch_observer, device, app_path);
 				} else if (app_path != "none") {

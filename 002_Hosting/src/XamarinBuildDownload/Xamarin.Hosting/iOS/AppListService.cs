@@ -9,7 +9,8 @@ using Foundation;
 
 namespace Xamarin.Hosting {
 	// The processes running on the device, from com.apple.os_trace_relay's request { Request = PidList }. The reply is
-	// one byte, a 4-byte little-endian length and a plist { Status = RequestSuccessful, Payload = { "<pid>" = { ProcessName = … } } }.
+	// one byte for the order of the 4-byte length that follows (1: big-endian, 2: little-endian), the length and a plist
+	// { Status = RequestSuccessful, Payload = { "<pid>" = { ProcessName = … } } }.
 	public static class AppListService {
 		public static Stream GetApplicationList (RealDevice device)
 		{
@@ -60,7 +61,8 @@ namespace Xamarin.Hosting {
 			var header = MobileDevice.Receive (service, 5);
 			if (header.Length < 5)
 				throw new IOException ("The device closed the connection of com.apple.os_trace_relay without answering.");
-			var reply = ReadPlist (MobileDevice.Receive (service, BinaryPrimitives.ReadInt32LittleEndian (header.AsSpan (1))));
+			var length = header [0] == 1 ? BinaryPrimitives.ReadInt32BigEndian (header.AsSpan (1)) : BinaryPrimitives.ReadInt32LittleEndian (header.AsSpan (1));
+			var reply = ReadPlist (MobileDevice.Receive (service, length));
 			var status = reply? ["Status"]?.ToString ();
 			if (status != "RequestSuccessful")
 				throw new IOException ($"The device answered '{status}' to the request for its processes.");

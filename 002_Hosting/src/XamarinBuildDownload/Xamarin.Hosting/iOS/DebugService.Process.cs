@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
+using System.Threading;
 
 using Xamarin.Localization.Mlaunch;
 
@@ -36,48 +37,74 @@ namespace Xamarin.Hosting {
 			SendCommand ("k", false);
 		}
 
-		// Resumes the process and relays its output (O packets) until it exits (W: exit code) or is killed (X: signal).
-		// A stop by a signal (S/T) hands the signal back to the process, as if no debugger were attached.
+		// The processes that RunUntilExit follows. A debugserver ends a process that it launched when the connection
+		// closes without a detach: those that mlaunch does not wait for are detached when it ends.
+		static readonly List<DebugService> followed = new List<DebugService> ();
+		readonly ManualResetEvent unfollowed = new ManualResetEvent (false);
+
+		public static void DetachAll ()
+		{
+			DebugService [] services;
+			lock (followed)
+				services = followed.ToArray ();
+			foreach (var service in services) {
+				service.SendCommand ("D", false);
+				service.unfollowed.WaitOne (TimeSpan.FromSeconds (5));
+			}
+		}
+
+		// Resumes the process and relays its output (O packets) until it exits (W: exit code), is killed (X: signal)
+		// or is detached (OK). A stop by a signal (S/T) hands the signal back to the process, as if no debugger were attached.
 		public void RunUntilExit (Action<byte []> output, Action<int?, int?> exited)
 		{
 			Continue ();
-			var buffer = new byte [4096];
-			var packet = new StringBuilder ();
-			var state = 0;
-			int read;
-			while ((read = recv (buffer)) > 0) {
-				for (var i = 0; i < read; i++) {
-					var c = (char) buffer [i];
-					switch (state) {
-					case 0:
-						if (c == '$') {
-							packet.Clear ();
-							state = 1;
+			lock (followed)
+				followed.Add (this);
+			try {
+				var buffer = new byte [4096];
+				var packet = new StringBuilder ();
+				var state = 0;
+				int read;
+				while ((read = recv (buffer)) > 0) {
+					for (var i = 0; i < read; i++) {
+						var c = (char) buffer [i];
+						switch (state) {
+						case 0:
+							if (c == '$') {
+								packet.Clear ();
+								state = 1;
+							}
+							break;
+						case 1:
+							if (c == '#')
+								state = 2;
+							else
+								packet.Append (c);
+							break;
+						case 2:
+							state = 3;
+							break;
+						case 3:
+							state = 0;
+							send ("+");
+							if (HandleStopPacket (packet.ToString (), output, exited))
+								return;
+							break;
 						}
-						break;
-					case 1:
-						if (c == '#')
-							state = 2;
-						else
-							packet.Append (c);
-						break;
-					case 2:
-						state = 3;
-						break;
-					case 3:
-						state = 0;
-						send ("+");
-						if (HandleStopPacket (packet.ToString (), output, exited))
-							return;
-						break;
 					}
 				}
+				exited (null, null);
+			} finally {
+				lock (followed)
+					followed.Remove (this);
+				unfollowed.Set ();
 			}
-			exited (null, null);
 		}
 
 		bool HandleStopPacket (string packet, Action<byte []> output, Action<int?, int?> exited)
 		{
+			if (packet == "OK")
+				return true;
 			if (packet.Length < 3)
 				return false;
 			if (packet [0] == 'O') {

@@ -5,7 +5,7 @@ using System.Threading;
 namespace Xamarin.Hosting {
 	public static class Logger {
 		// Copies the device's syslog (com.apple.syslog_relay: text, each message ended by a NUL) to the console
-		// until the stream ends, stdin is closed or Ctrl+C is pressed.
+		// until the stream ends.
 		public static void LogToConsole (string deviceName)
 		{
 			RealDevice device = null;
@@ -25,44 +25,26 @@ namespace Xamarin.Hosting {
 			var service = IntPtr.Zero;
 			device.ExecuteWithSession (() => service = device.SecureStartService ("com.apple.syslog_relay"));
 
-			var done = new ManualResetEvent (false);
-			Console.CancelKeyPress += (sender, e) => {
-				e.Cancel = true;
-				done.Set ();
-			};
-			var stdin = new Thread (() => {
-				while (Console.In.ReadLine () != null) {
-				}
-				done.Set ();
-			});
-			stdin.IsBackground = true;
-			stdin.Start ();
-			var reader = new Thread (() => {
-				using (var stdout = Console.OpenStandardOutput ()) {
-					var buffer = new byte [4096];
-					var output = new byte [buffer.Length];
-					var last = (byte) '\n';
-					int read;
-					while ((read = (int) MobileDevice.AMDServiceConnectionReceive (service, buffer, buffer.Length)) > 0) {
-						var length = 0;
-						for (var i = 0; i < read; i++) {
-							var b = buffer [i];
-							if (b == 0) {
-								if (last == '\n')
-									continue;
-								b = (byte) '\n';
-							}
-							output [length++] = last = b;
+			using (var stdout = Console.OpenStandardOutput ()) {
+				var buffer = new byte [4096];
+				var output = new byte [buffer.Length];
+				var last = (byte) '\n';
+				int read;
+				while ((read = (int) MobileDevice.AMDServiceConnectionReceive (service, buffer, buffer.Length)) > 0) {
+					var length = 0;
+					for (var i = 0; i < read; i++) {
+						var b = buffer [i];
+						if (b == 0) {
+							if (last == '\n')
+								continue;
+							b = (byte) '\n';
 						}
-						stdout.Write (output, 0, length);
-						stdout.Flush ();
+						output [length++] = last = b;
 					}
+					stdout.Write (output, 0, length);
+					stdout.Flush ();
 				}
-				done.Set ();
-			});
-			reader.IsBackground = true;
-			reader.Start ();
-			done.WaitOne ();
+			}
 		}
 	}
 }
