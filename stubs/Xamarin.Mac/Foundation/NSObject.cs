@@ -67,7 +67,7 @@ namespace Foundation {
 		protected void InitializeHandle (IntPtr handle, string initSelector)
 		{
 			if (handle == IntPtr.Zero)
-				throw new Exception ($"Could not initialize an instance of the type '{GetType ().FullName}': the native '{initSelector}' method returned nil.");
+				throw new Exception ($"{GetType ().FullName}: '{initSelector}' gave no object.");
 			lock (this) {
 				Release ();
 				lazy = false;
@@ -115,11 +115,9 @@ namespace Foundation {
 		public RegisterAttribute (string name, bool isWrapper)
 		{
 			Name = name;
-			IsWrapper = isWrapper;
 		}
 
 		public string Name { get; }
-		public bool IsWrapper { get; }
 	}
 
 	[AttributeUsage (AttributeTargets.Method | AttributeTargets.Constructor | AttributeTargets.Property)]

@@ -18,7 +18,7 @@ namespace Foundation {
 				using (var doc = JsonDocument.Parse (data.Bytes)) {
 					var kind = doc.RootElement.ValueKind;
 					if (kind != JsonValueKind.Object && kind != JsonValueKind.Array)
-						throw new JsonException ("JSON text did not start with array or object and option to allow fragments not set.");
+						throw new JsonException ("The JSON data is neither an object nor an array.");
 					return FromJson (doc.RootElement);
 				}
 			} catch (JsonException e) {

@@ -126,7 +126,7 @@ namespace Foundation {
 			}
 		}
 
-		public override string ToString () => $"{{length = {Bytes.Length}, bytes = 0x{Convert.ToHexString (Bytes).ToLowerInvariant ()}}}";
+		public override string ToString () => $"{Bytes.Length} bytes: {Convert.ToHexStringLower (Bytes)}";
 	}
 
 	public class NSDate : NSObject {
@@ -194,7 +194,7 @@ namespace Foundation {
 
 		public string AsString () => uuid.ToString ("D").ToUpperInvariant ();
 
-		public override string ToString () => $"<__NSConcreteUUID 0x{Handle:x}> {AsString ()}";
+		public override string ToString () => AsString ();
 	}
 
 	public class NSError : NSObject {
@@ -210,13 +210,13 @@ namespace Foundation {
 
 		public nint Code { get; }
 
-		public string LocalizedDescription => (userInfo? ["NSLocalizedDescription"] as NSString) ?? $"The operation couldn’t be completed. ({domain} error {Code}.)";
+		public string LocalizedDescription => (userInfo? ["NSLocalizedDescription"] as NSString) ?? $"{domain} error {Code}";
 
 		public override string ToString ()
 		{
-			var rv = $"Error Domain={domain} Code={Code} \"{LocalizedDescription}\"";
+			var rv = $"{domain} error {Code}: {LocalizedDescription}";
 			if (userInfo != null && userInfo.Count > 0)
-				rv += " UserInfo={" + string.Join (", ", userInfo.Select (kv => $"{kv.Key}={kv.Value}")) + "}";
+				rv += " (" + string.Join (", ", userInfo.Select (kv => $"{kv.Key} = {kv.Value}")) + ")";
 			return rv;
 		}
 	}
@@ -240,7 +240,7 @@ namespace Foundation {
 			}
 		}
 
-		public override string ToString () => $"NSBundle <{path}>";
+		public override string ToString () => path;
 	}
 
 	sealed class NSNull : NSObject {

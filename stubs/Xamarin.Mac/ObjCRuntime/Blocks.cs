@@ -5,35 +5,32 @@ using System.Runtime.InteropServices;
 namespace ObjCRuntime {
 	[StructLayout (LayoutKind.Sequential)]
 	public struct BlockLiteral {
-		IntPtr isa;
-		int flags;
-		int reserved;
-		IntPtr invoke;
-		IntPtr block_descriptor;
-		IntPtr local_handle;
+		// The layout of a block: its class, two ints, the function it calls, its description, then the delegate it carries.
+		IntPtr cls;
+		long bits;
+		IntPtr function;
+		IntPtr description;
+		IntPtr user_delegate;
 
-		public object Target => local_handle == IntPtr.Zero ? null : GCHandle.FromIntPtr (local_handle).Target;
+		public object Target => user_delegate == IntPtr.Zero ? null : GCHandle.FromIntPtr (user_delegate).Target;
 
 		public void SetupBlockUnsafe (Delegate trampoline, Delegate userDelegate)
 		{
-			isa = IntPtr.Zero;
-			flags = 0;
-			reserved = 0;
-			block_descriptor = IntPtr.Zero;
-			invoke = Marshal.GetFunctionPointerForDelegate (trampoline);
-			local_handle = GCHandle.ToIntPtr (GCHandle.Alloc (userDelegate));
+			this = default;
+			function = Marshal.GetFunctionPointerForDelegate (trampoline);
+			user_delegate = GCHandle.ToIntPtr (GCHandle.Alloc (userDelegate));
 		}
 
 		public void CleanupBlock ()
 		{
-			if (local_handle != IntPtr.Zero)
-				GCHandle.FromIntPtr (local_handle).Free ();
-			local_handle = IntPtr.Zero;
+			if (user_delegate != IntPtr.Zero)
+				GCHandle.FromIntPtr (user_delegate).Free ();
+			user_delegate = IntPtr.Zero;
 		}
 
 		public T GetDelegateForBlock<T> () where T : Delegate
 		{
-			return Marshal.GetDelegateForFunctionPointer<T> (invoke);
+			return Marshal.GetDelegateForFunctionPointer<T> (function);
 		}
 	}
 
