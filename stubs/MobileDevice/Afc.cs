@@ -14,7 +14,12 @@ namespace MobileDeviceStandIn {
 		public ulong LastFile;
 		public readonly Dictionary<ulong, FileStream> Files = new Dictionary<ulong, FileStream> ();
 
-		public string GetPath (IntPtr path) => Path.Combine (Root, Marshal.PtrToStringUTF8 (path).TrimStart ('/'));
+		// As on a device, a path that leaves the service's folder is not found.
+		public string GetPath (IntPtr path)
+		{
+			var rv = Path.Combine (Root, Marshal.PtrToStringUTF8 (path).TrimStart ('/'));
+			return DeviceState.IsInside (Root, rv) ? rv : throw new FileNotFoundException (rv);
+		}
 	}
 
 	// The entries of a directory or the keys and values of a file's information, read one at a time.

@@ -1,7 +1,8 @@
 // Stands in for the device's debugserver (gdb-remote, com.apple.debugserver): it launches an installed app's executable
 // as a host process (recorded as the device's process, as devicectl records its launches), holds it until the client
 // continues, relays its output in O packets and reports its exit (W) or the signal that ended it (X). Detached, the
-// output goes to the device's log. Only the device's recorded processes can be attached to and killed.
+// output goes to the device's log; when the connection closes without a detach, the process it launched ends. Only the
+// device's recorded processes can be attached to and killed.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -45,12 +46,10 @@ namespace MobileDeviceStandIn {
 				int read;
 				while ((read = stream.Read (buffer)) > 0) {
 					lock (this) {
-						if (output is not null) {
+						if (output is not null)
 							output (buffer [..read]);
-						} else {
-							using var log = new FileStream (device.SyslogPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-							log.Write (buffer, 0, read);
-						}
+						else
+							device.AppendLog (buffer [..read]);
 					}
 				}
 			});
@@ -59,16 +58,16 @@ namespace MobileDeviceStandIn {
 			return thread;
 		}
 
-		// The stop packet: W and the exit code, or X and the signal (the exit code of a process killed by a signal is 128 + the signal).
+		// The stop packet: W and the exit code, or X and the signal.
 		void Wait ()
 		{
 			Process.WaitForExit ();
 			foreach (var reader in readers)
 				reader.Join ();
-			device.RemoveProcess (Process.Id);
 			var code = Process.ExitCode;
-			var packet = code > 128 && code < 128 + 65 ? $"X{code - 128:x2}" : $"W{code & 0xFF:x2}";
-			Host.Log (device, "debugserver", packet [0] == 'X' ? $"{name}[{Process.Id}] was terminated by signal {code - 128}" : $"{name}[{Process.Id}] exited with code {code}");
+			var signal = AppRunner.GetSignal (code);
+			var packet = signal != 0 ? $"X{signal:x2}" : $"W{code & 0xFF:x2}";
+			device.Log ("debugserver", signal != 0 ? $"{name}[{Process.Id}] was terminated by signal {signal}" : $"{name}[{Process.Id}] exited with code {code}");
 			lock (this) {
 				exited?.Invoke (packet);
 				Follow (null, null);
@@ -84,21 +83,9 @@ namespace MobileDeviceStandIn {
 				this.exited = exited;
 			}
 		}
-
-		// The process waits for a line on its input before it runs.
-		public void Resume ()
-		{
-			try {
-				Process.StandardInput.WriteLine ();
-				Process.StandardInput.Close ();
-			} catch (Exception e) when (e is IOException || e is InvalidOperationException || e is ObjectDisposedException) {
-				// Already running, or gone.
-			}
-		}
 	}
 
 	class DebugServer {
-		const int SIGKILL = 9;
 		const int SIGSTOP = 19;
 		const int SIGCONT = 18;
 
@@ -108,9 +95,9 @@ namespace MobileDeviceStandIn {
 		readonly NetworkStream stream;
 		readonly Dictionary<string, string> environment = new Dictionary<string, string> ();
 		Inferior inferior;
-		int pid;
+		int pid, launched;
 		string launch_error;
-		volatile bool handling;
+		volatile bool handling, detached;
 
 		public DebugServer (DeviceState device, NetworkStream stream)
 		{
@@ -133,17 +120,28 @@ namespace MobileDeviceStandIn {
 
 		bool IsBusy => handling || stream.Socket.Available > 0;
 
-		// A real device carries out the requests it received after the client is gone: this one, before the process exits.
+		// A real device carries out the requests it received after the client is gone, then the connections close: this
+		// one, before the process exits.
 		internal static void Drain ()
 		{
 			var deadline = DateTime.UtcNow.AddSeconds (5);
 			while (DateTime.UtcNow < deadline) {
 				lock (active) {
 					if (!active.Any (v => v.IsBusy))
-						return;
+						break;
 				}
 				Thread.Sleep (10);
 			}
+			lock (active)
+				active.ForEach (v => v.Close ());
+		}
+
+		// Without a detach the process it launched ends with the connection; any other goes on, its output to the device's log.
+		void Close ()
+		{
+			if (!detached && launched != 0)
+				Kill (launched);
+			inferior?.Follow (null, null);
 		}
 
 		string Receive ()
@@ -191,8 +189,7 @@ namespace MobileDeviceStandIn {
 				handling = false;
 				lock (active)
 					active.Remove (this);
-				// Without a client, the output of a launched process goes to the device's log.
-				inferior?.Follow (null, null);
+				Close ();
 			}
 		}
 
@@ -215,6 +212,7 @@ namespace MobileDeviceStandIn {
 				Continue (true);
 				return null;
 			case 'D':
+				detached = true;
 				Continue (false);
 				return "OK";
 			case 'k':
@@ -224,16 +222,12 @@ namespace MobileDeviceStandIn {
 			case "qLaunchSuccess":
 				return launch_error ?? "OK";
 			case "qProcessInfo":
-				if (pid == 0)
-					return "E01";
-				// The client reads a reply in pieces of 30 bytes, and would wait for more after one of exactly that size.
-				var info = $"pid:{pid:x};parent-pid:{Environment.ProcessId:x};ptrsize:8;endian:little;";
-				return (info.Length + 4) % 30 == 0 ? info + "ostype:ios;" : info;
+				return pid == 0 ? "E01" : $"pid:{pid:x};parent-pid:{Environment.ProcessId:x};ptrsize:8;endian:little;";
 			}
 			return string.Empty;
 		}
 
-		// A<length>,<index>,<hex>,…: argv[0] is the installed app bundle.
+		// A<length>,<index>,<hex>,…: argv[0] is the installed app bundle. The process waits for the client to continue it.
 		string Launch (string arguments)
 		{
 			var fields = arguments.Split (',');
@@ -243,34 +237,18 @@ namespace MobileDeviceStandIn {
 			if (argv.Count == 0)
 				return "E01";
 			var app = argv [0];
-			var executable = AppRunner.FindExecutable (app);
+			var executable = DeviceState.IsInside (device.AppsPath, app) ? AppRunner.FindExecutable (app) : null;
 			if (device.IsLocked) {
 				launch_error = "ELocked";
 			} else if (executable is null) {
 				launch_error = "EThe app has no executable that can run on this machine";
 			} else {
-				var psi = new ProcessStartInfo ("/bin/sh") { UseShellExecute = false, WorkingDirectory = app, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-				// Once the client is gone, writing to its output does not end the app.
-				psi.ArgumentList.Add ("-c");
-				psi.ArgumentList.Add ("trap '' PIPE; read _ && exec \"$@\" </dev/null");
-				psi.ArgumentList.Add ("sh");
-				psi.ArgumentList.Add (executable);
-				foreach (var arg in argv.Skip (1))
-					psi.ArgumentList.Add (arg);
-				foreach (var kvp in environment)
-					psi.Environment [kvp.Key] = kvp.Value;
-				Process process;
-				try {
-					process = Process.Start (psi);
-				} catch (System.ComponentModel.Win32Exception e) {
-					launch_error = "E" + e.Message;
-					return "OK";
-				}
+				var process = AppRunner.StartProcess (executable, argv.Skip (1), environment, pipe: true);
 				var bundleId = AppRunner.GetBundleIdentifier (app);
 				device.AddProcess (process, executable, bundleId);
-				Host.Log (device, "debugserver", $"Launched {bundleId} ({Path.GetFileName (executable)}[{process.Id}])");
+				device.Log ("debugserver", $"Launched {bundleId} ({Path.GetFileName (executable)}[{process.Id}])");
 				inferior = new Inferior (device, process, executable);
-				pid = process.Id;
+				pid = launched = process.Id;
 			}
 			return "OK";
 		}
@@ -283,7 +261,7 @@ namespace MobileDeviceStandIn {
 			pid = target;
 			lock (Inferior.All)
 				Inferior.All.TryGetValue (target, out inferior);
-			DeviceState.Signal (target, SIGSTOP);
+			AppRunner.Signal (target, SIGSTOP);
 			return "T11";
 		}
 
@@ -295,23 +273,22 @@ namespace MobileDeviceStandIn {
 					inferior.Follow (data => Send ("O" + Convert.ToHexStringLower (data)), Send);
 				else
 					inferior.Follow (null, null);
-				inferior.Resume ();
+				AppRunner.Resume (inferior.Process);
 			}
 			if (pid != 0)
-				DeviceState.Signal (pid, SIGCONT);
+				AppRunner.Signal (pid, SIGCONT);
 		}
 
 		bool Kill (int target)
 		{
 			if (target == 0 || !device.GetProcesses ().Any (v => (int) v ["processIdentifier"] == target))
 				return false;
-			Inferior launched;
+			Inferior other;
 			lock (Inferior.All)
-				Inferior.All.TryGetValue (target, out launched);
-			launched?.Follow (null, null);
-			DeviceState.Signal (target, SIGKILL);
-			device.RemoveProcess (target);
-			Host.Log (device, "debugserver", $"Killed the process {target}");
+				Inferior.All.TryGetValue (target, out other);
+			other?.Follow (null, null);
+			device.Kill (target);
+			device.Log ("debugserver", $"Killed the process {target}");
 			return true;
 		}
 	}

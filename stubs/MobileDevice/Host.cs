@@ -4,7 +4,6 @@
 // a device folder has media/ (the files of com.apple.afc, with PublicStaging/) and profiles/ (provisioning profiles).
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -59,8 +58,6 @@ namespace MobileDeviceStandIn {
 			{ "SerialNumber", "hardwareProperties.serialNumber" },
 			{ "UniqueChipID", "hardwareProperties.ecid" },
 			{ "CPUArchitecture", "hardwareProperties.cpuType.name" },
-			{ "ProductionSOC", "hardwareProperties.isProductionFused" },
-			{ "com.apple.disk_usage/TotalDataCapacity", "hardwareProperties.internalStorageCapacity" },
 		};
 
 		public static void Initialize ()
@@ -134,32 +131,24 @@ namespace MobileDeviceStandIn {
 
 		static string GetProfilesPath (DeviceState device) => Path.Combine (device.Folder, "profiles");
 
-		internal static void Save (DeviceState device)
-		{
-			var path = Path.Combine (device.Folder, "device.json");
-			File.WriteAllText (path + ".tmp", device.Properties.ToJsonString (new JsonSerializerOptions { WriteIndented = true }));
-			File.Move (path + ".tmp", path, true);
-		}
-
-		// A line of the device's log, as the device's own services write them.
-		internal static void Log (DeviceState device, string process, string message)
-		{
-			File.AppendAllText (device.SyslogPath, $"{DateTime.Now.ToString ("MMM dd HH:mm:ss", CultureInfo.InvariantCulture)} {device.Name} {process}[{Environment.ProcessId}] <Notice>: {message}\n");
-		}
-
 		// A restart or a shutdown ends the apps and unmounts the developer disk image; a device shut down is not seen any more.
 		internal static void Power (DeviceState device, bool shutdown)
 		{
-			Log (device, "diagnosticd", shutdown ? "Shutting down" : "Restarting");
-			foreach (var process in device.GetProcesses ()) {
-				DeviceState.Signal ((int) process ["processIdentifier"], 9);
-				device.RemoveProcess ((int) process ["processIdentifier"]);
-			}
+			device.Log ("diagnosticd", shutdown ? "Shutting down" : "Restarting");
+			foreach (var process in device.GetProcesses ())
+				device.Kill ((int) process ["processIdentifier"]);
 			device.Properties ["deviceProperties"] ["ddiServicesAvailable"] = false;
 			if (shutdown)
 				device.Properties ["deviceProperties"] ["bootState"] = "shutdown";
-			Save (device);
+			device.Save ();
 		}
+
+		// This machine's identity (/etc/machine-id) stands for the Mac's; empty when it has none.
+		static Guid HostUuid => Guid.TryParseExact (File.Exists ("/etc/machine-id") ? File.ReadAllText ("/etc/machine-id").Trim () : null, "N", out var rv) ? rv : Guid.Empty;
+
+		// libsystem_kernel's gethostuuid, which NSApplication.Init maps here: the host's UUID, or -1.
+		[UnmanagedCallersOnly]
+		static int gethostuuid (byte* uuid, IntPtr timeout) => HostUuid is var id && id != Guid.Empty && id.TryWriteBytes (new Span<byte> (uuid, 16), true, out _) ? 0 : -1;
 
 		[UnmanagedCallersOnly]
 		static int AMDeviceNotificationSubscribe (IntPtr callback, uint unused0, uint unused1, IntPtr context, IntPtr* notification)
@@ -241,7 +230,15 @@ namespace MobileDeviceStandIn {
 		{
 			var d = GetState (device);
 			string name = CFString.FromHandle (key), dom = CFString.FromHandle (domain);
-			if (d is null || !lockdown.TryGetValue (dom is null ? name : dom + "/" + name, out var path))
+			name = dom is null ? name : dom + "/" + name;
+			if (d is null)
+				return IntPtr.Zero;
+			// Seen over the network, a device has wireless debugging on, with this machine among its hosts.
+			if (name == "com.apple.mobile.wireless_lockdown/EnableWifiDebugging")
+				return NSNumber.FromBoolean (IsWireless (d)).Handle;
+			if (name == "com.apple.xcode.developerdomain/WirelessHosts")
+				return NSArray.FromStrings (IsWireless (d) ? [HostUuid.ToString ("D").ToUpperInvariant ()] : []).Handle;
+			if (!lockdown.TryGetValue (name, out var path))
 				return IntPtr.Zero;
 			var value = Find (d.Properties, path);
 			switch (value?.GetValueKind ()) {
@@ -381,45 +378,14 @@ namespace MobileDeviceStandIn {
 			((delegate* unmanaged<IntPtr, IntPtr, void>) callback) (info.Handle, context);
 		}
 
-		// Sends only what differs from the copy at 'target', and removes from it what 'source' does not have.
-		static void Sync (string source, string target, IntPtr callback, IntPtr context)
-		{
-			if (Directory.Exists (target)) {
-				foreach (var file in Directory.GetFiles (target, "*", SearchOption.AllDirectories).Where (v => !File.Exists (Path.Combine (source, Path.GetRelativePath (target, v)))))
-					File.Delete (file);
-				foreach (var dir in Directory.GetDirectories (target, "*", SearchOption.AllDirectories).Where (v => !Directory.Exists (Path.Combine (source, Path.GetRelativePath (target, v)))).OrderByDescending (v => v.Length))
-					Directory.Delete (dir, true);
-			}
-			foreach (var dir in Directory.GetDirectories (source, "*", SearchOption.AllDirectories).Prepend (source))
-				Directory.CreateDirectory (Path.Combine (target, Path.GetRelativePath (source, dir)));
-			var files = Directory.GetFiles (source, "*", SearchOption.AllDirectories);
-			for (var i = 0; i < files.Length; i++) {
-				var relative = Path.GetRelativePath (source, files [i]);
-				var destination = Path.Combine (target, relative);
-				if (File.Exists (destination) && File.ReadAllBytes (files [i]).AsSpan ().SequenceEqual (File.ReadAllBytes (destination)))
-					continue;
-				File.Copy (files [i], destination, true);
-				Progress (callback, context, "CopyingFile", 90 * (i + 1) / files.Length, relative);
-			}
-		}
-
-		// Installs the bundle as apps/<bundle id>/<name>.app; the shadow directory keeps a copy of what was installed.
+		// Installs the bundle; the shadow directory keeps a copy of what was installed.
 		static int Install (DeviceState device, string source, string shadow, IntPtr callback, IntPtr context)
 		{
 			try {
-				var bundleId = device is not null && Directory.Exists (source) ? AppRunner.GetBundleIdentifier (source) : null;
-				if (string.IsNullOrEmpty (bundleId))
+				if (device?.Install (source, (path, percent) => Progress (callback, context, "CopyingFile", percent, path)) is null)
 					return UnknownError;
-				var dir = Path.Combine (device.AppsPath, bundleId);
-				var target = Path.Combine (dir, Path.GetFileName (source));
-				if (Directory.Exists (dir)) {
-					foreach (var other in Directory.GetDirectories (dir).Where (v => v != target))
-						Directory.Delete (other, true);
-				}
-				Sync (source, target, callback, context);
 				if (shadow is not null)
-					Sync (source, Path.Combine (shadow, Path.GetFileName (source)), IntPtr.Zero, IntPtr.Zero);
-				Log (device, "installd", $"Installed {bundleId} at {target}");
+					AppRunner.Copy (source, Path.Combine (shadow, Path.GetFileName (source)), true);
 				Progress (callback, context, "Complete", 100);
 				return 0;
 			} catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) {
@@ -441,7 +407,7 @@ namespace MobileDeviceStandIn {
 			try {
 				if (GetState (device) is not DeviceState d || !Directory.Exists (GetPath (url)))
 					return UnknownError;
-				Sync (GetPath (url), GetStagingPath (d, url), callback, context);
+				AppRunner.Copy (GetPath (url), GetStagingPath (d, url), true, (path, percent) => Progress (callback, context, "CopyingFile", percent, path));
 				return 0;
 			} catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) {
 				return UnknownError;
@@ -468,12 +434,8 @@ namespace MobileDeviceStandIn {
 			var id = CFString.FromHandle (bundleId);
 			if (GetState (device) is not DeviceState d || string.IsNullOrEmpty (id))
 				return UnknownError;
-			var dir = Path.Combine (d.AppsPath, id);
-			if (Directory.Exists (dir)) {
+			if (d.Uninstall (id))
 				Progress (callback, context, "RemovingApplication", 50);
-				Directory.Delete (dir, true);
-				Log (d, "installd", $"Uninstalled {id}");
-			}
 			Progress (callback, context, "Complete", 100);
 			return 0;
 		}

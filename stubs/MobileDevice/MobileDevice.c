@@ -1,6 +1,8 @@
-// Stands in for Apple's MobileDevice.framework and for libobjc's objc_msgSend on Linux: each function the project
-// imports forwards to the managed stand-in (MobileDevice.dll), which registers its methods by name at start.
-// Every argument and result is passed as a register-sized integer, which the x86-64 and arm64 conventions allow.
+// Stands in for Apple's MobileDevice.framework, for libobjc's objc_msgSend and objc_getProtocol and for
+// libsystem_kernel's gethostuuid on Linux: each function the project imports forwards to the managed stand-in
+// (MobileDevice.dll), which registers its methods by name at start. Every argument and result is passed as a
+// register-sized integer, which the x86-64 and arm64 conventions allow; that does not hold for the objc_msgSend
+// signatures that return a float or a struct (CGSize), which only the CoreSimulator route sends.
 #include <stdint.h>
 #include <string.h>
 
@@ -21,7 +23,7 @@ typedef intptr_t (*fn_t) (intptr_t, intptr_t, intptr_t, intptr_t, intptr_t, intp
 	X (AFCConnectionClose) X (AFCDirectoryOpen) X (AFCDirectoryRead) X (AFCDirectoryClose) X (AFCDirectoryCreate) \
 	X (AFCRemovePath) X (AFCFileInfoOpen) X (AFCKeyValueRead) X (AFCKeyValueClose) X (AFCFileRefOpen) \
 	X (AFCFileRefRead) X (AFCFileRefWrite) X (AFCFileRefClose) X (objc_msgSend) X (objc_msgSendSuper) \
-	X (DTDKRemoteDeviceTokenCreateWithDeviceIdentifier)
+	X (objc_getProtocol) X (DTDKRemoteDeviceTokenCreateWithDeviceIdentifier) X (gethostuuid)
 
 #define POINTER(name) static fn_t p_##name;
 #define FORWARD(name) intptr_t name (intptr_t a, intptr_t b, intptr_t c, intptr_t d, intptr_t e, intptr_t f) { return p_##name (a, b, c, d, e, f); }

@@ -38,6 +38,10 @@ namespace MobileDeviceStandIn {
 		[UnmanagedCallersOnly]
 		static IntPtr objc_msgSendSuper (IntPtr super, IntPtr selector, IntPtr arg1, IntPtr arg2, IntPtr arg3, IntPtr arg4) => Send (super == IntPtr.Zero ? IntPtr.Zero : *(IntPtr*) super, selector, arg1);
 
+		// Without Xcode's DTXConnectionServices loaded, no protocol is registered: nil, as macOS answers.
+		[UnmanagedCallersOnly]
+		static IntPtr objc_getProtocol (IntPtr name) => IntPtr.Zero;
+
 		[UnmanagedCallersOnly]
 		static IntPtr DTDKRemoteDeviceTokenCreateWithDeviceIdentifier (IntPtr identifier) => Host.Add (new RemoteDeviceToken { Identifier = CFString.FromHandle (identifier) });
 
@@ -73,8 +77,8 @@ namespace MobileDeviceStandIn {
 				return false;
 			if (!Host.IsDeveloperDiskImageMounted (device)) {
 				device.Properties ["deviceProperties"] ["ddiServicesAvailable"] = true;
-				Host.Save (device);
-				Host.Log (device, "MobileStorageMounter", "Mounted the developer disk image");
+				device.Save ();
+				device.Log ("MobileStorageMounter", "Mounted the developer disk image");
 			}
 			return true;
 		}

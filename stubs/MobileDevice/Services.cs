@@ -182,7 +182,7 @@ namespace MobileDeviceStandIn {
 			}
 		}
 
-		// com.apple.os_trace_relay: { Request = PidList } is answered with a byte, the length (4 bytes, little-endian) and
+		// com.apple.os_trace_relay: { Request = PidList } is answered with a byte (1), the length (4 bytes, big-endian) and
 		// { Status = RequestSuccessful, Payload = { "<pid>" = { ProcessName } } } for the apps that run on the device.
 		static void OsTraceRelay (Stream stream, DeviceState device)
 		{
@@ -197,7 +197,7 @@ namespace MobileDeviceStandIn {
 			var data = WritePlist (reply);
 			var header = new byte [5];
 			header [0] = 1;
-			BinaryPrimitives.WriteInt32LittleEndian (header.AsSpan (1), data.Length);
+			BinaryPrimitives.WriteInt32BigEndian (header.AsSpan (1), data.Length);
 			stream.Write (header);
 			stream.Write (data);
 		}

@@ -1,12 +1,15 @@
 // Stand-in for running an app on a simulator or a device: the bundle's executable (CFBundleExecutable) runs as a host
-// process, with its arguments and environment, its output to the console or to files. Pid files record the processes
-// the stand-in started, so that only those are ever killed.
+// process, with its arguments and environment, its output to the console, to pipes or to files. A record of each
+// process that the stand-ins started lets only those be found and killed.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
-using Claunia.PropertyList;
+using System.Text.Json.Nodes;
 
 namespace XcodeTools {
 	static class AppRunner {
@@ -34,95 +37,151 @@ namespace XcodeTools {
 			return null;
 		}
 
-		public static Process Start (string bundlePath, IList<string> arguments, IDictionary<string, string> environment, string stdoutPath, string stderrPath, bool suspended = false, Action<Process> started = null)
+		// The variables that the tool was given with 'prefix' (SIMCTL_CHILD_, DEVICECTL_CHILD_), for the app without it.
+		public static Dictionary<string, string> GetChildEnvironment (string prefix)
 		{
-			var executable = FindExecutable (bundlePath);
-			if (executable is null)
-				throw new InvalidOperationException ($"The app '{bundlePath}' has no executable that can run on this machine.");
-			return StartProcess (executable, arguments, environment, stdoutPath, stderrPath, suspended, started);
+			var rv = new Dictionary<string, string> ();
+			foreach (System.Collections.DictionaryEntry kvp in Environment.GetEnvironmentVariables ()) {
+				var name = (string) kvp.Key;
+				if (name.StartsWith (prefix, StringComparison.Ordinal)) {
+					rv [name] = null;
+					rv [name.Substring (prefix.Length)] = (string) kvp.Value;
+				}
+			}
+			return rv;
 		}
 
-		// Starts 'file' through /bin/sh so that its output can go to files: a null path inherits the console.
-		// An environment value of null removes the variable. The process waits until 'started' has run (e.g. to
-		// record its pid before it prints anything); 'suspended' then stops it before it runs (SIGCONT resumes it).
-		public static Process StartProcess (string file, IList<string> arguments, IDictionary<string, string> environment, string stdoutPath, string stderrPath, bool suspended = false, Action<Process> started = null)
+		// Starts 'file' through /bin/sh, with its arguments and environment (a null value removes a variable). Its output is
+		// appended to the files given or, for null, goes to pipes ('pipe') or to this process's own. It runs once resumed
+		// (so that its pid can be recorded before it prints anything); 'suspended' then stops it (SIGCONT continues it).
+		// Written to after its reader is gone, it goes on.
+		public static Process StartProcess (string file, IEnumerable<string> arguments, IDictionary<string, string> environment, string stdoutPath = null, string stderrPath = null, bool pipe = false, bool suspended = false)
 		{
-			var script = new StringBuilder ("o=$1; e=$2; shift 2; read _; ");
+			var script = new StringBuilder ("trap '' PIPE; o=$1; e=$2; shift 2; read _; ");
 			if (suspended)
 				script.Append ("kill -STOP $$; ");
 			script.Append ("exec \"$@\" </dev/null");
 			if (stdoutPath is not null)
-				script.Append (" >\"$o\"");
+				script.Append (" >>\"$o\"");
 			if (stderrPath is not null)
-				script.Append (stderrPath == stdoutPath ? " 2>&1" : " 2>\"$e\"");
+				script.Append (" 2>>\"$e\"");
 
-			var psi = new ProcessStartInfo ("/bin/sh") { UseShellExecute = false, RedirectStandardInput = true };
-			psi.ArgumentList.Add ("-c");
-			psi.ArgumentList.Add (script.ToString ());
-			psi.ArgumentList.Add ("sh");
-			psi.ArgumentList.Add (stdoutPath ?? string.Empty);
-			psi.ArgumentList.Add (stderrPath ?? string.Empty);
-			psi.ArgumentList.Add (file);
-			if (arguments is not null) {
-				foreach (var arg in arguments)
-					psi.ArgumentList.Add (arg);
+			var psi = new ProcessStartInfo ("/bin/sh") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = pipe, RedirectStandardError = pipe };
+			foreach (var arg in new [] { "-c", script.ToString (), "sh", stdoutPath, stderrPath, file }.Concat (arguments))
+				psi.ArgumentList.Add (arg ?? string.Empty);
+			foreach (var kvp in environment ?? new Dictionary<string, string> ()) {
+				if (kvp.Value is null)
+					psi.Environment.Remove (kvp.Key);
+				else
+					psi.Environment [kvp.Key] = kvp.Value;
 			}
-			if (environment is not null) {
-				foreach (var kvp in environment) {
-					if (kvp.Value is null)
-						psi.Environment.Remove (kvp.Key);
-					else
-						psi.Environment [kvp.Key] = kvp.Value;
-				}
-			}
-			var process = Process.Start (psi);
+			return Process.Start (psi);
+		}
+
+		public static void Resume (Process process)
+		{
 			try {
-				started?.Invoke (process);
-			} finally {
 				process.StandardInput.WriteLine ();
 				process.StandardInput.Close ();
+			} catch (Exception e) when (e is IOException || e is InvalidOperationException || e is ObjectDisposedException) {
+				// Already running, or gone.
 			}
-			return process;
 		}
 
-		// A pid file holds the pid and the start time, so that a pid used again by another process is not taken for ours.
-		public static void WritePidFile (string path, Process process)
+		// A record holds the pid and the start time, so that a pid used again by another process is not taken for ours,
+		// with the executable and the bundle identifier. A process that has already exited is not recorded.
+		public static void Record (string path, Process process, string executable, string bundleId)
 		{
-			Directory.CreateDirectory (Path.GetDirectoryName (path));
-			var tmp = path + ".tmp";
-			File.WriteAllText (tmp, $"{process.Id} {process.StartTime.ToUniversalTime ().Ticks}\n");
-			File.Move (tmp, path, true);
-		}
-
-		// The running process recorded in the pid file, or null.
-		public static Process FindRunning (string path)
-		{
-			if (!File.Exists (path))
-				return null;
-			var parts = File.ReadAllText (path).Split (' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-			if (parts.Length != 2 || !int.TryParse (parts [0], out var pid) || !long.TryParse (parts [1], out var ticks))
-				return null;
+			long startTime;
 			try {
-				var process = Process.GetProcessById (pid);
-				if (!process.HasExited && Math.Abs (process.StartTime.ToUniversalTime ().Ticks - ticks) < TimeSpan.TicksPerSecond)
-					return process;
-			} catch (ArgumentException) {
-			} catch (InvalidOperationException) {
+				startTime = process.StartTime.ToUniversalTime ().Ticks;
+			} catch (Exception e) when (e is InvalidOperationException || e is Win32Exception) {
+				return;
 			}
+			Directory.CreateDirectory (Path.GetDirectoryName (path));
+			var record = new JsonObject {
+				["processIdentifier"] = process.Id,
+				["startTime"] = startTime,
+				["executable"] = executable,
+				["bundleIdentifier"] = bundleId,
+			};
+			File.WriteAllText (path + ".tmp", record.ToJsonString ());
+			File.Move (path + ".tmp", path, true);
+		}
+
+		// The record at 'path' while its process runs; else null, and the record goes.
+		public static JsonObject FindRunning (string path)
+		{
+			var record = File.Exists (path) ? JsonNode.Parse (File.ReadAllText (path)).AsObject () : null;
+			if (record is null || IsRunning ((int) record ["processIdentifier"], (long) record ["startTime"]))
+				return record;
+			File.Delete (path);
 			return null;
 		}
 
-		// Kills the process recorded in the pid file, if it still runs; returns whether there was one.
+		// A process that has exited but was not reaped (a zombie) does not run any more.
+		static bool IsRunning (int pid, long startTime)
+		{
+			try {
+				using var process = Process.GetProcessById (pid);
+				if (process.HasExited || Math.Abs (process.StartTime.ToUniversalTime ().Ticks - startTime) >= TimeSpan.TicksPerSecond)
+					return false;
+			} catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is Win32Exception) {
+				return false;
+			}
+			var stat = $"/proc/{pid}/stat";
+			if (!File.Exists (stat))
+				return true;
+			var text = File.ReadAllText (stat);
+			var state = text [text.LastIndexOf (')') + 2];
+			return state != 'Z' && state != 'X';
+		}
+
+		// Kills the process of the record at 'path' and drops the record; returns whether it ran.
 		public static bool Kill (string path)
 		{
-			var process = FindRunning (path);
-			if (File.Exists (path))
-				File.Delete (path);
-			if (process is null)
+			var record = FindRunning (path);
+			if (record is null)
 				return false;
-			process.Kill ();
-			process.WaitForExit (5000);
+			Signal ((int) record ["processIdentifier"], 9);
+			File.Delete (path);
 			return true;
+		}
+
+		[DllImport ("libc", SetLastError = true)]
+		static extern int kill (int pid, int sig);
+
+		public static bool Signal (int pid, int signal)
+		{
+			return kill (pid, signal) == 0;
+		}
+
+		// The signal that ended a process (the exit code is then 128 + the signal, as the shell reports it), or 0.
+		public static int GetSignal (int exitCode) => exitCode > 128 && exitCode < 128 + 65 ? exitCode - 128 : 0;
+
+		// Copies the files of 'source' that differ at 'target', telling 'copied' of each (with the share done);
+		// 'mirror' first removes from 'target' what 'source' does not have.
+		public static void Copy (string source, string target, bool mirror, Action<string, int> copied = null)
+		{
+			if (mirror && Directory.Exists (target)) {
+				foreach (var stale in Directory.GetFileSystemEntries (target, "*", SearchOption.AllDirectories).OrderByDescending (v => v.Length).Where (v => !Path.Exists (Path.Combine (source, Path.GetRelativePath (target, v))))) {
+					if (Directory.Exists (stale))
+						Directory.Delete (stale, true);
+					else
+						File.Delete (stale);
+				}
+			}
+			foreach (var dir in Directory.GetDirectories (source, "*", SearchOption.AllDirectories).Prepend (source))
+				Directory.CreateDirectory (Path.Combine (target, Path.GetRelativePath (source, dir)));
+			var files = Directory.GetFiles (source, "*", SearchOption.AllDirectories);
+			for (var i = 0; i < files.Length; i++) {
+				var relative = Path.GetRelativePath (source, files [i]);
+				var destination = Path.Combine (target, relative);
+				if (File.Exists (destination) && File.ReadAllBytes (files [i]).AsSpan ().SequenceEqual (File.ReadAllBytes (destination)))
+					continue;
+				File.Copy (files [i], destination, true);
+				copied?.Invoke (relative, 90 * (i + 1) / files.Length);
+			}
 		}
 	}
 }

@@ -1,12 +1,9 @@
 // Stand-in for Xcode's devicectl (xcrun devicectl): the subcommands mlaunch uses, over the devices of DeviceState.
-// Each writes devicectl's JSON (info, and result or error) to the file given with --json-output.
+// Each writes devicectl's JSON (its result or its error, as far as mlaunch reads them) to the file given with --json-output.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -51,7 +48,7 @@ namespace XcodeTools {
 				Console.Error.WriteLine ($"ERROR: {e.Message}");
 			}
 			if (options is not null && options.TryGetValue ("--json-output", out var jsonPath))
-				WriteJson (jsonPath, args, command, result, error);
+				WriteJson (jsonPath, result, error);
 			return error?.ExitCode ?? 0;
 		}
 
@@ -124,7 +121,7 @@ namespace XcodeTools {
 			case "device info lockState":
 				CheckPositional (0, "");
 				Console.WriteLine ($"{device.Name}: {(device.IsLocked ? "locked" : "unlocked")}");
-				return new JsonObject { ["passcodeRequired"] = device.IsLocked, ["unlockedSinceBoot"] = true };
+				return new JsonObject { ["passcodeRequired"] = device.IsLocked };
 			case "device copy from":
 				CheckPositional (0, "");
 				return CopyFrom (device);
@@ -140,17 +137,7 @@ namespace XcodeTools {
 
 		static JsonNode ListDevices ()
 		{
-			var devices = new JsonArray ();
-			foreach (var device in DeviceState.GetAll ()) {
-				var properties = device.Properties.DeepClone ().AsObject ();
-				properties.Remove ("lockState");
-				properties ["deviceProperties"] ["ddiServicesAvailable"] ??= false;
-				properties ["deviceProperties"] ["bootState"] ??= "booted";
-				properties ["connectionProperties"] ["tunnelState"] = device.IsShutDown ? "disconnected" : "connected";
-				devices.Add (properties);
-				Console.WriteLine ($"{device.Name}\t{device.Identifier}\t{(device.IsShutDown ? "unavailable" : "available (paired)")}\t{properties ["hardwareProperties"] ["marketingName"]}");
-			}
-			return new JsonObject { ["devices"] = devices };
+			return new JsonObject { ["devices"] = new JsonArray (DeviceState.GetAll ().Select (v => (JsonNode) v.Properties).ToArray ()) };
 		}
 
 		static string GetUrl (string path, bool directory = false)
@@ -161,36 +148,17 @@ namespace XcodeTools {
 		static JsonNode InstallApp (DeviceState device, string path)
 		{
 			path = Path.GetFullPath (path.TrimEnd ('/'));
-			var bundleId = Directory.Exists (path) ? AppRunner.GetBundleIdentifier (path) : null;
-			if (string.IsNullOrEmpty (bundleId))
-				throw new DeviceCtlException ($"The item at '{path}' is not a valid bundle.");
-			var dir = Path.Combine (device.AppsPath, bundleId);
-			if (Directory.Exists (dir))
-				Directory.Delete (dir, true);
-			var installed = Path.Combine (dir, Path.GetFileName (path));
-			CopyDirectory (path, installed);
-			Console.WriteLine ($"App installed: bundleID: {bundleId} installationURL: {GetUrl (installed, true)}");
-			return new JsonObject {
-				["installedApplications"] = new JsonArray (new JsonObject { ["bundleID"] = bundleId, ["installationURL"] = GetUrl (installed, true) }),
-			};
-		}
-
-		static void CopyDirectory (string source, string destination)
-		{
-			Directory.CreateDirectory (destination);
-			foreach (var dir in Directory.GetDirectories (source, "*", SearchOption.AllDirectories))
-				Directory.CreateDirectory (Path.Combine (destination, Path.GetRelativePath (source, dir)));
-			foreach (var file in Directory.GetFiles (source, "*", SearchOption.AllDirectories))
-				File.Copy (file, Path.Combine (destination, Path.GetRelativePath (source, file)), true);
+			var bundleId = device.Install (path) ?? throw new DeviceCtlException ($"The item at '{path}' is not a valid bundle.");
+			Console.WriteLine ($"App installed: {bundleId}");
+			return null;
 		}
 
 		static JsonNode UninstallApp (DeviceState device, string bundleId)
 		{
-			if (device.FindApp (bundleId) is null)
+			if (!device.Uninstall (bundleId))
 				throw new DeviceCtlException ($"The app '{bundleId}' is not installed on the device '{device.Name}'.");
-			Directory.Delete (Path.Combine (device.AppsPath, bundleId), true);
 			Console.WriteLine ($"App uninstalled: {bundleId}");
-			return new JsonObject { ["uninstalledApplications"] = new JsonArray (new JsonObject { ["bundleID"] = bundleId }) };
+			return null;
 		}
 
 		static JsonNode ListApps (DeviceState device)
@@ -198,19 +166,9 @@ namespace XcodeTools {
 			var apps = new JsonArray ();
 			options.TryGetValue ("--bundle-id", out var filter);
 			foreach (var app in device.GetApps ()) {
-				var info = State.ReadPlist (Path.Combine (app, "Info.plist"));
-				var bundleId = State.GetString (info, "CFBundleIdentifier");
-				if (filter is not null && filter != bundleId)
-					continue;
-				var name = State.GetString (info, "CFBundleDisplayName") ?? State.GetString (info, "CFBundleName") ?? Path.GetFileNameWithoutExtension (app);
-				apps.Add (new JsonObject {
-					["bundleIdentifier"] = bundleId,
-					["name"] = name,
-					["version"] = State.GetString (info, "CFBundleShortVersionString"),
-					["bundleVersion"] = State.GetString (info, "CFBundleVersion"),
-					["url"] = GetUrl (app, true),
-				});
-				Console.WriteLine ($"{name}\t{bundleId}");
+				var bundleId = AppRunner.GetBundleIdentifier (app);
+				if (filter is null || filter == bundleId)
+					apps.Add (new JsonObject { ["bundleIdentifier"] = bundleId, ["url"] = GetUrl (app, true) });
 			}
 			return new JsonObject { ["apps"] = apps };
 		}
@@ -228,10 +186,8 @@ namespace XcodeTools {
 			var processes = new JsonArray ();
 			foreach (var record in device.GetProcesses ()) {
 				var executable = (string) record ["executable"];
-				if (path is not null && path != executable)
-					continue;
-				processes.Add (new JsonObject { ["processIdentifier"] = (int) record ["processIdentifier"], ["executable"] = GetUrl (executable) });
-				Console.WriteLine ($"{record ["processIdentifier"]}\t{executable}");
+				if (path is null || path == executable)
+					processes.Add (new JsonObject { ["processIdentifier"] = (int) record ["processIdentifier"], ["executable"] = GetUrl (executable) });
 			}
 			return new JsonObject { ["runningProcesses"] = processes };
 		}
@@ -248,43 +204,27 @@ namespace XcodeTools {
 		{
 			var root = GetDomainPath (device);
 			var files = new JsonArray ();
-			if (Directory.Exists (root)) {
-				foreach (var entry in Directory.GetFileSystemEntries (root, "*", SearchOption.AllDirectories).OrderBy (v => v, StringComparer.Ordinal)) {
-					var isDirectory = Directory.Exists (entry);
-					var name = Path.GetRelativePath (root, entry);
-					var resources = new JsonObject { ["isDirectory"] = isDirectory };
-					if (!isDirectory)
-						resources ["fileSize"] = new FileInfo (entry).Length;
-					files.Add (new JsonObject { ["name"] = name, ["resources"] = resources });
-					Console.WriteLine (name);
-				}
-			}
+			foreach (var entry in (Directory.Exists (root) ? Directory.GetFileSystemEntries (root, "*", SearchOption.AllDirectories) : []).Order (StringComparer.Ordinal))
+				files.Add (new JsonObject { ["name"] = Path.GetRelativePath (root, entry), ["resources"] = new JsonObject { ["isDirectory"] = Directory.Exists (entry) } });
 			return new JsonObject { ["files"] = files };
 		}
 
+		// As on a device, a source outside the domain's folder is not found.
 		static JsonNode CopyFrom (DeviceState device)
 		{
 			var root = GetDomainPath (device);
 			var sourceName = GetOption ("--source");
 			var destination = Path.GetFullPath (GetOption ("--destination"));
 			var source = Path.GetFullPath (Path.Combine (root, sourceName));
-			var copied = new JsonArray ();
-			if (Directory.Exists (source) || (sourceName == "." && !Directory.Exists (root))) {
-				Directory.CreateDirectory (destination);
-				if (Directory.Exists (source)) {
-					CopyDirectory (source, destination);
-					foreach (var file in Directory.GetFiles (source, "*", SearchOption.AllDirectories))
-						copied.Add (Path.GetRelativePath (root, file));
-				}
-			} else if (File.Exists (source)) {
-				var target = Directory.Exists (destination) ? Path.Combine (destination, Path.GetFileName (source)) : destination;
-				File.Copy (source, target, true);
-				copied.Add (Path.GetRelativePath (root, source));
-			} else {
+			if (!DeviceState.IsInside (root, source) || (!Path.Exists (source) && source != root))
 				throw new DeviceCtlException ($"The file '{sourceName}' does not exist on the device '{device.Name}'.");
-			}
-			Console.WriteLine ($"Copied {copied.Count} file(s) to {destination}");
-			return new JsonObject { ["source"] = sourceName, ["destination"] = GetUrl (destination), ["files"] = copied };
+			if (File.Exists (source))
+				File.Copy (source, Directory.Exists (destination) ? Path.Combine (destination, Path.GetFileName (source)) : destination, true);
+			else if (Directory.Exists (source))
+				AppRunner.Copy (source, destination, false);
+			else
+				Directory.CreateDirectory (destination);
+			return null;
 		}
 
 		static JsonNode Launch (DeviceState device, string bundleId, List<string> arguments)
@@ -294,31 +234,16 @@ namespace XcodeTools {
 				throw new DeviceCtlException ($"Unable to launch '{bundleId}' because the device '{device.Name}' is locked.");
 			var executable = AppRunner.FindExecutable (app) ?? throw new DeviceCtlException ($"The app '{bundleId}' has no executable that can run on this machine.");
 			if (flags.Contains ("--terminate-existing")) {
-				foreach (var record in device.GetProcesses ().Where (v => (string) v ["bundleIdentifier"] == bundleId)) {
-					DeviceState.Signal ((int) record ["processIdentifier"], 9);
-					device.RemoveProcess ((int) record ["processIdentifier"]);
-				}
+				foreach (var record in device.GetProcesses ().Where (v => (string) v ["bundleIdentifier"] == bundleId))
+					device.Kill ((int) record ["processIdentifier"]);
 			}
 
-			const string prefix = "DEVICECTL_CHILD_";
-			var psi = new ProcessStartInfo ("/bin/sh") { UseShellExecute = false, WorkingDirectory = app };
-			foreach (var name in psi.Environment.Keys.Where (v => v.StartsWith (prefix, StringComparison.Ordinal)).ToList ()) {
-				psi.Environment [name.Substring (prefix.Length)] = psi.Environment [name];
-				psi.Environment.Remove (name);
-			}
 			// Without a console the app's output goes to the device's log; with one it goes to devicectl's output.
 			var console = flags.Contains ("--console");
-			psi.RedirectStandardOutput = console;
-			psi.RedirectStandardError = console;
-			psi.ArgumentList.Add ("-c");
-			psi.ArgumentList.Add (console ? "shift; exec \"$@\" </dev/null" : "log=$1; shift; exec \"$@\" </dev/null >>\"$log\" 2>&1");
-			psi.ArgumentList.Add ("sh");
-			psi.ArgumentList.Add (device.SyslogPath);
-			psi.ArgumentList.Add (executable);
-			foreach (var arg in arguments)
-				psi.ArgumentList.Add (arg);
-			using var process = Process.Start (psi);
+			var log = console ? null : device.SyslogPath;
+			using var process = AppRunner.StartProcess (executable, arguments, AppRunner.GetChildEnvironment ("DEVICECTL_CHILD_"), log, log, console);
 			device.AddProcess (process, executable, bundleId);
+			AppRunner.Resume (process);
 			var processInfo = new JsonObject { ["processIdentifier"] = process.Id, ["executable"] = GetUrl (executable) };
 			if (!console) {
 				Console.WriteLine ($"Launched application with {bundleId} bundle identifier.");
@@ -330,14 +255,13 @@ namespace XcodeTools {
 				process.StandardError.BaseStream.CopyToAsync (Console.OpenStandardError ()),
 			};
 			process.WaitForExit ();
-			device.RemoveProcess (process.Id);
 			// Processes that the app started may keep its output open after it ends: only the output of the app is waited for.
 			Task.WaitAny (Task.WhenAll (relays), Task.Delay (1000));
-			// A process killed by a signal has the exit code 128 + the signal, as the shell reports it.
 			var termination = new JsonObject ();
-			if (process.ExitCode > 128 && process.ExitCode < 128 + 65) {
-				termination ["terminatingSignal"] = process.ExitCode - 128;
-				WriteCrashLog (device, bundleId, executable, process.ExitCode - 128);
+			var signal = AppRunner.GetSignal (process.ExitCode);
+			if (signal != 0) {
+				termination ["terminatingSignal"] = signal;
+				WriteCrashLog (device, bundleId, executable, signal);
 			} else {
 				termination ["exitCode"] = process.ExitCode;
 			}
@@ -358,31 +282,18 @@ namespace XcodeTools {
 				throw new DeviceCtlException ("The values of '--pid' and '--signal' must be numbers.", 64);
 			if (!device.GetProcesses ().Any (v => (int) v ["processIdentifier"] == pid))
 				throw new DeviceCtlException ($"The process {pid} was not found on the device '{device.Name}'.");
-			if (!DeviceState.Signal (pid, signal))
+			if (!AppRunner.Signal (pid, signal))
 				throw new DeviceCtlException ($"Could not send the signal {signal} to the process {pid}.");
 			Console.WriteLine ($"Signal {signal} sent to the process {pid}.");
-			return new JsonObject { ["process"] = new JsonObject { ["processIdentifier"] = pid }, ["signal"] = signal };
+			return null;
 		}
 
-		static void WriteJson (string path, string [] args, string command, JsonNode result, DeviceCtlException error)
+		static void WriteJson (string path, JsonNode result, DeviceCtlException error)
 		{
-			var info = new JsonObject {
-				["arguments"] = new JsonArray (new [] { "devicectl" }.Concat (args).Select (v => (JsonNode) v).ToArray ()),
-				["commandType"] = "devicectl." + (command ?? "unknown").Replace (' ', '.'),
-				["jsonVersion"] = 2,
-				["outcome"] = error is null ? "success" : "failed",
+			var json = error is null ? new JsonObject { ["result"] = result } : new JsonObject {
+				["error"] = new JsonObject { ["userInfo"] = new JsonObject { ["NSLocalizedDescription"] = new JsonObject { ["string"] = error.Message } } },
 			};
-			var json = new JsonObject { ["info"] = info };
-			if (error is null) {
-				json ["result"] = result;
-			} else {
-				json ["error"] = new JsonObject {
-					["code"] = error.ExitCode == 64 ? 1 : 1000,
-					["domain"] = "com.apple.dt.CoreDeviceError",
-					["userInfo"] = new JsonObject { ["NSLocalizedDescription"] = new JsonObject { ["string"] = error.Message } },
-				};
-			}
-			File.WriteAllText (path, json.ToJsonString (new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+			File.WriteAllText (path, json.ToJsonString ());
 		}
 	}
 }

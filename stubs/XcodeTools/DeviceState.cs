@@ -5,17 +5,18 @@
 // When <state>/Devices does not exist, it is created from DeviceDefaults.json.
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace XcodeTools {
 	class DeviceState {
 		static readonly JsonSerializerOptions json_options = new JsonSerializerOptions { WriteIndented = true };
+		static readonly object log_lock = new object ();
 
 		public string Folder { get; }
 		public JsonObject Properties { get; }
@@ -68,10 +69,20 @@ namespace XcodeTools {
 			return GetAll ().FirstOrDefault (v => device == v.Name || string.Equals (device, v.Identifier, StringComparison.OrdinalIgnoreCase) || string.Equals (device, v.Udid, StringComparison.OrdinalIgnoreCase));
 		}
 
+		// Whether 'path' is 'folder' or in it: a device's services reach nothing outside their folder.
+		public static bool IsInside (string folder, string path) => (Path.GetFullPath (path) + "/").StartsWith (folder + "/", StringComparison.Ordinal);
+
+		// The folder of an app, one name in apps/; or null.
+		string GetAppFolder (string bundleId)
+		{
+			var dir = string.IsNullOrEmpty (bundleId) ? null : Path.GetFullPath (Path.Combine (AppsPath, bundleId));
+			return Path.GetDirectoryName (dir) == AppsPath ? dir : null;
+		}
+
 		// The installed copy of the app, or null.
 		public string FindApp (string bundleId)
 		{
-			var dir = Path.Combine (AppsPath, bundleId);
+			var dir = GetAppFolder (bundleId);
 			return Directory.Exists (dir) ? Directory.GetDirectories (dir, "*.app").FirstOrDefault () : null;
 		}
 
@@ -82,76 +93,67 @@ namespace XcodeTools {
 			return Directory.GetDirectories (AppsPath).OrderBy (v => v, StringComparer.Ordinal).Select (v => Directory.GetDirectories (v, "*.app").FirstOrDefault ()).Where (v => v is not null);
 		}
 
-		// A process that has already exited is not recorded.
-		public void AddProcess (Process process, string executable, string bundleId)
+		// Installs the bundle as apps/<bundle id>/<name>.app in place of the one before; returns the bundle identifier, or null.
+		public string Install (string source, Action<string, int> copied = null)
 		{
-			long startTime;
-			try {
-				startTime = process.StartTime.ToUniversalTime ().Ticks;
-			} catch (Exception e) when (e is InvalidOperationException || e is Win32Exception) {
-				return;
+			var bundleId = Directory.Exists (source) ? AppRunner.GetBundleIdentifier (source) : null;
+			var dir = GetAppFolder (bundleId);
+			if (dir is null)
+				return null;
+			var target = Path.Combine (dir, Path.GetFileName (source));
+			if (Directory.Exists (dir)) {
+				foreach (var other in Directory.GetDirectories (dir).Where (v => v != target))
+					Directory.Delete (other, true);
 			}
-			Directory.CreateDirectory (ProcessesPath);
-			var record = new JsonObject {
-				["processIdentifier"] = process.Id,
-				["startTime"] = startTime,
-				["executable"] = executable,
-				["bundleIdentifier"] = bundleId,
-			};
-			var path = Path.Combine (ProcessesPath, process.Id.ToString ());
-			File.WriteAllText (path + ".tmp", record.ToJsonString ());
+			AppRunner.Copy (source, target, true, copied);
+			Log ("installd", $"Installed {bundleId} at {target}");
+			return bundleId;
+		}
+
+		public bool Uninstall (string bundleId)
+		{
+			var app = FindApp (bundleId);
+			if (app is null)
+				return false;
+			Directory.Delete (Path.GetDirectoryName (app), true);
+			Log ("installd", $"Uninstalled {bundleId}");
+			return true;
+		}
+
+		string GetProcessPath (int pid) => Path.Combine (ProcessesPath, pid.ToString ());
+
+		public void AddProcess (Process process, string executable, string bundleId) => AppRunner.Record (GetProcessPath (process.Id), process, executable, bundleId);
+
+		public bool Kill (int pid) => AppRunner.Kill (GetProcessPath (pid));
+
+		// The recorded processes that still run.
+		public List<JsonObject> GetProcesses ()
+		{
+			if (!Directory.Exists (ProcessesPath))
+				return new List<JsonObject> ();
+			return Directory.GetFiles (ProcessesPath).Where (v => int.TryParse (Path.GetFileName (v), out _)).Select (AppRunner.FindRunning).Where (v => v is not null).OrderBy (v => (int) v ["processIdentifier"]).ToList ();
+		}
+
+		public void Save ()
+		{
+			var path = Path.Combine (Folder, "device.json");
+			File.WriteAllText (path + ".tmp", Properties.ToJsonString (json_options));
 			File.Move (path + ".tmp", path, true);
 		}
 
-		public void RemoveProcess (int pid)
+		// A line of the device's log, as the device's own services write them.
+		public void Log (string process, string message)
 		{
-			var path = Path.Combine (ProcessesPath, pid.ToString ());
-			if (File.Exists (path))
-				File.Delete (path);
+			AppendLog (Encoding.UTF8.GetBytes ($"{DateTime.Now.ToString ("MMM dd HH:mm:ss", CultureInfo.InvariantCulture)} {Name} {process}[{Environment.ProcessId}] <Notice>: {message}\n"));
 		}
 
-		// The recorded processes that still run; the records of the others are removed.
-		public List<JsonObject> GetProcesses ()
+		// One writer at a time: a file opened to append is written where its end was when it was opened.
+		public void AppendLog (byte [] data)
 		{
-			var rv = new List<JsonObject> ();
-			if (!Directory.Exists (ProcessesPath))
-				return rv;
-			foreach (var file in Directory.GetFiles (ProcessesPath)) {
-				if (!int.TryParse (Path.GetFileName (file), out var pid))
-					continue;
-				var record = JsonNode.Parse (File.ReadAllText (file)).AsObject ();
-				if (IsRunning (pid, (long) record ["startTime"]))
-					rv.Add (record);
-				else
-					File.Delete (file);
+			lock (log_lock) {
+				using var log = new FileStream (SyslogPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+				log.Write (data);
 			}
-			return rv.OrderBy (v => (int) v ["processIdentifier"]).ToList ();
-		}
-
-		// A process that has exited but was not reaped (a zombie) does not run any more.
-		static bool IsRunning (int pid, long startTime)
-		{
-			try {
-				using var process = Process.GetProcessById (pid);
-				if (process.HasExited || Math.Abs (process.StartTime.ToUniversalTime ().Ticks - startTime) >= TimeSpan.TicksPerSecond)
-					return false;
-			} catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is Win32Exception) {
-				return false;
-			}
-			var stat = $"/proc/{pid}/stat";
-			if (!File.Exists (stat))
-				return true;
-			var text = File.ReadAllText (stat);
-			var state = text [text.LastIndexOf (')') + 2];
-			return state != 'Z' && state != 'X';
-		}
-
-		[DllImport ("libc", SetLastError = true)]
-		static extern int kill (int pid, int sig);
-
-		public static bool Signal (int pid, int signal)
-		{
-			return kill (pid, signal) == 0;
 		}
 	}
 }

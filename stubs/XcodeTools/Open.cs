@@ -21,9 +21,6 @@ namespace XcodeTools {
 						if (args [i] == "-CurrentDeviceUDID" && i + 1 < args.Length)
 							udid = args [++i];
 					}
-				} else if (!args [i].StartsWith ('-')) {
-					Console.Error.WriteLine ($"The file {Path.GetFullPath (args [i])} does not exist.");
-					return 1;
 				}
 			}
 			if (app is null) {
@@ -48,7 +45,7 @@ namespace XcodeTools {
 		public static int RunOsaScript (string [] args)
 		{
 			var script = args.Length == 2 && args [0] == "-e" ? args [1].Trim () : null;
-			if (script != "quit app \"Simulator\"" && script != "tell application \"Simulator\" to quit") {
+			if (script != "quit app \"Simulator\"") {
 				Console.Error.WriteLine ("osascript: only `-e 'quit app \"Simulator\"'` is supported by this stand-in");
 				return 1;
 			}

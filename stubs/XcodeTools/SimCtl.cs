@@ -3,7 +3,6 @@
 // Installing copies the bundle; launching runs its executable as a host process (AppRunner.cs).
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -15,7 +14,6 @@ namespace XcodeTools {
 	static class SimCtl {
 		const int Shutdown = 1;
 		const int Booted = 3;
-		const string ChildPrefix = "SIMCTL_CHILD_";
 
 		class SimCtlException : Exception {
 			public int Code;
@@ -24,13 +22,11 @@ namespace XcodeTools {
 
 		class Runtime {
 			public string Identifier, Name, Version, BuildVersion, Platform;
-			public string BundlePath => Path.Combine (State.CoreSimulatorPath, "Profiles", "Runtimes", Name + ".simruntime");
 		}
 
 		class DeviceType {
-			public string Identifier, Name, ProductFamily, ModelIdentifier, Platform;
+			public string Identifier, Name, ProductFamily, Platform;
 			public long MinRuntimeVersion, MaxRuntimeVersion;
-			public string BundlePath => Path.Combine (State.CoreSimulatorPath, "Profiles", "DeviceTypes", Name + ".simdevicetype");
 		}
 
 		class Device {
@@ -55,15 +51,12 @@ namespace XcodeTools {
 				switch (args.Length == 0 ? string.Empty : args [0]) {
 				case "list": return List (args [1..]);
 				case "create": return Create (args [1..]);
-				case "boot": return Boot (args [1..]);
 				case "shutdown": return ShutdownCommand (args [1..]);
 				case "bootstatus": return BootStatus (args [1..]);
 				case "install": return Install (args [1..]);
 				case "launch": return Launch (args [1..]);
-				case "terminate": return Terminate (args [1..]);
-				case "get_app_container": return GetAppContainer (args [1..]);
 				default:
-					Console.Error.WriteLine ("usage: simctl [--set <path>] <subcommand> ...\nSubcommands: boot bootstatus create get_app_container install launch list shutdown terminate");
+					Console.Error.WriteLine ("usage: simctl [--set <path>] <subcommand> ...\nSubcommands: bootstatus create install launch list shutdown");
 					return args.Length == 0 ? 0 : 64;
 				}
 			} catch (SimCtlException e) {
@@ -82,7 +75,7 @@ namespace XcodeTools {
 				Identifier = S (e, "identifier"), Name = S (e, "name"), Version = S (e, "version"), BuildVersion = S (e, "buildversion"), Platform = S (e, "platform"),
 			}).ToList ();
 			deviceTypes = doc.RootElement.GetProperty ("devicetypes").EnumerateArray ().Select (e => new DeviceType {
-				Identifier = S (e, "identifier"), Name = S (e, "name"), ProductFamily = S (e, "productFamily"), ModelIdentifier = S (e, "modelIdentifier"), Platform = S (e, "platform"),
+				Identifier = S (e, "identifier"), Name = S (e, "name"), ProductFamily = S (e, "productFamily"), Platform = S (e, "platform"),
 				MinRuntimeVersion = e.GetProperty ("minRuntimeVersion").GetInt64 (), MaxRuntimeVersion = e.GetProperty ("maxRuntimeVersion").GetInt64 (),
 			}).ToList ();
 		}
@@ -93,8 +86,6 @@ namespace XcodeTools {
 			var v = Version.Parse (version.Contains ('.') ? version : version + ".0");
 			return (v.Major << 16) | (v.Minor << 8) | Math.Max (v.Build, 0);
 		}
-
-		static string UnpackVersion (long value) => $"{value >> 16}.{(value >> 8) & 0xFF}.{value & 0xFF}";
 
 		static bool Supports (Runtime runtime, DeviceType type)
 		{
@@ -183,13 +174,7 @@ namespace XcodeTools {
 
 		static Device FindDevice (string spec)
 		{
-			var devices = LoadDevices ();
-			var device = spec == "booted"
-				? devices.FirstOrDefault (d => d.StateValue == Booted)
-				: devices.FirstOrDefault (d => string.Equals (d.UDID, spec, StringComparison.OrdinalIgnoreCase));
-			if (device is null)
-				throw new SimCtlException (148, spec == "booted" ? "No devices are booted." : $"Invalid device: {spec}");
-			return device;
+			return LoadDevices ().FirstOrDefault (d => string.Equals (d.UDID, spec, StringComparison.OrdinalIgnoreCase)) ?? throw new SimCtlException (148, $"Invalid device: {spec}");
 		}
 
 		static Device FindBootedDevice (string spec)
@@ -208,10 +193,8 @@ namespace XcodeTools {
 
 		static void ShutdownDevice (Device device)
 		{
-			if (Directory.Exists (device.PidsPath)) {
-				foreach (var file in Directory.GetFiles (device.PidsPath, "*.pid"))
-					AppRunner.Kill (file);
-			}
+			foreach (var file in Directory.Exists (device.PidsPath) ? Directory.GetFiles (device.PidsPath, "*.pid") : [])
+				AppRunner.Kill (file);
 			SetState (device, Shutdown);
 		}
 
@@ -245,18 +228,12 @@ namespace XcodeTools {
 		static JsonObject RuntimeJson (Runtime r)
 		{
 			return new JsonObject {
-				["bundlePath"] = r.BundlePath,
 				["buildversion"] = r.BuildVersion,
-				["platform"] = r.Platform,
-				["runtimeRoot"] = Path.Combine (r.BundlePath, "Contents", "Resources", "RuntimeRoot"),
+				["runtimeRoot"] = Path.Combine (State.CoreSimulatorPath, "Profiles", "Runtimes", r.Name + ".simruntime", "Contents", "Resources", "RuntimeRoot"),
 				["identifier"] = r.Identifier,
 				["version"] = r.Version,
-				["isInternal"] = false,
 				["isAvailable"] = true,
 				["name"] = r.Name,
-				["supportedDeviceTypes"] = new JsonArray (deviceTypes.Where (t => Supports (r, t)).Select (t => new JsonObject {
-					["bundlePath"] = t.BundlePath, ["name"] = t.Name, ["identifier"] = t.Identifier, ["productFamily"] = t.ProductFamily,
-				}).ToArray ()),
 			};
 		}
 
@@ -264,12 +241,8 @@ namespace XcodeTools {
 		{
 			return new JsonObject {
 				["productFamily"] = t.ProductFamily,
-				["bundlePath"] = t.BundlePath,
 				["maxRuntimeVersion"] = t.MaxRuntimeVersion,
-				["maxRuntimeVersionString"] = UnpackVersion (t.MaxRuntimeVersion),
 				["identifier"] = t.Identifier,
-				["modelIdentifier"] = t.ModelIdentifier,
-				["minRuntimeVersionString"] = UnpackVersion (t.MinRuntimeVersion),
 				["minRuntimeVersion"] = t.MinRuntimeVersion,
 				["name"] = t.Name,
 			};
@@ -288,82 +261,32 @@ namespace XcodeTools {
 			};
 		}
 
-		static string PairState (Device watch, Device phone)
-		{
-			return watch?.StateValue == Booted && phone?.StateValue == Booted ? "(active, connected)" : "(active, disconnected)";
-		}
-
+		// Only as JSON, which is what mlaunch reads.
 		static int List (string [] args)
 		{
-			var json = false;
-			string section = null;
-			foreach (var arg in args) {
-				if (arg == "-j" || arg == "--json")
-					json = true;
-				else if (arg is "devices" or "devicetypes" or "runtimes" or "pairs")
-					section = arg;
-				else if (arg != "-v" && arg != "available")
-					throw new SimCtlException (64, $"Invalid argument: {arg}\nusage: simctl list [-j | --json] [-v] [devices|devicetypes|runtimes|pairs] [available]");
-			}
+			var sections = args.Where (v => v is not "-j" and not "--json").ToList ();
+			if (sections.Count == args.Length || sections.Count > 1 || sections.Any (v => v is not "devices" and not "devicetypes" and not "runtimes" and not "pairs"))
+				throw new SimCtlException (64, "usage: simctl list -j | --json [devices | devicetypes | runtimes | pairs]");
+			var section = sections.FirstOrDefault ();
 			var devices = LoadDevices ();
-			var pairs = LoadPairs ();
-			var runtimeIds = runtimes.Select (r => r.Identifier).Union (devices.Select (d => d.Runtime)).ToList ();
-			Device ByUDID (string udid) => devices.FirstOrDefault (d => d.UDID == udid);
-
-			if (json) {
-				var root = new JsonObject ();
-				if (section is null or "devicetypes")
-					root ["devicetypes"] = new JsonArray (deviceTypes.Select (DeviceTypeJson).ToArray ());
-				if (section is null or "runtimes")
-					root ["runtimes"] = new JsonArray (runtimes.Select (RuntimeJson).ToArray ());
-				if (section is null or "devices") {
-					var obj = new JsonObject ();
-					foreach (var id in runtimeIds)
-						obj [id] = new JsonArray (devices.Where (d => d.Runtime == id).Select (DeviceJson).ToArray ());
-					root ["devices"] = obj;
-				}
-				if (section is null or "pairs") {
-					var obj = new JsonObject ();
-					foreach (var pair in pairs) {
-						var watch = ByUDID (pair.Gizmo);
-						var phone = ByUDID (pair.Companion);
-						JsonObject Member (Device d) => new JsonObject { ["name"] = d?.Name, ["udid"] = d?.UDID, ["state"] = d?.StateName };
-						obj [pair.UDID] = new JsonObject { ["watch"] = Member (watch), ["phone"] = Member (phone), ["state"] = PairState (watch, phone) };
-					}
-					root ["pairs"] = obj;
-				}
-				Console.WriteLine (root.ToJsonString (new JsonSerializerOptions { WriteIndented = true }));
-				return 0;
-			}
-
-			if (section is null or "devicetypes") {
-				Console.WriteLine ("== Device Types ==");
-				foreach (var t in deviceTypes)
-					Console.WriteLine ($"{t.Name} ({t.Identifier})");
-			}
-			if (section is null or "runtimes") {
-				Console.WriteLine ("== Runtimes ==");
-				foreach (var r in runtimes)
-					Console.WriteLine ($"{r.Name} ({r.Version} - {r.BuildVersion}) - {r.Identifier}");
-			}
+			var root = new JsonObject ();
+			if (section is null or "devicetypes")
+				root ["devicetypes"] = new JsonArray (deviceTypes.Select (DeviceTypeJson).ToArray ());
+			if (section is null or "runtimes")
+				root ["runtimes"] = new JsonArray (runtimes.Select (RuntimeJson).ToArray ());
 			if (section is null or "devices") {
-				Console.WriteLine ("== Devices ==");
-				foreach (var id in runtimeIds) {
-					Console.WriteLine ($"-- {runtimes.FirstOrDefault (r => r.Identifier == id)?.Name ?? id} --");
-					foreach (var d in devices.Where (d => d.Runtime == id))
-						Console.WriteLine ($"    {d.Name} ({d.UDID}) ({d.StateName}) ");
-				}
+				var obj = new JsonObject ();
+				foreach (var id in runtimes.Select (r => r.Identifier).Union (devices.Select (d => d.Runtime)))
+					obj [id] = new JsonArray (devices.Where (d => d.Runtime == id).Select (DeviceJson).ToArray ());
+				root ["devices"] = obj;
 			}
 			if (section is null or "pairs") {
-				Console.WriteLine ("== Device Pairs ==");
-				foreach (var pair in pairs) {
-					var watch = ByUDID (pair.Gizmo);
-					var phone = ByUDID (pair.Companion);
-					Console.WriteLine ($"{pair.UDID} {PairState (watch, phone)}");
-					Console.WriteLine ($"    Watch: {watch?.Name} ({pair.Gizmo}) ({watch?.StateName})");
-					Console.WriteLine ($"    Phone: {phone?.Name} ({pair.Companion}) ({phone?.StateName})");
-				}
+				var obj = new JsonObject ();
+				foreach (var pair in LoadPairs ())
+					obj [pair.UDID] = new JsonObject { ["watch"] = new JsonObject { ["udid"] = pair.Gizmo }, ["phone"] = new JsonObject { ["udid"] = pair.Companion } };
+				root ["pairs"] = obj;
 			}
+			Console.WriteLine (root.ToJsonString (new JsonSerializerOptions { WriteIndented = true }));
 			return 0;
 		}
 
@@ -375,15 +298,9 @@ namespace XcodeTools {
 
 		static int Create (string [] args)
 		{
-			Usage (args, 2, 3, "create <name> <device type id> [<runtime id>]");
-			var type = deviceTypes.FirstOrDefault (t => t.Identifier == args [1] || t.Name == args [1]);
-			if (type is null)
-				throw new SimCtlException (148, $"Invalid device type: {args [1]}");
-			var runtime = args.Length == 3
-				? runtimes.FirstOrDefault (r => r.Identifier == args [2] || r.Name == args [2])
-				: runtimes.Where (r => Supports (r, type)).OrderByDescending (r => PackVersion (r.Version)).FirstOrDefault ();
-			if (runtime is null)
-				throw new SimCtlException (148, args.Length == 3 ? $"Invalid runtime: {args [2]}" : $"No runtime supports the device type {type.Identifier}");
+			Usage (args, 3, 3, "create <name> <device type id> <runtime id>");
+			var type = deviceTypes.FirstOrDefault (t => t.Identifier == args [1]) ?? throw new SimCtlException (148, $"Invalid device type: {args [1]}");
+			var runtime = runtimes.FirstOrDefault (r => r.Identifier == args [2]) ?? throw new SimCtlException (148, $"Invalid runtime: {args [2]}");
 			if (!Supports (runtime, type))
 				throw new SimCtlException (148, $"Incompatible device type: {type.Name} is not supported by {runtime.Name}");
 			EnsureDefaults ();
@@ -391,24 +308,9 @@ namespace XcodeTools {
 			return 0;
 		}
 
-		static int Boot (string [] args)
-		{
-			Usage (args, 1, 1, "boot <device>");
-			var device = FindDevice (args [0]);
-			if (device.StateValue == Booted)
-				throw new SimCtlException (149, "Unable to boot device in current state: Booted");
-			SetState (device, Booted);
-			return 0;
-		}
-
 		static int ShutdownCommand (string [] args)
 		{
-			Usage (args, 1, 1, "shutdown <device> | all");
-			if (args [0] == "all") {
-				foreach (var d in LoadDevices ().Where (d => d.StateValue == Booted))
-					ShutdownDevice (d);
-				return 0;
-			}
+			Usage (args, 1, 1, "shutdown <device>");
 			var device = FindDevice (args [0]);
 			if (device.StateValue != Booted)
 				throw new SimCtlException (149, $"Unable to shutdown device in current state: {device.StateName}");
@@ -418,19 +320,13 @@ namespace XcodeTools {
 
 		static int BootStatus (string [] args)
 		{
-			Usage (args, 1, 2, "bootstatus <device> [-b]");
+			Usage (args, 2, 2, "bootstatus <device> -b");
 			var device = FindDevice (args [0]);
+			if (args [1] != "-b")
+				throw new SimCtlException (64, "usage: simctl bootstatus <device> -b");
 			Console.WriteLine ($"Monitoring boot status for {device.Name} ({device.UDID}).");
-			if (device.StateValue == Booted) {
-				Console.WriteLine ("Device already booted, nothing to do.");
-				return 0;
-			}
-			if (args.Length == 2 && args [1] == "-b") {
+			if (device.StateValue != Booted)
 				SetState (device, Booted);
-			} else {
-				while (ReadDevice (device.Dir).StateValue != Booted)
-					Thread.Sleep (250);
-			}
 			Console.WriteLine ("Device booted.");
 			return 0;
 		}
@@ -465,15 +361,6 @@ namespace XcodeTools {
 			return dir;
 		}
 
-		static void CopyDirectory (string source, string target)
-		{
-			Directory.CreateDirectory (target);
-			foreach (var file in Directory.GetFiles (source))
-				File.Copy (file, Path.Combine (target, Path.GetFileName (file)), true);
-			foreach (var dir in Directory.GetDirectories (source))
-				CopyDirectory (dir, Path.Combine (target, Path.GetFileName (dir)));
-		}
-
 		static int Install (string [] args)
 		{
 			Usage (args, 2, 2, "install <device> <path>");
@@ -485,7 +372,7 @@ namespace XcodeTools {
 			if (string.IsNullOrEmpty (bundleId))
 				throw new SimCtlException (22, "Failed to install the requested application\nThe application's Info.plist does not contain a valid CFBundleIdentifier.");
 			AppRunner.Kill (device.PidFile (bundleId));
-			CopyDirectory (path, Path.Combine (CreateContainer (device.BundlesPath, bundleId), Path.GetFileName (path)));
+			AppRunner.Copy (path, Path.Combine (CreateContainer (device.BundlesPath, bundleId), Path.GetFileName (path)), false);
 			if (FindContainer (device.DataContainersPath, bundleId) is null)
 				CreateContainer (device.DataContainersPath, bundleId);
 			return 0;
@@ -493,17 +380,15 @@ namespace XcodeTools {
 
 		static int Launch (string [] args)
 		{
-			bool console = false, waitForDebugger = false, terminate = false;
+			bool console = false, waitForDebugger = false;
 			string stdout = null, stderr = null;
 			var i = 0;
 			for (; i < args.Length && args [i].StartsWith ('-'); i++) {
 				var arg = args [i];
-				if (arg is "--console" or "--console-pty")
+				if (arg == "--console")
 					console = true;
-				else if (arg is "-w" or "--wait-for-debugger")
+				else if (arg == "--wait-for-debugger")
 					waitForDebugger = true;
-				else if (arg == "--terminate-running-process")
-					terminate = true;
 				else if (arg.StartsWith ("--stdout=", StringComparison.Ordinal))
 					stdout = Path.GetFullPath (arg.Substring ("--stdout=".Length));
 				else if (arg.StartsWith ("--stderr=", StringComparison.Ordinal))
@@ -511,26 +396,21 @@ namespace XcodeTools {
 				else
 					throw new SimCtlException (64, $"Invalid option: {arg}");
 			}
-			Usage (args [i..], 2, int.MaxValue, "launch [-w | --wait-for-debugger] [--console | --console-pty] [--stdout=<path>] [--stderr=<path>] [--terminate-running-process] <device> <bundle identifier> [<arguments>]");
+			Usage (args [i..], 2, int.MaxValue, "launch [--wait-for-debugger] [--console] [--stdout=<path>] [--stderr=<path>] <device> <bundle identifier> [<arguments>]");
 			var device = FindBootedDevice (args [i]);
 			var bundleId = args [i + 1];
 			var appArgs = args [(i + 2)..];
 			var app = FindApp (device, bundleId);
 			if (app is null)
 				throw new SimCtlException (4, $"The request to open \"{bundleId}\" failed.\nThe operation couldn't be completed. Application info provider (FBSApplicationLibrary) returned nil for \"{bundleId}\"");
-			if (AppRunner.FindExecutable (app) is null)
-				throw new SimCtlException (4, $"The request to open \"{bundleId}\" failed.\nThe app's executable can not run on this machine.");
+			var executable = AppRunner.FindExecutable (app) ?? throw new SimCtlException (4, $"The request to open \"{bundleId}\" failed.\nThe app's executable can not run on this machine.");
 
 			var pidFile = device.PidFile (bundleId);
-			if (terminate)
-				AppRunner.Kill (pidFile);
 			var running = AppRunner.FindRunning (pidFile);
 			if (running is not null) {
-				Console.WriteLine ($"{bundleId}: {running.Id}");
+				Console.WriteLine ($"{bundleId}: {running ["processIdentifier"]}");
 				return 0;
 			}
-			if (File.Exists (pidFile))
-				File.Delete (pidFile);
 
 			if (!console) {
 				// The app keeps running after simctl exits: a background `simctl launch --console`, in a session of its own
@@ -546,55 +426,24 @@ namespace XcodeTools {
 				keeperArgs.Add (bundleId);
 				keeperArgs.AddRange (appArgs);
 				using var keeper = AppRunner.StartProcess ("setsid", keeperArgs, null, "/dev/null", "/dev/null");
+				AppRunner.Resume (keeper);
 				while (!File.Exists (pidFile)) {
 					if (keeper.HasExited && !File.Exists (pidFile))
 						throw new SimCtlException (4, $"The request to open \"{bundleId}\" failed.");
 					Thread.Sleep (20);
 				}
-				Console.WriteLine ($"{bundleId}: {File.ReadAllText (pidFile).Split (' ') [0]}");
+				Console.WriteLine ($"{bundleId}: {JsonNode.Parse (File.ReadAllText (pidFile)) ["processIdentifier"]}");
 				return 0;
 			}
 
-			var environment = new Dictionary<string, string> ();
-			foreach (System.Collections.DictionaryEntry kvp in Environment.GetEnvironmentVariables ()) {
-				var name = (string) kvp.Key;
-				if (name.StartsWith (ChildPrefix, StringComparison.Ordinal)) {
-					environment [name] = null;
-					environment [name.Substring (ChildPrefix.Length)] = (string) kvp.Value;
-				}
-			}
-			using var process = AppRunner.Start (app, appArgs, environment, stdout, stderr, waitForDebugger, p => {
-				AppRunner.WritePidFile (pidFile, p);
-				Console.WriteLine ($"{bundleId}: {p.Id}");
-			});
+			// The files take the app's output from its start.
+			foreach (var path in new [] { stdout, stderr }.Where (v => v is not null))
+				File.WriteAllText (path, string.Empty);
+			using var process = AppRunner.StartProcess (executable, appArgs, AppRunner.GetChildEnvironment ("SIMCTL_CHILD_"), stdout, stderr, suspended: waitForDebugger);
+			AppRunner.Record (pidFile, process, executable, bundleId);
+			Console.WriteLine ($"{bundleId}: {process.Id}");
+			AppRunner.Resume (process);
 			process.WaitForExit ();
-			return 0;
-		}
-
-		static int Terminate (string [] args)
-		{
-			Usage (args, 2, 2, "terminate <device> <bundle identifier>");
-			var device = FindBootedDevice (args [0]);
-			if (!AppRunner.Kill (device.PidFile (args [1])))
-				throw new SimCtlException (3, "found nothing to terminate");
-			return 0;
-		}
-
-		static int GetAppContainer (string [] args)
-		{
-			Usage (args, 2, 3, "get_app_container <device> <app bundle identifier> [app | data]");
-			var device = FindBootedDevice (args [0]);
-			var kind = args.Length == 3 ? args [2] : "app";
-			string path;
-			if (kind == "app")
-				path = FindApp (device, args [1]);
-			else if (kind == "data")
-				path = FindContainer (device.DataContainersPath, args [1]);
-			else
-				throw new SimCtlException (64, $"Invalid container type: {kind}");
-			if (path is null)
-				throw new SimCtlException (2, "No such file or directory");
-			Console.WriteLine (path);
 			return 0;
 		}
 	}

@@ -22,8 +22,9 @@ namespace ObjCRuntime {
 			case "/usr/lib/libSystem.dylib":
 			case "/usr/lib/libc.dylib":
 			case "libc":
-			case "/usr/lib/system/libsystem_kernel.dylib":
 				return "libc.so.6";
+			// gethostuuid, which libc lacks, is answered there.
+			case "/usr/lib/system/libsystem_kernel.dylib":
 			case "/System/Library/PrivateFrameworks/MobileDevice.framework/MobileDevice":
 			case "/usr/lib/libobjc.dylib":
 				return File.Exists (MobileDeviceLibrary) ? MobileDeviceLibrary : null;
