@@ -43,7 +43,8 @@ namespace Xamarin.Launcher.Tests {
 			using var mlaunch = new Mlaunch ();
 			Assert.Equal (0, mlaunch.Run ("--debugsim=" + mlaunch.CreateApp (), "--device=" + Device, "--wait-for-exit=false"));
 			var pidFile = Directory.GetFiles (mlaunch.State, "com.example.hello.pid", SearchOption.AllDirectories).Single ();
-			using var app = Process.GetProcessById (int.Parse (File.ReadAllText (pidFile).Split (' ') [0]));
+			using var record = JsonDocument.Parse (File.ReadAllText (pidFile));
+			using var app = Process.GetProcessById (record.RootElement.GetProperty ("processIdentifier").GetInt32 ());
 			try {
 				Assert.Equal ('T', File.ReadAllText ($"/proc/{app.Id}/stat").Split (") ") [1] [0]);
 			} finally {
