@@ -78,7 +78,7 @@ namespace Xamarin.Launcher.Tests {
 		internal static int Launch (Mlaunch mlaunch, params string [] options)
 		{
 			Assert.Equal (0, mlaunch.Run (new [] { "--launchdevbundleid=com.example.sleep", iPhone }.Concat (options).ToArray ()));
-			return int.Parse (Regex.Match (mlaunch.Output, "launched with pid ([0-9]+)").Groups [1].Value);
+			return int.Parse (Regex.Match (mlaunch.Output, "with pid ([0-9]+)").Groups [1].Value);
 		}
 
 		internal static bool IsRunning (int pid)

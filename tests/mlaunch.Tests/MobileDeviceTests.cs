@@ -41,7 +41,9 @@ namespace Xamarin.Launcher.Tests {
 			Assert.Contains ($"<integer>{pid}</integer>", mlaunch.Error + mlaunch.Output);
 			Assert.Equal (0, mlaunch.Run ("--killdev=" + app, iPhone));
 			Assert.False (IsRunning (pid));
-			pid = Launch (mlaunch);
+			pid = Launch (mlaunch, NoDeviceCtl);
+			// detached when mlaunch ended, the app runs on
+			Assert.True (IsRunning (pid));
 			Assert.Equal (0, mlaunch.Run ("--killdev=" + pid, iPhone, NoDeviceCtl));
 			Assert.False (IsRunning (pid));
 			Assert.Equal (0, mlaunch.Run ("--uninstalldevbundleid=com.example.sleep", iPhone, NoDeviceCtl));
