@@ -98,6 +98,7 @@ namespace Xamarin.Launcher.Tests {
 			var one = Path.Combine (mlaunch.State, "one.ips");
 			Assert.Equal (0, mlaunch.Run ("--download-crash-report=Hello-2.ips", "--download-crash-report-to=" + one, "--delete-crash-report", iPhone, NoDeviceCtl));
 			Assert.Equal ("second", File.ReadAllText (one));
+			Assert.Equal (new [] { "Hello-1.ips" }, Directory.GetFiles (crashes).Select (Path.GetFileName));
 			var all = Directory.CreateDirectory (Path.Combine (mlaunch.State, "all")).FullName;
 			Assert.Equal (0, mlaunch.Run ("--download-crash-reports-to=" + all, "--delete-crash-report", iPhone, NoDeviceCtl));
 			Assert.Equal ("first", File.ReadAllText (Path.Combine (all, "Hello-1.ips")));
