@@ -81,11 +81,14 @@ namespace Xamarin.Launcher.Tests {
 			return int.Parse (Regex.Match (mlaunch.Output, "with pid ([0-9]+)").Groups [1].Value);
 		}
 
-		internal static bool IsRunning (int pid)
+		// The process's state letter in /proc (R, S, T: stopped, Z: exited, not reaped), or null when there is no such process.
+		internal static char? StateOf (int pid)
 		{
 			var stat = $"/proc/{pid}/stat";
-			return File.Exists (stat) && File.ReadAllText (stat).Split (") ") [1] [0] != 'Z';
+			return File.Exists (stat) ? File.ReadAllText (stat).Split (") ") [1] [0] : null;
 		}
+
+		internal static bool IsRunning (int pid) => StateOf (pid) is char state && state != 'Z';
 
 		[Fact]
 		public void KillByPid ()

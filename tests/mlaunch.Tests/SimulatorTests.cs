@@ -46,7 +46,7 @@ namespace Xamarin.Launcher.Tests {
 			using var record = JsonDocument.Parse (File.ReadAllText (pidFile));
 			using var app = Process.GetProcessById (record.RootElement.GetProperty ("processIdentifier").GetInt32 ());
 			try {
-				Assert.Equal ('T', File.ReadAllText ($"/proc/{app.Id}/stat").Split (") ") [1] [0]);
+				Assert.Equal ('T', DeviceTests.StateOf (app.Id));
 			} finally {
 				app.Kill ();
 			}
