@@ -21,16 +21,18 @@ namespace MobileDeviceStandIn {
 		public static readonly Dictionary<int, Inferior> All = new Dictionary<int, Inferior> ();
 
 		readonly DeviceState device;
-		readonly string name;
+		readonly string service, name;
 		readonly Thread [] readers;
 		Action<byte []> output;
-		Action<string> exited;
+		Action<int, int> exited;
 
 		public Process Process { get; }
 
-		public Inferior (DeviceState device, Process process, string executable)
+		// 'service' is the device's service that launched it, which logs its end.
+		public Inferior (DeviceState device, Process process, string executable, string service)
 		{
 			this.device = device;
+			this.service = service;
 			Process = process;
 			name = Path.GetFileName (executable);
 			lock (All)
@@ -58,7 +60,7 @@ namespace MobileDeviceStandIn {
 			return thread;
 		}
 
-		// The stop packet: W and the exit code, or X and the signal.
+		// The follower hears of the exit code, or 0 and the signal that ended the process.
 		void Wait ()
 		{
 			Process.WaitForExit ();
@@ -66,17 +68,16 @@ namespace MobileDeviceStandIn {
 				reader.Join ();
 			var code = Process.ExitCode;
 			var signal = AppRunner.GetSignal (code);
-			var packet = signal != 0 ? $"X{signal:x2}" : $"W{code & 0xFF:x2}";
-			device.Log ("debugserver", signal != 0 ? $"{name}[{Process.Id}] was terminated by signal {signal}" : $"{name}[{Process.Id}] exited with code {code}");
+			device.Log (service, signal != 0 ? $"{name}[{Process.Id}] was terminated by signal {signal}" : $"{name}[{Process.Id}] exited with code {code}");
 			lock (this) {
-				exited?.Invoke (packet);
+				exited?.Invoke (signal != 0 ? 0 : code, signal);
 				Follow (null, null);
 			}
 			lock (All)
 				All.Remove (Process.Id);
 		}
 
-		public void Follow (Action<byte []> output, Action<string> exited)
+		public void Follow (Action<byte []> output, Action<int, int> exited)
 		{
 			lock (this) {
 				this.output = output;
@@ -247,7 +248,7 @@ namespace MobileDeviceStandIn {
 				var bundleId = AppRunner.GetBundleIdentifier (app);
 				device.AddProcess (process, executable, bundleId);
 				device.Log ("debugserver", $"Launched {bundleId} ({Path.GetFileName (executable)}[{process.Id}])");
-				inferior = new Inferior (device, process, executable);
+				inferior = new Inferior (device, process, executable, "debugserver");
 				pid = launched = process.Id;
 			}
 			return "OK";
@@ -265,12 +266,13 @@ namespace MobileDeviceStandIn {
 			return "T11";
 		}
 
-		// Continued, the output and the exit of a launched process come to the client; detached, the process runs on its own.
+		// Continued, the output and the exit of a launched process come to the client (the stop packet: W and the exit code,
+		// or X and the signal); detached, the process runs on its own.
 		void Continue (bool follow)
 		{
 			if (inferior is not null) {
 				if (follow)
-					inferior.Follow (data => Send ("O" + Convert.ToHexStringLower (data)), Send);
+					inferior.Follow (data => Send ("O" + Convert.ToHexStringLower (data)), (code, signal) => Send (signal != 0 ? $"X{signal:x2}" : $"W{code & 0xFF:x2}"));
 				else
 					inferior.Follow (null, null);
 				AppRunner.Resume (inferior.Process);

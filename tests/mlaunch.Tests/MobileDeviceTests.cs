@@ -141,6 +141,59 @@ namespace Xamarin.Launcher.Tests {
 			Assert.Contains ("error ML1900:", mlaunch.Error);
 		}
 
+		// An app with an extension in its PlugIns, at the extension point given; the extension runs 'script'.
+		static string CreateAppWithExtension (Mlaunch mlaunch, string extensionPoint, string script)
+		{
+			var app = mlaunch.CreateApp ();
+			var appex = Directory.CreateDirectory (Path.Combine (app, "PlugIns", "Ext.appex")).FullName;
+			File.WriteAllText (Path.Combine (appex, "Info.plist"), $"<plist version=\"1.0\"><dict><key>CFBundleIdentifier</key><string>com.example.hello.ext</string><key>CFBundleExecutable</key><string>Ext</string><key>NSExtension</key><dict><key>NSExtensionPointIdentifier</key><string>{extensionPoint}</string></dict></dict></plist>");
+			File.WriteAllText (Path.Combine (appex, "Ext"), script);
+			File.SetUnixFileMode (Path.Combine (appex, "Ext"), (UnixFileMode) 0x1ED);
+			return appex;
+		}
+
+		static string DeviceLog (Mlaunch mlaunch) => File.ReadAllText (Path.Combine (mlaunch.State, iPhoneFolder, "syslog"));
+
+		[Fact]
+		public void ObserveExtension ()
+		{
+			using var mlaunch = new Mlaunch ();
+			var appex = CreateAppWithExtension (mlaunch, "com.apple.share-services", "#!/bin/sh\necho \"$* $MLAUNCH_TEST\"\nexit 3\n");
+			string [] observe = ["--launchdevbundleid=none", "--observe-extension=" + appex, "--argument=one", "--setenv=MLAUNCH_TEST=calm", iPhone, "-v"];
+			Assert.Equal (1, mlaunch.Run (observe));
+			Assert.Contains ("error ML0047:", mlaunch.Error);
+			Assert.Equal (0, mlaunch.Run ("--installdev=" + Path.GetDirectoryName (Path.GetDirectoryName (appex)), iPhone));
+			Assert.Equal (0, mlaunch.Run (observe));
+			Assert.Contains ("one calm\n", mlaunch.Output);
+			Assert.Matches ("Process '[0-9]+' exited with exit code 3 ", mlaunch.Output);
+			Assert.DoesNotContain ("ML0015", mlaunch.Error);
+		}
+
+		// SpringBoard runs the widget when the notification center is shown; the home button is pressed once it ends.
+		[Fact]
+		public void TodayView ()
+		{
+			using var mlaunch = new Mlaunch ();
+			var appex = CreateAppWithExtension (mlaunch, "com.apple.widget-extension", "#!/bin/sh\necho widget\n");
+			Assert.Equal (0, mlaunch.Run ("--installdev=" + Path.GetDirectoryName (Path.GetDirectoryName (appex)), iPhone));
+			Assert.Equal (0, mlaunch.Run ("--launchdevbundleid=todayviewforextensions:com.example.hello.ext", "--observe-extension=" + appex, iPhone, "-v"));
+			Assert.Contains ("widget\n", mlaunch.Output);
+			Assert.Contains ("Pressed home button on device: 'Stub iPhone'", mlaunch.Output);
+			Assert.Matches ("Showing the notification center(.|\n)*closing the notification center", DeviceLog (mlaunch));
+		}
+
+		// The assets are served before the app runs, and mlaunch waits for the app.
+		[Fact]
+		public void ProvideAssets ()
+		{
+			using var mlaunch = new Mlaunch ();
+			var app = mlaunch.CreateApp ();
+			Assert.Equal (0, mlaunch.Run ("--installdev=" + app, iPhone, NoDeviceCtl));
+			Assert.Equal (0, mlaunch.Run ("--launchdev=" + app, "--provide-assets=" + app, iPhone, NoDeviceCtl));
+			Assert.Contains ("Application 'com.example.hello' terminated (with exit code '3'", mlaunch.Output);
+			Assert.Contains ("Serving the on-demand resources of " + app, DeviceLog (mlaunch));
+		}
+
 		// A tunnel from a device port (a listener here: the stand-in's device ports are this machine's) to a Mac port;
 		// bytes cross it both ways, then both ends close, which ends it.
 		static int Tunnel (Mlaunch mlaunch, params string [] options)

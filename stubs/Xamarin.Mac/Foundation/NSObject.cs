@@ -115,9 +115,11 @@ namespace Foundation {
 		public RegisterAttribute (string name, bool isWrapper)
 		{
 			Name = name;
+			IsWrapper = isWrapper;
 		}
 
 		public string Name { get; }
+		public bool IsWrapper { get; }
 	}
 
 	[AttributeUsage (AttributeTargets.Method | AttributeTargets.Constructor | AttributeTargets.Property)]

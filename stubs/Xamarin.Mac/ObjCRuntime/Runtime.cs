@@ -115,6 +115,15 @@ namespace ObjCRuntime {
 		[DllImport ("/usr/lib/libobjc.dylib")]
 		static extern IntPtr class_getName (IntPtr cls);
 
+		[DllImport ("/usr/lib/libobjc.dylib")]
+		static extern IntPtr objc_getClass (string name);
+
+		[DllImport ("/usr/lib/libobjc.dylib")]
+		static extern IntPtr objc_allocateClassPair (IntPtr superclass, string name, nint extraBytes);
+
+		[DllImport ("/usr/lib/libobjc.dylib")]
+		static extern void objc_registerClassPair (IntPtr cls);
+
 		internal Class (IntPtr handle)
 		{
 			Handle = handle;
@@ -124,10 +133,35 @@ namespace ObjCRuntime {
 
 		public string Name => Marshal.PtrToStringUTF8 (class_getName (Handle));
 
-		// Without an Objective-C runtime no class is registered, as macOS answers for an absent class.
-		public static IntPtr GetHandle (string name) => IntPtr.Zero;
+		// libobjc (mapped by NSApplication.Init) answers; without it no class is registered, as macOS answers for an absent class.
+		public static IntPtr GetHandle (string name)
+		{
+			try {
+				return objc_getClass (name);
+			} catch (DllNotFoundException) {
+				return IntPtr.Zero;
+			}
+		}
 
-		public static IntPtr GetHandle (Type type) => IntPtr.Zero;
+		// A binding's class is the platform's; a managed class is registered with libobjc when it is first asked for, as
+		// Xamarin.Mac's dynamic registrar does.
+		public static IntPtr GetHandle (Type type)
+		{
+			var attribute = type.GetCustomAttribute<RegisterAttribute> (false);
+			var name = attribute?.Name ?? type.FullName;
+			try {
+				var handle = objc_getClass (name);
+				if (handle != IntPtr.Zero || attribute?.IsWrapper == true)
+					return handle;
+				handle = objc_allocateClassPair (IntPtr.Zero, name, 0);
+				if (handle == IntPtr.Zero)
+					return objc_getClass (name);
+				objc_registerClassPair (handle);
+				return handle;
+			} catch (DllNotFoundException) {
+				return IntPtr.Zero;
+			}
+		}
 	}
 
 	public class Selector : INativeObject {
