@@ -95,12 +95,24 @@ namespace Xamarin.Launcher.Tests {
 			Assert.Equal (0, mlaunch.Run ("--list-crash-reports=" + list, iPhone, NoDeviceCtl));
 			Assert.Equal (new [] { "Hello-1.ips", "Hello-2.ips" }, File.ReadAllLines (list).Order ());
 
+			// a report that could not be saved (the target exists) stays on the device
 			var one = Path.Combine (mlaunch.State, "one.ips");
-			Assert.Equal (0, mlaunch.Run ("--download-crash-report=Hello-2.ips", "--download-crash-report-to=" + one, "--delete-crash-report", iPhone, NoDeviceCtl));
+			File.WriteAllText (one, "old");
+			string [] downloadOne = ["--download-crash-report=Hello-2.ips", "--download-crash-report-to=" + one, "--delete-crash-report", iPhone, NoDeviceCtl];
+			Assert.Equal (0, mlaunch.Run (downloadOne));
+			Assert.Contains ("warning ML1026:", mlaunch.Error);
+			Assert.Equal (2, Directory.GetFiles (crashes).Length);
+			File.Delete (one);
+			Assert.Equal (0, mlaunch.Run (downloadOne));
 			Assert.Equal ("second", File.ReadAllText (one));
 			Assert.Equal (new [] { "Hello-1.ips" }, Directory.GetFiles (crashes).Select (Path.GetFileName));
 			var all = Directory.CreateDirectory (Path.Combine (mlaunch.State, "all")).FullName;
-			Assert.Equal (0, mlaunch.Run ("--download-crash-reports-to=" + all, "--delete-crash-report", iPhone, NoDeviceCtl));
+			File.WriteAllText (Path.Combine (all, "Hello-1.ips"), "old");
+			string [] downloadAll = ["--download-crash-reports-to=" + all, "--delete-crash-report", iPhone, NoDeviceCtl];
+			Assert.Equal (0, mlaunch.Run (downloadAll));
+			Assert.Single (Directory.GetFiles (crashes));
+			File.Delete (Path.Combine (all, "Hello-1.ips"));
+			Assert.Equal (0, mlaunch.Run (downloadAll));
 			Assert.Equal ("first", File.ReadAllText (Path.Combine (all, "Hello-1.ips")));
 			Assert.Empty (Directory.GetFiles (crashes));
 		}

@@ -66,11 +66,14 @@ namespace Xamarin.Installation {
 		{
 			var iphone = await DeviceDiscovery.FindDeviceWithAMDeviceAsync (deviceName);
 			iphone.StartSession ();
-			await action (iphone);
 			try {
-				iphone.StopSession ();
-			} catch {
-				// ignore this
+				await action (iphone);
+			} finally {
+				try {
+					iphone.StopSession ();
+				} catch {
+					// ignore this
+				}
 			}
 		}
 
@@ -124,10 +127,12 @@ namespace Xamarin.Installation {
 			Console.WriteLine ("Initializing file service...");
 			fileservice.Open ();
 
-			Console.WriteLine ("Uploading application");
-			fileservice.UploadDirectory ("PublicStaging", app);
-
-			fileservice.Close ();
+			try {
+				Console.WriteLine ("Uploading application");
+				fileservice.UploadDirectory ("PublicStaging", app);
+			} finally {
+				fileservice.Close ();
+			}
 			Console.WriteLine ("Finalizing file service...");
 		}
 
@@ -510,6 +515,7 @@ namespace Xamarin.Installation {
 							}
 							catch (Exception ex) {
 								ErrorHelper.Show (ErrorHelper.CreateWarning (1026, ex, MLResources.ML1026, deviceName ?? d.Name, file));
+								continue; // not saved: keep it on the device
 							}
 							if (delete) {
 								try {
@@ -553,6 +559,7 @@ namespace Xamarin.Installation {
 						}
 						catch (Exception ex) {
 							ErrorHelper.Show (ErrorHelper.CreateWarning (1026, ex, MLResources.ML1026, deviceName ?? d.Name, file_to_download));
+							return; // not saved: keep it on the device
 						}
 
 						if (delete) {

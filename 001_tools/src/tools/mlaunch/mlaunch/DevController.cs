@@ -653,18 +653,22 @@ namespace Xamarin.Launcher {
 			}
 
 			var printedDevices = new HashSet<string> ();
-			foreach (var deviceList in deviceLists) {
-				await foreach (var device in deviceList) {
-					if (printedDevices.Add (device.UDID))
-						PrintDeviceInfo (format, writer, device);
+			try {
+				foreach (var deviceList in deviceLists) {
+					await foreach (var device in deviceList) {
+						if (printedDevices.Add (device.UDID))
+							PrintDeviceInfo (format, writer, device);
+					}
 				}
-			}
 
-			if (format == OutputFormat.Xml) {
-				writer!.WriteEndElement ();
-				writer.WriteEndDocument ();
-				writer.Flush ();
-				stream!.Dispose ();
+				if (format == OutputFormat.Xml) {
+					writer!.WriteEndElement ();
+					writer.WriteEndDocument ();
+					writer.Flush ();
+				}
+			} finally {
+				// the stream alone: disposing the writer would also close the open elements after an error
+				stream?.Dispose ();
 			}
 		}
 
@@ -966,6 +970,7 @@ namespace Xamarin.Launcher {
 				Driver.Log ($"Failed to load the json output from devicectl ({e.Message}). This is most likely because the app failed to launch. Exit code: {result.ExitCode}. Output:\n{result.Output}");
 				return 1;
 			}
+			using var launchJson = jsonDocument;
 			if (requestedConsole) {
 				var terminatingSignal = jsonDocument.RootElement.GetInt32Property ("result", "terminationResult", "terminatingSignal");
 				var exitCode = jsonDocument.RootElement.GetInt32Property ("result", "terminationResult", "exitCode");
@@ -991,7 +996,6 @@ namespace Xamarin.Launcher {
 					await WaitForExitUsingDeviceCtlAsync (deviceName, bundleIdentifier, processPid, executable);
 				}
 			}
-			jsonDocument.Dispose ();
 			return rv;
 		}
 
