@@ -76,7 +76,8 @@ namespace Xamarin.Launcher.Tests {
 		public void DebugPreparesLldb ()
 		{
 			using var mlaunch = new Mlaunch ();
-			var app = mlaunch.CreateApp ();
+			var appex = CreateAppWithExtension (mlaunch, "com.apple.share-services", "#!/bin/sh\necho extension\n");
+			var app = Path.GetDirectoryName (Path.GetDirectoryName (appex));
 			Assert.Equal (0, mlaunch.Run ("--installdev=" + app, iPhone, NoDeviceCtl));
 			Assert.Equal (0, mlaunch.Run ("--debugdev=" + app, iPhone, NoDeviceCtl));
 			var file = Regex.Match (mlaunch.Output, "You must now execute:\nlldb -s (.+)\n").Groups [1].Value;
@@ -84,6 +85,13 @@ namespace Xamarin.Launcher.Tests {
 			File.Delete (file);
 			Assert.Matches ("script mtouch_connect_url=\"connect://127.0.0.1:[0-9]+\"\n", commands);
 			Assert.Contains ("attach " + Regex.Match (mlaunch.Output, "with pid ([0-9]+)").Groups [1].Value + "\n", commands);
+
+			// an observed extension is left stopped for the debugger, and mlaunch waits for it
+			var observe = Task.Run (() => mlaunch.Run ("--debugdev=" + app, "--observe-extension=" + appex, iPhone));
+			Assert.False (observe.Wait (5000));
+			mlaunch.Kill ();
+			observe.Wait ();
+			Assert.DoesNotContain ("Unhandled exception", mlaunch.Error);
 		}
 
 		[Fact]

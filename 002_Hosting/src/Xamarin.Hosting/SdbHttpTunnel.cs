@@ -66,6 +66,7 @@ namespace Xamarin.Hosting {
 				}
 				catch (Exception ex)
 				{
+					listener.Close ();
 					Services.Log("Failed to create http tunnel listener: {0} using port {1}. Will attempt again with a different port.", ex.Message, port);
 				}
 			} while (!done);
@@ -106,7 +107,7 @@ namespace Xamarin.Hosting {
 					int index = c.IndexOf ('=');
 					if (index <= 0)
 						continue;
-					d.Add (c.Substring (0, index), c.Substring (index + 1));
+					d [c.Substring (0, index)] = c.Substring (index + 1);
 				}
 
 				var path = request.Url.GetComponents (UriComponents.Path, UriFormat.UriEscaped); // no query
@@ -162,6 +163,7 @@ namespace Xamarin.Hosting {
 						connections.Add (download.connection.PID + ":" + download.connection.ID, download.connection);
 						download.connection.WriteLog ("Connected to {0}", IdePort);
 					} catch (Exception ex) {
+						download.connection.Socket.Close ();
 						download.connection.WriteLog ("Could not connect to {0}: {1}", IdePort, ex.Message);
 						download.ctx.Response.StatusCode = 503;
 						download.ctx.Response.StatusDescription = "Failed to connect to IDE";
@@ -190,6 +192,8 @@ namespace Xamarin.Hosting {
 							download.ctx.Response.Close ();
 						} catch (Exception ex) {
 							ErrorHelper.Warning (1803, ex, MLResources.ML1803, ex.Message);
+						} finally {
+							download.connection.Socket.Close ();
 						}
 					});
 					break;
@@ -277,6 +281,7 @@ namespace Xamarin.Hosting {
 						}
 						catch (Exception ex)
 						{
+							response.Abort ();
 							ErrorHelper.Warning (1804, ex, MLResources.ML1804, ex.Message);
 						}
 					});

@@ -855,9 +855,9 @@ namespace Xamarin.Hosting {
 			IntPtr error = IntPtr.Zero;
 			var isXcode11 = XcodeLocator.XcodeVersion.Major >= 11;
 
-			booted = BootDevice (device).HasValue;
+			booted = BootDevice (device) == true;
 			if (isWatchInstall && isXcode11)
-				bootedWatch = BootDevice ((SimDevice) config.WatchDevice).HasValue;
+				bootedWatch = BootDevice ((SimDevice) config.WatchDevice) == true;
 
 			// This only works for watchOS 5 and lower apps.
 			// (Since watchOS 6 watch apps are standalone)

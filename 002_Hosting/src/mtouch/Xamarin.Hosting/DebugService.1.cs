@@ -141,57 +141,61 @@ namespace Xamarin.Hosting {
 		{
 			var tcs = new TaskCompletionSource<bool> ();
 			ThreadPool.QueueUserWorkItem (async (v) => {
-				var isWatchApp = false;
-				var srv = new DebugService (device);
-				int port;
-				var forwardTask = srv.ForwardToLocalPort (out port);
+				try {
+					var isWatchApp = false;
+					var srv = new DebugService (device);
+					int port;
+					var forwardTask = srv.ForwardToLocalPort (out port);
 
-				var applications = device.LookupApplications ();
-				var application = (NSDictionary) applications [isWatchApp ? bundle.WatchOSAppBundle.BundleIdentifier : bundle.BundleIdentifier];
-				var devicePath = application ["Path"];
-				var cmds = new StringBuilder ();
+					var applications = device.LookupApplications ();
+					var application = (NSDictionary) applications [isWatchApp ? bundle.WatchOSAppBundle.BundleIdentifier : bundle.BundleIdentifier];
+					var devicePath = application ["Path"];
+					var cmds = new StringBuilder ();
 
-				cmds.AppendFormat ("script mtouch_device_app=\"{0}\"\n", devicePath);
-				cmds.AppendFormat ("script mtouch_connect_url=\"connect://127.0.0.1:{0}\"\n", port);
-				var deviceSupport = GetDeviceSupportDirectory (device);
-				if (!string.IsNullOrEmpty (deviceSupport)) {
-					cmds.AppendFormat ("platform select -S \"{1}\" remote-{0}\n", isWatchApp ? "watchos" : "ios", deviceSupport);
-				} else {
-					cmds.AppendFormat ("platform select remote-{0}\n", isWatchApp ? "watchos" : "ios");
-				}
-				cmds.AppendFormat ("target create \"{0}\"\n", Path.GetFullPath (isWatchApp ? bundle.WatchOSAppBundle.WatchOSExtensionAppBundle.ExecutablePath : bundle.ExecutablePath));
-				// woot, no clue where this one comes from, but we need it, otherwise the local executable can't be found on the device.
-				cmds.AppendFormat ("script x=lldb.target.modules\n");
-				cmds.AppendFormat ("script lldb.target.modules[0].SetPlatformFileSpec(lldb.SBFileSpec(mtouch_device_app))\n");
-				cmds.AppendFormat ("script error=lldb.SBError()\n");
-				cmds.AppendFormat ("script lldb.target.Launch(lldb.SBLaunchInfo(None),error)\n");
-				cmds.AppendFormat ("script lldb.target.ConnectRemote(lldb.target.GetDebugger().GetListener(),mtouch_connect_url,None,error)\n");
-
-				if (arguments != null && arguments.Length > 0) {
-					cmds.Append ("settings set -- target.run-args");
-					for (var i = 0; i < arguments.Length; i++) {
-						cmds.Append (" ");
-						var arg = arguments [i].Replace ("\\", "\\\\").Replace ("\"", "\\\"");
-						var quote = arg.IndexOf (' ') >= 0;
-						if (quote)
-							cmds.Append ('"');
-						cmds.Append (arg);
-						if (quote)
-							cmds.Append ('"');
+					cmds.AppendFormat ("script mtouch_device_app=\"{0}\"\n", devicePath);
+					cmds.AppendFormat ("script mtouch_connect_url=\"connect://127.0.0.1:{0}\"\n", port);
+					var deviceSupport = GetDeviceSupportDirectory (device);
+					if (!string.IsNullOrEmpty (deviceSupport)) {
+						cmds.AppendFormat ("platform select -S \"{1}\" remote-{0}\n", isWatchApp ? "watchos" : "ios", deviceSupport);
+					} else {
+						cmds.AppendFormat ("platform select remote-{0}\n", isWatchApp ? "watchos" : "ios");
 					}
-					cmds.AppendLine ();
-				}
-				if (environment?.Count > 0) {
-					foreach (var kvp in environment) {
-						cmds.AppendFormat ("settings set target.env-vars {0}={1}\n", kvp.Key, kvp.Value);
-					}
-				}
+					cmds.AppendFormat ("target create \"{0}\"\n", Path.GetFullPath (isWatchApp ? bundle.WatchOSAppBundle.WatchOSExtensionAppBundle.ExecutablePath : bundle.ExecutablePath));
+					// woot, no clue where this one comes from, but we need it, otherwise the local executable can't be found on the device.
+					cmds.AppendFormat ("script x=lldb.target.modules\n");
+					cmds.AppendFormat ("script lldb.target.modules[0].SetPlatformFileSpec(lldb.SBFileSpec(mtouch_device_app))\n");
+					cmds.AppendFormat ("script error=lldb.SBError()\n");
+					cmds.AppendFormat ("script lldb.target.Launch(lldb.SBLaunchInfo(None),error)\n");
+					cmds.AppendFormat ("script lldb.target.ConnectRemote(lldb.target.GetDebugger().GetListener(),mtouch_connect_url,None,error)\n");
 
-				var fn = "/tmp/mtouch-lldb-prep-cmds";
-				File.WriteAllText (fn, cmds.ToString ());
-				Console.WriteLine ("You must now execute:\nlldb -s " + fn);
-				await forwardTask;
-				tcs.SetResult (true);
+					if (arguments != null && arguments.Length > 0) {
+						cmds.Append ("settings set -- target.run-args");
+						for (var i = 0; i < arguments.Length; i++) {
+							cmds.Append (" ");
+							var arg = arguments [i].Replace ("\\", "\\\\").Replace ("\"", "\\\"");
+							var quote = arg.IndexOf (' ') >= 0;
+							if (quote)
+								cmds.Append ('"');
+							cmds.Append (arg);
+							if (quote)
+								cmds.Append ('"');
+						}
+						cmds.AppendLine ();
+					}
+					if (environment?.Count > 0) {
+						foreach (var kvp in environment) {
+							cmds.AppendFormat ("settings set target.env-vars \"{0}\"\n", (kvp.Key + "=" + kvp.Value).Replace ("\\", "\\\\").Replace ("\"", "\\\""));
+						}
+					}
+
+					var fn = "/tmp/mtouch-lldb-prep-cmds";
+					File.WriteAllText (fn, cmds.ToString ());
+					Console.WriteLine ("You must now execute:\nlldb -s " + fn);
+					await forwardTask;
+					tcs.SetResult (true);
+				} catch (Exception e) {
+					tcs.TrySetException (e);
+				}
 			});
 			return tcs.Task;
 		}
@@ -202,45 +206,49 @@ namespace Xamarin.Hosting {
 
 			Console.WriteLine ("Preparing debug server on device.");
 			ThreadPool.QueueUserWorkItem (async (v) => {
-				var isWatchApp = bundle.IsWatchOSApp;
-				var srv = new DebugService (device);
-				int port;
-				var forwardTask = srv.ForwardToLocalPort (out port);
+				try {
+					var isWatchApp = bundle.IsWatchOSApp;
+					var srv = new DebugService (device);
+					int port;
+					var forwardTask = srv.ForwardToLocalPort (out port);
 
-				var applications = device.LookupApplications ();
-				var application = (NSDictionary) applications [bundle.BundleIdentifier];
-				var devicePath = application ["Path"];
-				var cmds = new StringBuilder ();
+					var applications = device.LookupApplications ();
+					var application = (NSDictionary) applications [bundle.BundleIdentifier];
+					var devicePath = application ["Path"];
+					var cmds = new StringBuilder ();
 
-				cmds.AppendFormat ("script mtouch_device_app=\"{0}\"\n", devicePath);
-				cmds.AppendFormat ("script mtouch_connect_url=\"connect://127.0.0.1:{0}\"\n", port);
-				var deviceSupport = GetDeviceSupportDirectory (device);
-				if (!string.IsNullOrEmpty (deviceSupport)) {
-					cmds.AppendFormat ("platform select -S \"{1}\" remote-{0}\n", isWatchApp ? "watchos" : "ios", deviceSupport);
-				} else {
-					cmds.AppendFormat ("platform select remote-{0}\n", isWatchApp ? "watchos" : "ios");
-				}
-				cmds.AppendFormat ("target create \"{0}\"\n", Path.GetFullPath (isWatchApp ? bundle.WatchOSExtensionAppBundle.ExecutablePath : bundle.ExecutablePath));
-				// woot, no clue where this one comes from, but we need it, otherwise the local executable can't be found on the device.
-				cmds.AppendFormat ("script x=lldb.target.modules\n");
-				cmds.AppendFormat ("script lldb.target.modules[0].SetPlatformFileSpec(lldb.SBFileSpec(mtouch_device_app))\n");
-				cmds.AppendFormat ("script error=lldb.SBError()\n");
-				cmds.AppendFormat ("script lldb.target.Launch(lldb.SBLaunchInfo(None),error)\n");
-				cmds.AppendFormat ("script lldb.target.ConnectRemote(lldb.target.GetDebugger().GetListener(),mtouch_connect_url,None,error)\n");
-
-				if (environment?.Count > 0) {
-					foreach (var kvp in environment) {
-						cmds.AppendFormat ("settings set target.env-vars {0}={1}\n", kvp.Key, kvp.Value);
+					cmds.AppendFormat ("script mtouch_device_app=\"{0}\"\n", devicePath);
+					cmds.AppendFormat ("script mtouch_connect_url=\"connect://127.0.0.1:{0}\"\n", port);
+					var deviceSupport = GetDeviceSupportDirectory (device);
+					if (!string.IsNullOrEmpty (deviceSupport)) {
+						cmds.AppendFormat ("platform select -S \"{1}\" remote-{0}\n", isWatchApp ? "watchos" : "ios", deviceSupport);
+					} else {
+						cmds.AppendFormat ("platform select remote-{0}\n", isWatchApp ? "watchos" : "ios");
 					}
+					cmds.AppendFormat ("target create \"{0}\"\n", Path.GetFullPath (isWatchApp ? bundle.WatchOSExtensionAppBundle.ExecutablePath : bundle.ExecutablePath));
+					// woot, no clue where this one comes from, but we need it, otherwise the local executable can't be found on the device.
+					cmds.AppendFormat ("script x=lldb.target.modules\n");
+					cmds.AppendFormat ("script lldb.target.modules[0].SetPlatformFileSpec(lldb.SBFileSpec(mtouch_device_app))\n");
+					cmds.AppendFormat ("script error=lldb.SBError()\n");
+					cmds.AppendFormat ("script lldb.target.Launch(lldb.SBLaunchInfo(None),error)\n");
+					cmds.AppendFormat ("script lldb.target.ConnectRemote(lldb.target.GetDebugger().GetListener(),mtouch_connect_url,None,error)\n");
+
+					if (environment?.Count > 0) {
+						foreach (var kvp in environment) {
+							cmds.AppendFormat ("settings set target.env-vars \"{0}\"\n", (kvp.Key + "=" + kvp.Value).Replace ("\\", "\\\\").Replace ("\"", "\\\""));
+						}
+					}
+
+					cmds.AppendFormat ("attach {0}\n", pid);
+
+					var fn = "/tmp/mtouch-lldb-prep-cmds";
+					File.WriteAllText (fn, cmds.ToString ());
+					Console.WriteLine ("You must now execute:\nlldb -s " + fn);
+					await forwardTask;
+					tcs.SetResult (true);
+				} catch (Exception e) {
+					tcs.TrySetException (e);
 				}
-
-				cmds.AppendFormat ("attach {0}\n", pid);
-
-				var fn = "/tmp/mtouch-lldb-prep-cmds";
-				File.WriteAllText (fn, cmds.ToString ());
-				Console.WriteLine ("You must now execute:\nlldb -s " + fn);
-				await forwardTask;
-				tcs.SetResult (true);
 			});
 			return tcs.Task;
 		}
@@ -291,14 +299,17 @@ namespace Xamarin.Hosting {
 			var forwardFromDevice = new Thread (() => {
 				try {
 					acceptedSocket = socket.Accept ();
+					socket.Close ();
 					acceptedEvent.Set ();
 					byte [] buffer = new byte [4096];
 					int received;
 					while ((received = acceptedSocket.Receive (buffer)) > 0) {
 						int s2 = 0;
 						while (s2 < received) {
-							int s = send (buffer, received);
+							int s = send (buffer [s2..received], received - s2);
 							if (s == -1) {
+								if (Marshal.GetLastWin32Error () != (int) Mono.Unix.Native.Errno.EINTR)
+									return;
 								// We got interrupted. Try again.
 								Console.WriteLine ("Interrupted. Trying to send again.");
 								continue;
@@ -307,6 +318,7 @@ namespace Xamarin.Hosting {
 						}
 					}
 				} finally {
+					acceptedSocket?.Close ();
 					tcs.TrySetResult (true);
 				}
 			});
@@ -325,6 +337,7 @@ namespace Xamarin.Hosting {
 						}
 					}
 				} finally {
+					acceptedSocket.Close ();
 					tcs.TrySetResult (true);
 				}
 			});
@@ -510,8 +523,8 @@ namespace Xamarin.Hosting {
 		string HexEncode (string str)
 		{
 			var rv = new StringBuilder (str.Length * 2);
-			foreach (var c in str) {
-				rv.Append (((int) c).ToString ("x"));
+			foreach (var b in Encoding.UTF8.GetBytes (str)) {
+				rv.Append (b.ToString ("x2"));
 			}
 			return rv.ToString ();
 		}

@@ -6,8 +6,8 @@ namespace Xamarin.Hosting {
 	public static class Kernel {
 		[StructLayout (LayoutKind.Sequential)]
 		struct timespec {
-			int tv_sec;
-			int tv_nsec;
+			nint tv_sec;
+			nint tv_nsec;
 		}
 
 		[DllImport ("/usr/lib/system/libsystem_kernel.dylib", SetLastError = true)]

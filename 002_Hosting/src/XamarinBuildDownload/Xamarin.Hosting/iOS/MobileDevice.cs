@@ -45,7 +45,10 @@ namespace Xamarin.Hosting {
 
 		public static string AMDeviceGetDeviceIdentifier (nint device)
 		{
-			return CFString.FromHandle (AMDeviceCopyDeviceIdentifier (device));
+			var handle = AMDeviceCopyDeviceIdentifier (device);
+			var rv = CFString.FromHandle (handle);
+			CFString.ReleaseNative (handle);
+			return rv;
 		}
 
 		[DllImport (Library)]
@@ -203,7 +206,7 @@ namespace Xamarin.Hosting {
 			rv = AMDServiceConnectionReceiveMessage (service_connection, out var reply, out var format);
 			if (rv != 0)
 				throw new MobileDeviceException (rv, "AMDServiceConnectionReceiveMessage");
-			return Runtime.GetNSObject<NSDictionary> (reply);
+			return Runtime.GetINativeObject<NSDictionary> (reply, true); // the reply is owned
 		}
 
 		// Reads exactly 'length' bytes from a service connection (fewer only at the end of the stream).

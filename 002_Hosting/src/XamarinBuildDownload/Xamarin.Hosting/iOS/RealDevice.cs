@@ -159,10 +159,10 @@ namespace Xamarin.Hosting {
 
 			var tcs = new TaskCompletionSource<bool> ();
 
-			if (Token.IsPasscodeLockedObj.Int32Value == 1) {
+			if (Token.IsPasscodeLockedObj?.Int32Value == 1) {
 				ErrorHelper.Warning (1031, MLResources.ML1031, Name);
 				Services.InvokeRepeatedlyOnMainLoop (TimeSpan.FromSeconds (0.5), () => {
-					if (Token.IsPasscodeLockedObj.Int32Value == 0) {
+					if ((Token.IsPasscodeLockedObj?.Int32Value ?? 0) == 0) {
 						Services.Log ("Device unlocked.");
 						tcs.SetResult (true);
 						return false;
@@ -396,7 +396,7 @@ namespace Xamarin.Hosting {
 					return false;
 				}
 
-				var hosts = WirelessHosts;
+				var hosts = WirelessHosts ?? new string [0];
 				var my_id = Kernel.GetHostUuid ();
 
 				if (Array.IndexOf (hosts, my_id) < 0) {
@@ -701,7 +701,9 @@ namespace Xamarin.Hosting {
 		{
 			var server = new TcpListener (IPAddress.Loopback, (int) config.MacPort);
 			server.Start ();
+			using (usbStream)
 			using (var client = server.AcceptTcpClient ()) {
+				server.Stop ();
 				using (var stream = client.GetStream ()) {
 					Services.Log (1, "Created USB tunnel between the port {0} on the device and the port {1} on the mac.", config.DevicePort, config.MacPort);
 					var f1 = Forward (stream, usbStream);
