@@ -15,7 +15,7 @@ namespace Xamarin.Hosting {
 			if (environment == null)
 				return;
 			foreach (var kvp in environment) {
-				var rv = SendCommand ("QEnvironmentHexEncoded:" + Convert.ToHexString (Encoding.UTF8.GetBytes (kvp.Key + "=" + kvp.Value)).ToLowerInvariant ());
+				var rv = SendCommand ("QEnvironmentHexEncoded:" + HexEncode (kvp.Key + "=" + kvp.Value));
 				if (rv != "OK")
 					throw ErrorHelper.CreateError (1101, MLResources.ML1101, rv);
 			}
