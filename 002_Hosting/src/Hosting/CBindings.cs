@@ -1,5 +1,0 @@
-using ObjCRuntime;
-using CoreFoundation;
-using Foundation;
-namespace Xamarin.Hosting.Bindings {
-}
