@@ -88,7 +88,7 @@ namespace Xamarin.Installation {
 					Console.WriteLine ("This application has been signed with a provisioning profile which does not include any device");
 					return;
 				} else {
-					bool found = true;
+					bool missing = true;
 					NSArray pps = iphone.CopyProvisioningProfiles ();
 					if (pps is null) {
 						Console.WriteLine ("The provisioning profiles could not be copied into the device");
@@ -111,11 +111,11 @@ namespace Xamarin.Installation {
 						var profileHandle = pps.GetItem<NSObject> (i).Handle;
 						string xuuid = CFString.FromHandle (MobileDevice.MISProvisioningProfileGetUUID (profileHandle)); // do not free
 						if (String.Equals (xuuid, uuid, StringComparison.Ordinal)) {
-							found = false;
+							missing = false;
 							break;
 						}
 					}
-					if (found) {
+					if (missing) {
 						Console.WriteLine ("Installing provisioning profile...");
 						iphone.InstallProvisioningProfile (profile);
 					}
@@ -272,8 +272,7 @@ namespace Xamarin.Installation {
 			try {
 				await InstallApplicationWithoutSymbolsAsync (deviceName, app);
 			} catch (MobileDeviceException ex) {
-				var merror = (uint)ex.Code;
-				switch (merror) {
+				switch (ex.Code) {
 				case 0xE8008015:
 					throw ErrorHelper.CreateError (1018, ex, MLResources.ML1018, deviceName);
 				case 0xE8008016:
@@ -380,7 +379,7 @@ namespace Xamarin.Installation {
 		{
 			await ExecuteWithSessionAsync (deviceName, async (d) => {
 				try {
-				    Console.Error.WriteLine(new StreamReader (AppListService.GetApplicationList (d)).ReadToEnd ());
+					Console.Error.WriteLine(new StreamReader (AppListService.GetApplicationList (d)).ReadToEnd ());
 				} catch (Exception ex) {
 					ErrorHelper.Error (1012, ex, MLResources.ML1012, deviceName, ex.Message);
 				}

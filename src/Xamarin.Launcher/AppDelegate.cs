@@ -12,11 +12,11 @@ namespace Xamarin.Launcher {
 		{
 		}
 
-		public override void DidFinishLaunching (NSNotification a)
+		public override void DidFinishLaunching (NSNotification notification)
 		{
 		}
 
-		public override void WillTerminate (NSNotification a)
+		public override void WillTerminate (NSNotification notification)
 		{
 		}
 	}

@@ -25,7 +25,7 @@ namespace Xamarin.Launcher {
 	public static class DevController {
 		public static void Initialize ()
 		{
- 			Services.SetXcodeLocation (Driver.DeveloperDirectory);
+			Services.SetXcodeLocation (Driver.DeveloperDirectory);
 		}
 
 		public static void ShowLog (string log)
@@ -70,15 +70,13 @@ namespace Xamarin.Launcher {
 
 		public async static Task UninstallApplicationAMDeviceAsync (string device_name, string bundle_id)
 		{
-			var bundleId = bundle_id;
 			try {
 				var device = await DeviceDiscovery.FindDeviceWithAMDeviceAsync (device_name);
 				device.ExecuteWithSession (() => {
-					var 
-						proxy = new InstallationProxyService (device);
-					Driver.Log ("Uninstalling application '{0}' from '{1}'", bundleId, device.Name);
-					proxy.UninstallBundleId (bundleId, Installer.InstallProgressCallback);
-					Driver.Log ("Application '{0}' uninstalled from '{1}'", bundleId, device.Name);
+					var proxy = new InstallationProxyService (device);
+					Driver.Log ("Uninstalling application '{0}' from '{1}'", bundle_id, device.Name);
+					proxy.UninstallBundleId (bundle_id, Installer.InstallProgressCallback);
+					Driver.Log ("Application '{0}' uninstalled from '{1}'", bundle_id, device.Name);
 				});
 			} catch (Exception e) {
 				throw ErrorHelper.CreateError (1033, e, MLResources.ML1033, bundle_id, FormatDeviceNameForErrorMessage (device_name), e.Message);
@@ -134,7 +132,7 @@ namespace Xamarin.Launcher {
 		async static Task InstallApplicationBundleDeviceCtlAsync (string device_name, string app_path, InstallTarget targets)
 		{
 			if (string.IsNullOrEmpty (device_name))
-				throw ErrorHelper.CreateError (1044, Xamarin.Localization.Mlaunch.MLResources.ML1044);
+				throw ErrorHelper.CreateError (1044, MLResources.ML1044);
 			var args = new string [] {
 				"device",
 				"install",
@@ -143,7 +141,7 @@ namespace Xamarin.Launcher {
 				device_name,
 				app_path,
 			};
-			await Xamarin.Hosting.DeviceCtl.RunAsync (args);
+			await DeviceCtl.RunAsync (args);
 		}
 
 		static Task InstallApplicationBundleAsync (RealDevice d, string app_path, InstallTarget targets)
@@ -250,13 +248,12 @@ namespace Xamarin.Launcher {
 
 		static async Task<bool> LaunchOnOldDeviceAsync (RealDevice device, string bundleId, List<string> arguments)
 		{
-			var realDevice = (IRealDevice) device;
-			if (!realDevice.IsIOS)
+			if (!device.IsIOS)
 				return false;
-			if (realDevice.GetProductVersion ().Major >= 8)
+			if (device.GetProductVersion ().Major >= 8)
 				return false;
 
-			if (realDevice.GetProductVersion ().Major < 6 && Driver.XcodeVersion.Major >= 7)
+			if (device.GetProductVersion ().Major < 6 && Driver.XcodeVersion.Major >= 7)
 				throw ErrorHelper.CreateError (1027, MLResources.ML1027, device.ProductVersion);
 
 			Driver.Log (2, "Using old-style gdbserver to launch the application since the device '{0}' has an old iOS version ({1}).", device.Name, device.ProductVersion);
@@ -302,8 +299,7 @@ namespace Xamarin.Launcher {
 
 				await device.MountDeveloperDiskImageAsync ();
 
-				var a = await device.FindApplicationAsync (bundle_id);
-				app = a;
+				app = await device.FindApplicationAsync (bundle_id);
 
 				if (wait_for_unlock) {
 					await device.WaitForUnlockedAsync ();
@@ -349,7 +345,7 @@ namespace Xamarin.Launcher {
 				var environment = config.Environment;
 				string? provide_assets_path = config.AssetsPath;
 				var launched = new TaskCompletionSource<bool> ();
-				var bundle = (AppBundle) config.AppBundle;
+				var bundle = config.AppBundle;
 				var device = (RealDevice) config.Device;
 
 				if (await LaunchOnOldDeviceAsync (device, bundle.BundleIdentifier, arguments))
@@ -363,8 +359,7 @@ namespace Xamarin.Launcher {
 					throw ErrorHelper.CreateError (1031, MLResources.ML1031_A, bundle.BundleIdentifier, device.Name);
 				}
 
-				var d = await device.FindApplicationAsync (bundle.BundleIdentifier);
-				var app = d;
+				var app = await device.FindApplicationAsync (bundle.BundleIdentifier);
 
 				app.Launched += (object? sender, ApplicationLaunchedEventArgs ea) => {
 					Driver.Log ("Launched application '{0}' on '{1}' with pid {2}", bundle.BundleIdentifier, device.Name, ea.Pid);
@@ -528,34 +523,30 @@ namespace Xamarin.Launcher {
 
 		static async IAsyncEnumerable<DeviceInfo> GetDevicesAsyncUsingDeviceCtl (bool list_extra_data)
 		{
-			string [] command = new string [] {
-				"list",
-				"devices",
-			};
 			var devices = new List<DeviceInfo> ();
 			await DeviceDiscovery.FindDeviceWithDeviceCtlAsync ((IRealDevice dev) => {
 				var device = (DeviceCtlDevice) dev;
-				var task = new DeviceInfo {
+				var info = new DeviceInfo {
 					Name = device.Name,
 					UDID = device.UDID,
 				};
 				if (list_extra_data) {
-					task.BuildVersion = device.BuildVersion;
-					task.ProductVersion = device.ProductVersion;
-					task.DeviceClass = device.DeviceClass;
-					task.DeviceIdentifier = device.DeviceIdentifier;
-					task.HardwareModel = device.HardwareModel;
-					task.Platform = device.Platform;
-					task.ProductType = device.ProductType;
-					task.SerialNumber = device.SerialNumber;
-					task.UniqueChipID = device.UniqueChipID;
-					task.CPUArchitecture = device.CPUArchitecture;
-					task.InterfaceType = device.InterfaceType;
-					task.IsPaired = device.IsPaired;
-					task.IsUsableForDebugging = device.GetIsUsable ();
+					info.BuildVersion = device.BuildVersion;
+					info.ProductVersion = device.ProductVersion;
+					info.DeviceClass = device.DeviceClass;
+					info.DeviceIdentifier = device.DeviceIdentifier;
+					info.HardwareModel = device.HardwareModel;
+					info.Platform = device.Platform;
+					info.ProductType = device.ProductType;
+					info.SerialNumber = device.SerialNumber;
+					info.UniqueChipID = device.UniqueChipID;
+					info.CPUArchitecture = device.CPUArchitecture;
+					info.InterfaceType = device.InterfaceType;
+					info.IsPaired = device.IsPaired;
+					info.IsUsableForDebugging = device.GetIsUsable ();
 				}
 				lock (devices) {
-					devices.Add (task);
+					devices.Add (info);
 				}
 				return false;
 			});
@@ -564,9 +555,8 @@ namespace Xamarin.Launcher {
 			}
 		}
 
-		async static Task<DeviceInfo> GetDeviceInfoAsync (RealDevice dev, bool list_extra_data)
+		async static Task<DeviceInfo> GetDeviceInfoAsync (RealDevice device, bool list_extra_data)
 		{
-			RealDevice device = dev;
 			bool didStart = false;
 
 			try {
@@ -587,9 +577,8 @@ namespace Xamarin.Launcher {
 			d.IsValid = device.IsValid;
 
 			if (list_extra_data && d.DeviceClass != "Watch") {
-				var task = d;
 				var isUnlocked = await device.IsUnlockedAsync ();
-				task.IsLocked = !isUnlocked;
+				d.IsLocked = !isUnlocked;
 			}
 
 			if (list_extra_data && didStart) {
@@ -812,7 +801,7 @@ namespace Xamarin.Launcher {
 				"--domain-type",
 				"systemCrashLogs",
 			};
-			var result = await Xamarin.Hosting.DeviceCtl.RunAsync (arguments);
+			var result = await DeviceCtl.RunAsync (arguments);
 			using var jsonDocument = result.CreateJsonDocument ();
 			var paths = new List<string> ();
 			var files = jsonDocument.RootElement.FindProperty ("result", "files");
@@ -859,7 +848,7 @@ namespace Xamarin.Launcher {
 			};
 			if (delete)
 				Driver.Log ("Deletion of downloaded crash reports from the device was requested, but this is not supported with devicectl, so any files copied will remain on the device.");
-			await Xamarin.Hosting.DeviceCtl.RunAsync (arguments);
+			await DeviceCtl.RunAsync (arguments);
 		}
 
 		public static async Task DownloadCrashReportsAsync (string device_name, string target_directory, bool delete = false)
@@ -888,18 +877,18 @@ namespace Xamarin.Launcher {
 			};
 			if (delete)
 				Driver.Log ("Deletion of downloaded crash reports from the device was requested, but this is not supported with devicectl, so any files copied will remain on the device.");
-			await Xamarin.Hosting.DeviceCtl.RunAsync (arguments);
+			await DeviceCtl.RunAsync (arguments);
 		}
 
 		public static async Task RebootDeviceAsync (string device_name)
 		{
 			RealDevice? device = null;
 			try {
-				device = await DeviceDiscovery.FindDeviceWithAMDeviceAsync (device_name) as RealDevice;
+				device = await DeviceDiscovery.FindDeviceWithAMDeviceAsync (device_name);
 				device.ExecuteWithSession (() => {
-					var dt = new DiagnosticsRelayService (device);
+					var diagnostics = new DiagnosticsRelayService (device);
 					Driver.Log ("Rebooting '{0}'", device.Name);
-					dt.RebootDevice ();
+					diagnostics.RebootDevice ();
 					Driver.Log ("Rebooted '{0}'", device.Name);
 				});
 			} catch (Exception e) {
@@ -911,11 +900,11 @@ namespace Xamarin.Launcher {
 		{
 			RealDevice? device = null;
 			try {
-				device = await DeviceDiscovery.FindDeviceWithAMDeviceAsync (device_name) as RealDevice;
+				device = await DeviceDiscovery.FindDeviceWithAMDeviceAsync (device_name);
 				device.ExecuteWithSession (() => {
-					var dt = new DiagnosticsRelayService (device!);
+					var diagnostics = new DiagnosticsRelayService (device!);
 					Driver.Log ("Shutting down '{0}'", device!.Name);
-					dt.ShutdownDevice ();
+					diagnostics.ShutdownDevice ();
 					Driver.Log ("Shut down '{0}'", device!.Name);
 				});
 			} catch (Exception e) {
@@ -1035,7 +1024,7 @@ namespace Xamarin.Launcher {
 				"--device",
 				deviceName,
 			};
-			var result = await Xamarin.Hosting.DeviceCtl.RunAsync (args);
+			var result = await DeviceCtl.RunAsync (args);
 			using var jsonDocument = result.CreateJsonDocument ();
 
 			var runningProcesses = jsonDocument.RootElement.FindProperty ("result", "runningProcesses");
@@ -1070,7 +1059,7 @@ namespace Xamarin.Launcher {
 				"--signal",
 				"9",
 			};
-			await Xamarin.Hosting.DeviceCtl.RunAsync (args);
+			await DeviceCtl.RunAsync (args);
 		}
 
 		public static async Task<bool> IsApplicationInstalledUsingDeviceCtlAsync (string deviceName, string bundleIdentifier)
@@ -1087,7 +1076,7 @@ namespace Xamarin.Launcher {
 				"--bundle-id",
 				bundleIdentifier,
 			};
-			var result = await Xamarin.Hosting.DeviceCtl.RunAsync (args);
+			var result = await DeviceCtl.RunAsync (args);
 			using var jsonDocument = result.CreateJsonDocument ();
 			var apps = jsonDocument.RootElement.FindProperty ("result", "apps");
 			return apps?.EnumerateArray ().Any () ?? false;
@@ -1104,7 +1093,7 @@ namespace Xamarin.Launcher {
 			};
 			var first = true;
 			while (true) {
-				var result = await Xamarin.Hosting.DeviceCtl.RunAsync (args);
+				var result = await DeviceCtl.RunAsync (args);
 				using var jsonDocument = result.CreateJsonDocument ();
 				var locked = jsonDocument.RootElement.GetBooleanProperty ("result", "passcodeRequired");
 				if (locked.GetValueOrDefault ()) {
@@ -1136,7 +1125,7 @@ namespace Xamarin.Launcher {
 			LineReader.Start (_ => { KillProcessUsingDeviceCtlAsync (deviceName, pid).Wait (); return false; });
 			try {
 				while (true) {
-					var result = await Xamarin.Hosting.DeviceCtl.RunAsync (args);
+					var result = await DeviceCtl.RunAsync (args);
 					using var jsonDocument = result.CreateJsonDocument ();
 					var runningProcesses = jsonDocument.RootElement.GetProperty ("result").FindProperty ("runningProcesses");
 					if (runningProcesses is null) {
@@ -1151,8 +1140,7 @@ namespace Xamarin.Launcher {
 						Driver.Log (1, $"Found more than one process for bundle identifier '{bundleIdentifier}'?");
 					}
 					var first = runningProcesses.Value.EnumerateArray ().First ();
-					var tmp = first.GetInt32Property ("processIdentifier");
-					if (tmp != pid) {
+					if (first.GetInt32Property ("processIdentifier") != pid) {
 						Driver.Log (1, $"The app '{bundleIdentifier}' was relaunched.");
 						break;
 					}

@@ -23,7 +23,7 @@ using Xamarin.Utils;
 
 namespace Xamarin.Launcher {
 	static partial class Driver {
-		static Action action = new Action ();
+		static Action action = Action.None;
 		static Version sdk_version;
 		static string listsim;
 		static string output_file;
@@ -559,18 +559,18 @@ namespace Xamarin.Launcher {
 				Log (1, "Failed to start session on " + device.Name + ": " + e.Message);
 			}
 
-			DeviceLaunchConfig config2 = null;
+			DeviceLaunchConfig launch_config = null;
 			DeviceLaunchConfig launch_observer = null;
 			if (!string.IsNullOrEmpty (observe_path)) {
 				var config = GetDeviceLaunchConfig ();
 				config.AppBundle = new PlistBasedAppBundle (Path.GetFullPath (observe_path));
-				config.Device = (IRealDevice) device;
+				config.Device = device;
 				await Services.ObserveExtensionAsync (config);
 				exitedTask = config.ExitedTask;
 				if (!wait_for_exit.HasValue)
 					wait_for_exit = true;
 				launch_observer = config;
-				config2 = new DeviceLaunchConfig ();
+				launch_config = new DeviceLaunchConfig ();
 			} else {
 				var config = GetDeviceLaunchConfig ();
 
@@ -578,19 +578,19 @@ namespace Xamarin.Launcher {
 				if (!wait_for_exit.HasValue && !string.IsNullOrEmpty (provide_assets_path))
 					wait_for_exit = true;
 
-				config2 = config;
+				launch_config = config;
 			}
 
-			config2.Device = (IRealDevice) device;
+			launch_config.Device = device;
 
 			if (action == Action.LaunchDeviceBundleId) {
 				if (launch_today_view_for_extensions) {
 					await Services.LaunchTodayViewForExtensionsAsync (launch_observer, device, app_path);
 				} else if (app_path != "none") {
-					await DevController.LaunchDeviceBundleIdAsync (app_path, config2);
+					await DevController.LaunchDeviceBundleIdAsync (app_path, launch_config);
 				}
 			} else {
-				await DevController.LaunchDeviceBundleAsync (app_path, config2);
+				await DevController.LaunchDeviceBundleAsync (app_path, launch_config);
 			}
 
 			if (exitedTask != null && wait_for_exit.GetValueOrDefault ())
@@ -677,9 +677,8 @@ namespace Xamarin.Launcher {
 
 		static Task<ISimulatedDevice> GetSimulatorDeviceAsync ()
 		{
-			var sdkVersion = sdk_version;
 			var spec = new SimulatorSpec (device_type) {
-				SDKVersion = sdkVersion == null || sdkVersion.Major == 0 ? null : sdkVersion.ToString (),
+				SDKVersion = sdk_version == null || sdk_version.Major == 0 ? null : sdk_version.ToString (),
 			};
 			return SimController.FindDeviceAsync (spec);
 		}
@@ -764,9 +763,8 @@ namespace Xamarin.Launcher {
 				} else if (bundleid != "none") {
 					var config = new SimulatorLaunchConfig ();
 					config.Device = device;
-					var bundleId = bundleid;
 					var deviceType = await device.GetDeviceTypeAsync ();
-					config.AppBundle = new IdBasedAppBundle (bundleId, deviceType.ProductFamilyId);
+					config.AppBundle = new IdBasedAppBundle (bundleid, deviceType.ProductFamilyId);
 					config.DontInstall = true;
 					CompleteLaunchConfig (config);
 
@@ -792,10 +790,9 @@ namespace Xamarin.Launcher {
 
 		public static void InvokeOnRunLoop (System.Action action)
 		{
-			var block = action;
 			NSTimer timer = null;
 			timer = NSTimer.CreateTimer (0, (v) => {
-				block ();
+				action ();
 				timer.Dispose ();
 			});
 			NSRunLoop.Main.AddTimer (timer, NSRunLoopMode.Common);
