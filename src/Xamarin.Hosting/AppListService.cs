@@ -54,7 +54,7 @@ namespace Xamarin.Hosting {
 			var service = device.SecureStartService ("com.apple.os_trace_relay");
 			using (var request = new NSMutableDictionary ()) {
 				request.Add ((NSString) "Request", (NSString) "PidList");
-				var rv = MobileDevice.AMDServiceConnectionSendMessage (service, request.Handle, MobileDevice.kCFPropertyListXMLFormat);
+				var rv = MobileDevice.AMDServiceConnectionSendMessage (service, request.Handle, MobileDevice.kCFPropertyListXMLFormat_v1_0);
 				if (rv != 0)
 					throw new MobileDeviceException (rv, "AMDServiceConnectionSendMessage");
 			}

@@ -67,8 +67,8 @@ namespace Xamarin.Hosting {
 			if (Directory.Exists (r))
 				return r;
 
-			var p2 = new Version (device.ProductVersion.Major, device.ProductVersion.Minor);
-			r = Path.Combine (deviceSupport, $"{p2} ({device.BuildVersion})");
+			var majorMinor = new Version (device.ProductVersion.Major, device.ProductVersion.Minor);
+			r = Path.Combine (deviceSupport, $"{majorMinor} ({device.BuildVersion})");
 			if (Directory.Exists (r))
 				return r;
 
@@ -78,13 +78,12 @@ namespace Xamarin.Hosting {
 				return r;
 
 			// Try a major.minor match in existing dirs
-			p2 = new Version (device.ProductVersion.Major, device.ProductVersion.Minor);
-			r = Path.Combine (deviceSupport, $"{p2}");
+			r = Path.Combine (deviceSupport, $"{majorMinor}");
 			if (Directory.Exists (r))
 				return r;
 
 			// If we still don't have a match, search using a wildcard for any match that has the same major.minor, and pick the last one
-			var match = Directory.GetDirectories (deviceSupport, $"{p2}*", SearchOption.TopDirectoryOnly);
+			var match = Directory.GetDirectories (deviceSupport, $"{majorMinor}*", SearchOption.TopDirectoryOnly);
 			Array.Sort (match);
 			if (match.Length > 0) {
 				r = match [match.Length - 1];
@@ -304,9 +303,9 @@ namespace Xamarin.Hosting {
 					byte [] buffer = new byte [4096];
 					int received;
 					while ((received = acceptedSocket.Receive (buffer)) > 0) {
-						int s2 = 0;
-						while (s2 < received) {
-							int s = send (buffer [s2..received], received - s2);
+						int sent = 0;
+						while (sent < received) {
+							int s = send (buffer [sent..received], received - sent);
 							if (s == -1) {
 								if (Marshal.GetLastWin32Error () != (int) Mono.Unix.Native.Errno.EINTR)
 									return;
@@ -314,7 +313,7 @@ namespace Xamarin.Hosting {
 								Console.WriteLine ("Interrupted. Trying to send again.");
 								continue;
 							}
-							s2 += s;
+							sent += s;
 						}
 					}
 				} finally {
@@ -380,7 +379,7 @@ namespace Xamarin.Hosting {
 			var rv = SendCommand ("vAttach;" + pid.ToString ("x"), true);
 			if (string.IsNullOrEmpty (rv) || rv.StartsWith ("E"))
 				throw ErrorHelper.CreateError (1102, "Could not attach to the app (to kill it): {0}", rv);
-			rv = SendCommand ("k", false);
+			SendCommand ("k", false);
 		}
 
 		public void Attach (int pid)
@@ -503,7 +502,7 @@ namespace Xamarin.Hosting {
 		{
 			int checksum = 0;
 			for (int i = 0; i < command.Length; i++)
-				checksum += (int) command [i];
+				checksum += command [i];
 			checksum &= 0xFF;
 
 			var n = "$" + command + "#" + (checksum.ToString ("x2"));
@@ -536,7 +535,7 @@ namespace Xamarin.Hosting {
 
 		int send (string buffer, int len)
 		{
-			return send (UTF8Encoding.UTF8.GetBytes (buffer, 0, len));
+			return send (Encoding.UTF8.GetBytes (buffer, 0, len));
 		}
 
 		int send (byte [] buffer)
@@ -547,9 +546,9 @@ namespace Xamarin.Hosting {
 		int send (byte [] buffer, int len)
 		{
 			if (use_socket) {
-				return (int) write (socket, buffer, (nint) len);
+				return (int) write (socket, buffer, len);
 			} else {
-				return (int) MobileDevice.AMDServiceConnectionSend (service, buffer, (nint) len);
+				return (int) MobileDevice.AMDServiceConnectionSend (service, buffer, len);
 			}
 		}
 
@@ -561,9 +560,9 @@ namespace Xamarin.Hosting {
 		int recv (byte [] buffer, int len)
 		{
 			if (use_socket) {
-				return (int) read (socket, buffer, (nint) len);
+				return (int) read (socket, buffer, len);
 			} else {
-				return (int) MobileDevice.AMDServiceConnectionReceive (service, buffer, (nint) len);
+				return (int) MobileDevice.AMDServiceConnectionReceive (service, buffer, len);
 			}
 		}
 	}

@@ -47,7 +47,7 @@ namespace Xamarin.Hosting {
 					n = recv (Handle, p + offset, new IntPtr (count), 0);
 				}
 				if (n == -1){
-                                        Errno errno = Stdlib.GetLastError ();
+					Errno errno = Stdlib.GetLastError ();
 
 					// Retry on EINTR
 					if (errno == Errno.EINTR)
@@ -70,9 +70,9 @@ namespace Xamarin.Hosting {
 					n = send (Handle, p + offset, new IntPtr (count), 0);
 				}
 				if (n == -1){
-                                        Errno errno = Stdlib.GetLastError ();
+					Errno errno = Stdlib.GetLastError ();
 						
-                                        // Retry on EINTR
+					// Retry on EINTR
 					if (errno == Errno.EINTR)
 						continue;
 					

@@ -10,15 +10,15 @@ namespace Xamarin.Hosting {
 		{
 			RealDevice device = null;
 			Exception error = null;
-			var found = new ManualResetEvent (false);
+			var lookupDone = new ManualResetEvent (false);
 			DeviceDiscovery.FindDeviceWithAMDeviceAsync (deviceName).ContinueWith (t => {
 				if (t.IsFaulted)
 					error = t.Exception.InnerException;
 				else
 					device = t.Result;
-				found.Set ();
+				lookupDone.Set ();
 			});
-			Services.RunMainLoopUntil (found);
+			Services.RunMainLoopUntil (lookupDone);
 			if (error != null)
 				ExceptionDispatchInfo.Throw (error);
 

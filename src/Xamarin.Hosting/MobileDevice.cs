@@ -9,7 +9,7 @@ namespace Xamarin.Hosting {
 	public static class MobileDevice {
 		const string Library = "/System/Library/PrivateFrameworks/MobileDevice.framework/MobileDevice";
 
-		public const int kCFPropertyListXMLFormat = 100;
+		public const int kCFPropertyListXMLFormat_v1_0 = 100;
 
 		static double? version_number;
 
@@ -200,7 +200,7 @@ namespace Xamarin.Hosting {
 		// Sends a plist message on a service connection and returns the reply.
 		public static NSDictionary SendMessage (nint service_connection, NSDictionary message)
 		{
-			var rv = AMDServiceConnectionSendMessage (service_connection, message.Handle, kCFPropertyListXMLFormat);
+			var rv = AMDServiceConnectionSendMessage (service_connection, message.Handle, kCFPropertyListXMLFormat_v1_0);
 			if (rv != 0)
 				throw new MobileDeviceException (rv, "AMDServiceConnectionSendMessage");
 			rv = AMDServiceConnectionReceiveMessage (service_connection, out var reply, out var format);

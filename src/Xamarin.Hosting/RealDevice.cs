@@ -22,7 +22,8 @@ namespace Xamarin.Hosting {
 		public nint AMDevice { get; private set; }
 		uint? connection_id;
 
-		delegate nint DTDKRemoteDeviceTokenCreateWithDeviceIdentifier_func (nint identifier); static DTDKRemoteDeviceTokenCreateWithDeviceIdentifier_func DTDKRemoteDeviceTokenCreateWithDeviceIdentifier_del;
+		delegate nint DTDKRemoteDeviceTokenCreateWithDeviceIdentifier_func (nint identifier);
+		static DTDKRemoteDeviceTokenCreateWithDeviceIdentifier_func DTDKRemoteDeviceTokenCreateWithDeviceIdentifier_del;
 
 		string device_identifier;
 		bool? is_paired;
@@ -116,7 +117,7 @@ namespace Xamarin.Hosting {
 				deviceTokenPointer = DTDKRemoteDeviceToken.TokenWithDeviceIdentifier (Connection.Identifier);
 			}
 			Token = new DTDKRemoteDeviceToken (deviceTokenPointer);
-            
+
 			Services.Log ("Connecting to '{0}', token is 0x{1}", Name, deviceTokenPointer.ToString ("x"));
 			Token.AddConnection (Connection);
 			Services.Log ("Connected to '{0}'", Name);
@@ -130,10 +131,10 @@ namespace Xamarin.Hosting {
 		public async Task<DeviceApplication> FindApplicationAsync (string bundleId)
 		{
 			await ConnectTokenAsync ();
-            
+
 			var tcs = new TaskCompletionSource<DeviceApplication> ();
-			Token.FetchApplications ((numberA, applicationSet, numberB) => {
-				if ((applicationSet != null)) {
+			Token.FetchApplications ((_, applicationSet, _) => {
+				if (applicationSet != null) {
 					foreach (DTDKApplication app in applicationSet) {
 						if (app.BundleIdentifier == bundleId) {
 							tcs.SetResult (new DeviceApplication (this, app));
@@ -244,8 +245,7 @@ namespace Xamarin.Hosting {
 				var ptr = CompanionIdentifierInternal;
 				if (ptr == IntPtr.Zero)
 					return null; // This device doesn't have a companion.
-				var rv = new RealDevice (ptr);
-				return rv.DeviceIdentifier;
+				return new RealDevice (ptr).DeviceIdentifier;
 			}
 		}
 
@@ -390,8 +390,7 @@ namespace Xamarin.Hosting {
 				if (InterfaceType == InterfaceType.Usb)
 					return false;
 
-				var enableWifiDebugging = EnableWifiDebugging;
-				if (enableWifiDebugging != true) {
+				if (EnableWifiDebugging != true) {
 					Services.Log (1, $"Wifi debugging is disabled for the device '{Name}'. Please enable wireless debugging in Xcode in order to use this device wirelessly.");
 					return false;
 				}
@@ -522,7 +521,7 @@ namespace Xamarin.Hosting {
 				using (var options = new NSMutableDictionary ()) {
 					using (var CloseOnInvalidate = (NSString) "CloseOnInvalidate") {
 						using (var InvalidateOnDetach = (NSString) "InvalidateOnDetach") {
-							var trueHandle = Dlfcn.GetIntPtr (new IntPtr (-2), "kCFBooleanTrue");
+							var trueHandle = Dlfcn.GetIntPtr ((IntPtr) (int) Dlfcn.RTLD.Default, "kCFBooleanTrue");
 							options.LowlevelSetObject (trueHandle, CloseOnInvalidate.Handle);
 							options.LowlevelSetObject (trueHandle, InvalidateOnDetach.Handle);
 							var rv = MobileDevice.AMDeviceSecureStartService (AMDevice, cfservice.Handle, options.Handle, out socket, IntPtr.Zero);
@@ -566,7 +565,7 @@ namespace Xamarin.Hosting {
 				if (err != IntPtr.Zero) {
 					NSError nserr = (NSError) Runtime.GetNSObject (err);
 
-					switch ((uint) (long) nserr.Code) {
+					switch ((uint) nserr.Code) {
 					case 0xE8000033:
 					case 0xE8000076:
 						rv = true; // We don't really care about these error, because they'll occur if developer disk image is already mounted.
@@ -638,7 +637,7 @@ namespace Xamarin.Hosting {
 					// just keep trying to connect until it succeeds (it might take a while before the app has started)
 					var sw = new Stopwatch ();
 					// Retry every 100ms for the first 20 seconds, and then every 250ms for (at most) 120 seconds.
-					var logTimeout = 100;
+					var retryDelay = 100;
 					var deviceId = ConnectionId;
 					var devicePort = (UInt16) System.Net.IPAddress.HostToNetworkOrder ((Int16) config.DevicePort);
 
@@ -653,15 +652,14 @@ namespace Xamarin.Hosting {
 							// We're only waiting for a very short time to begin with (100ms) to avoid leaving
 							// a long pause. The odds are that if the app is running on the device, we'll be able to
 							// connect immediately or almost immediately.
-							if (logTimeout == 100 && sw.ElapsedMilliseconds > 20000) {
+							if (retryDelay == 100 && sw.ElapsedMilliseconds > 20000) {
 								// retry less frequently after the first 20 seconds.
-								logTimeout = 250;
-							} else if (logTimeout == 250 && sw.ElapsedMilliseconds > 120000) {
+								retryDelay = 250;
+							} else if (retryDelay == 250 && sw.ElapsedMilliseconds > 120000) {
 								// After 2 minutes, we'll just assume the app won't launch
-								throw new IOException (string.Format ("USB connect timeout ({0}), likely because the app failed to launch. Please review device logs and/or crash reports for more information.", ((Mono.Unix.Native.Errno) (int) reason).ToString ()));
+								throw new IOException (string.Format ("USB connect timeout ({0}), likely because the app failed to launch. Please review device logs and/or crash reports for more information.", ((Mono.Unix.Native.Errno) reason).ToString ()));
 							}
-							Thread.Sleep (logTimeout);
-							socket = -1;
+							Thread.Sleep (retryDelay);
 						} else {
 							Tunnel (new IPhoneUsbStream (socket), config);
 							return;
@@ -699,7 +697,7 @@ namespace Xamarin.Hosting {
 
 		void Tunnel (IPhoneUsbStream usbStream, TcpTunnelSpec config)
 		{
-			var server = new TcpListener (IPAddress.Loopback, (int) config.MacPort);
+			var server = new TcpListener (IPAddress.Loopback, config.MacPort);
 			server.Start ();
 			using (usbStream)
 			using (var client = server.AcceptTcpClient ()) {
