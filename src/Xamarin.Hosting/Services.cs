@@ -274,27 +274,27 @@ namespace Xamarin.Hosting {
 			LoadFramework (Path.Combine (XcodeLocator.XcodeLocation, "Contents", "Frameworks", "IBFoundation.framework", "IBFoundation"), false);
 			if (XcodeLocator.XcodeVersion.Major >= 13)
 				LoadFramework (Path.Combine (XcodeLocator.XcodeLocation, "Contents", "Frameworks", "AssetCatalogFoundation.framework", "AssetCatalogFoundation"), false);
-            LoadFramework (Path.Combine (XcodeLocator.XcodeLocation, "Contents", "Frameworks", "IBAutolayoutFoundation.framework", "IBAutolayoutFoundation"));
+			LoadFramework (Path.Combine (XcodeLocator.XcodeLocation, "Contents", "Frameworks", "IBAutolayoutFoundation.framework", "IBAutolayoutFoundation"));
 			if (XcodeLocator.XcodeVersion.Major >= 9) {
 				LoadFramework (Path.Combine (XcodeLocator.XcodeLocation, "Contents", "SharedFrameworks", "DebugHierarchyFoundation.framework", "DebugHierarchyFoundation"));
 				LoadFramework (Path.Combine (XcodeLocator.XcodeLocation, "Contents", "SharedFrameworks", "DebugHierarchyKit.framework", "DebugHierarchyKit"));
 			}
 
 			var pm = DVTPlugInManager.DefaultPluginManager;
-			var arr = pm.MutableSearchPaths;
-			arr.Add ((NSString) Path.Combine (XcodeLocator.XcodeLocation, "Contents", "PlugIns"));
+			var searchPaths = pm.MutableSearchPaths;
+			searchPaths.Add ((NSString) Path.Combine (XcodeLocator.XcodeLocation, "Contents", "PlugIns"));
 
 			// Add all the plugin paths from all the platforms.
 			var sp = DVTDeveloperPaths.DefaultPaths.CorePlugInSearchPathForPlatform (null);
-			var dic = sp.SearchDirectoryFilePaths;
-			foreach (var k in dic) {
-				arr.Add ((NSString) k.PathString);
+			var filePaths = sp.SearchDirectoryFilePaths;
+			foreach (var k in filePaths) {
+				searchPaths.Add ((NSString) k.PathString);
 			}
 			foreach (var dvtplatform in DVTPlatform.AllPlatforms) {
 				var sp2 = DVTDeveloperPaths.DefaultPaths.CorePlugInSearchPathForPlatform (dvtplatform);
-				var dic2 = sp2.SearchDirectoryFilePaths;
-				foreach (var k in dic2) {
-					arr.Add ((NSString) k.PathString);
+				var platformFilePaths = sp2.SearchDirectoryFilePaths;
+				foreach (var k in platformFilePaths) {
+					searchPaths.Add ((NSString) k.PathString);
 				}
 			}
 
@@ -722,11 +722,11 @@ namespace Xamarin.Hosting {
 				var apps = device.GetInstalledApps (out nserr);
 				if (nserr is null) {
 					var b = app_bundle.BundleIdentifier;
-					NSObject containerBundle;
-					if (apps.TryGetValue ((NSString) b, out containerBundle)) {
-						var p = ((NSDictionary) containerBundle) ["Path"];
-						var e = Path.Combine (p.ToString (), Path.GetFileName (app_bundle.ExecutablePath));
-						FixWeakSystemLibraryReferences (device, e);
+					NSObject appInfo;
+					if (apps.TryGetValue ((NSString) b, out appInfo)) {
+						var p = ((NSDictionary) appInfo) ["Path"];
+						var executable = Path.Combine (p.ToString (), Path.GetFileName (app_bundle.ExecutablePath));
+						FixWeakSystemLibraryReferences (device, executable);
 					} else {
 						Log ("Failed to find the recently installed app {0} in the list of installed apps.", b);
 					}
@@ -738,7 +738,6 @@ namespace Xamarin.Hosting {
 
 		static async Task<int> LaunchApplicationInSimulatorInternalAsync (SimulatorLaunchConfig config)
 		{
-			IntPtr err = IntPtr.Zero;
 			var launchOptions = new NSMutableDictionary ();
 			var device = (SimDevice) config.Device;
 			var stdoutPath = config.StdoutPath;
@@ -782,10 +781,10 @@ namespace Xamarin.Hosting {
 
 			Log ("Launching {0} async on '{1}' with: {2}", bundleIdentifier, device.DescriptiveName, launchOptions);
 			var tcs = new TaskCompletionSource<int> ();
-			device.LaunchApplicationAsync (bundleIdentifier, launchOptions, null, (error, d) => {
+			device.LaunchApplicationAsync (bundleIdentifier, launchOptions, null, (error, launchedPid) => {
 				if (error == null) {
-					config.OnLaunched (bundleIdentifier, d);
-					tcs.SetResult (d);
+					config.OnLaunched (bundleIdentifier, launchedPid);
+					tcs.SetResult (launchedPid);
 				} else {
 					tcs.SetException (ErrorHelper.CreateError (42, "Could not launch the app '{0}' on the device '{1}': {2}", bundleIdentifier, device.DescriptiveName, error));
 				}
@@ -852,7 +851,6 @@ namespace Xamarin.Hosting {
 			var bootedWatch = false;
 			var device = (SimDevice) config.Device;
 			var isWatchInstall = config.WatchDevice != null;
-			IntPtr error = IntPtr.Zero;
 			var isXcode11 = XcodeLocator.XcodeVersion.Major >= 11;
 
 			booted = BootDevice (device) == true;
@@ -1054,7 +1052,7 @@ namespace Xamarin.Hosting {
 			Log ("Mapped shared memory: 0x{0} for key {1} and id {2}", ptr.ToString ("x"), key, id);
 			var longptr = (long*) (void*) ptr;
 			for (var i = 0; i < (size / 8); i++)
-				*longptr++ = 0x00000000;
+				*longptr++ = 0;
 			Marshal.Copy (bytes, 0, ptr, Math.Min (bytes.Length, size - 1));
 			shmdt (ptr);
 		}
@@ -1282,8 +1280,8 @@ namespace Xamarin.Hosting {
 		{
 			try {
 				// If the app is signed, we can't modify it
-				string _CodeSignature = Path.Combine (Path.GetDirectoryName (executable_path), "_CodeSignature");
-				if (Directory.Exists (_CodeSignature)) {
+				string codeSignature = Path.Combine (Path.GetDirectoryName (executable_path), "_CodeSignature");
+				if (Directory.Exists (codeSignature)) {
 					Log ("Can't process potentially bad load commands, because the app is signed.");
 					return;
 				}
@@ -1318,7 +1316,7 @@ namespace Xamarin.Hosting {
 						}
 						if (!File.Exists (command.name)) { // the load command's target library doesn't exist on the simulator nor the mac, so we can't do anything about it.
 							weak_load_commands.Add ($"Weak load command {command.name} does not exist in the simulator, but not on the mac either.");
-							continue;	
+							continue;
 						}
 						// The load command path exists on the mac, so modify the executable to not have this weak load command
 						weak_load_commands.Add ($"Potentially troublesome weak load command: {command.name} the framework doesn't exist in the simulator system (at {target_path}), but it exists on the mac.");
@@ -1328,7 +1326,7 @@ namespace Xamarin.Hosting {
 				if (install_name_tool_changes.Count > 0) {
 					Log ($"Renaming weak load commands that might cause problems from the executable {executable_path}:");
 					foreach (var wlc in weak_load_commands)
-						Log (wlc);					
+						Log (wlc);
 					var rv = Driver.RunCommand ("xcrun", $"install_name_tool {string.Join (" ", install_name_tool_changes)} {QuoteArgument (executable_path)}", new string [] { "DEVELOPER_DIR", Path.Combine (XcodeLocator.XcodeLocation, "Contents", "Developer") }, null, false, Verbosity);
 					if (rv != 0) {
 						ErrorHelper.Warning (51, $"Failed to rename potentially troublesome weak library references from the executable {executable_path}: install_name_tool failed.");
@@ -1389,28 +1387,28 @@ namespace Xamarin.Hosting {
 				}
 
 				// Define the protocol for the xpc control channel
-				var decl_proto_xct = objc_allocateProtocol ("XamarinXPCProtocol");
-				protocol_addProtocol (decl_proto_xct, inherit_protocol);
-				protocol_addMethodDescription (decl_proto_xct, Selector.GetHandle ("xpcServiceObserved:withProcessIdentifier:requestedByProcess:options:"), "v@:@ii@", true, true);
-				protocol_addMethodDescription (decl_proto_xct, Selector.GetHandle ("outputReceived:fromProcess:atTime:"), "v@:@iQ", true, true);
-				protocol_addMethodDescription (decl_proto_xct, Selector.GetHandle ("processWithPID:terminatedWithExitCode:orCrashingSignal:"), "v40@0:8@16@24@32", true, true);
-				objc_registerProtocol (decl_proto_xct);
-				class_addProtocol (this_type, decl_proto_xct);
+				var protocol = objc_allocateProtocol ("XamarinXPCProtocol");
+				protocol_addProtocol (protocol, inherit_protocol);
+				protocol_addMethodDescription (protocol, Selector.GetHandle ("xpcServiceObserved:withProcessIdentifier:requestedByProcess:options:"), "v@:@ii@", true, true);
+				protocol_addMethodDescription (protocol, Selector.GetHandle ("outputReceived:fromProcess:atTime:"), "v@:@iQ", true, true);
+				protocol_addMethodDescription (protocol, Selector.GetHandle ("processWithPID:terminatedWithExitCode:orCrashingSignal:"), "v40@0:8@16@24@32", true, true);
+				objc_registerProtocol (protocol);
+				class_addProtocol (this_type, protocol);
 
 				// Define the protocol for the process control channel
-				decl_proto_xct = objc_allocateProtocol ("XamarinProcessControlProtocol");
-				protocol_addProtocol (decl_proto_xct, inherit_protocol);
-				protocol_addMethodDescription (decl_proto_xct, Selector.GetHandle ("pidDiedCallback:"), "v@:@", true, true);
-				protocol_addMethodDescription (decl_proto_xct, Selector.GetHandle ("processWithPID:terminatedWithExitCode:orCrashingSignal:"), "v40@0:8@16@24@32", true, true);
-				objc_registerProtocol (decl_proto_xct);
-				class_addProtocol (this_type, decl_proto_xct);
+				protocol = objc_allocateProtocol ("XamarinProcessControlProtocol");
+				protocol_addProtocol (protocol, inherit_protocol);
+				protocol_addMethodDescription (protocol, Selector.GetHandle ("pidDiedCallback:"), "v@:@", true, true);
+				protocol_addMethodDescription (protocol, Selector.GetHandle ("processWithPID:terminatedWithExitCode:orCrashingSignal:"), "v40@0:8@16@24@32", true, true);
+				objc_registerProtocol (protocol);
+				class_addProtocol (this_type, protocol);
 			}
 
 			[Export ("outputReceived:fromProcess:atTime:")]
 			public void OutputReceived (NSString str, int pid, long atTime)
 			{
 				var s = (string) str;
-				
+
 				if (!string.IsNullOrEmpty (StdOutPath)) {
 					try {
 						using (var f = new FileStream (StdOutPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite)) {
@@ -1443,7 +1441,7 @@ namespace Xamarin.Hosting {
 				// we've been notified this happened), but the native debugger won't have had time to attach
 				// before we instruct the extension to quit for the first time.
 				if (Config != null)
-					Config.OnLaunched ((string) (NSString) obj, pid);
+					Config.OnLaunched ((NSString) obj, pid);
 
 				if (Config.WaitForNativeDebugger) {
 					if (Config.WatchDevice is RealDevice watchDevice) {
@@ -1485,14 +1483,14 @@ namespace Xamarin.Hosting {
 			}
 
 			[Export("pidDiedCallback:")]
-			public void PidDied (NSNumber number)
+			public void PidDied (NSNumber pid)
 			{
-				Services.Log ("Process '{0}' exited.", number.Int32Value);
+				Services.Log ("Process '{0}' exited.", pid.Int32Value);
 
 				if (Config != null)
 					Config.OnExited (null, null);
 			}
-			
+
 			[Export ("processWithPID:terminatedWithExitCode:orCrashingSignal:")]
 			public void Terminated (NSNumber pid, NSNumber exitCode, NSNumber crashingSignal)
 			{

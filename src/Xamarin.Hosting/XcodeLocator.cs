@@ -13,7 +13,7 @@ namespace Xamarin.Hosting {
 			get {
 				if (xcode_version is null && XcodeLocation is not null) {
 					using (var plist = FromPList (Path.Combine (XcodeLocation, "Contents", "version.plist")))
-						xcode_version = new Version ((string) (NSString) plist ["CFBundleShortVersionString"]);
+						xcode_version = new Version ((NSString) plist ["CFBundleShortVersionString"]);
 				}
 				return xcode_version;
 			}
