@@ -109,7 +109,7 @@ namespace MobileDeviceStandIn {
 		// Every packet the server sends is preceded by the acknowledgement, in one write.
 		void Send (string packet)
 		{
-			var checksum = packet.Sum (c => (int) c) & 0xFF;
+			var checksum = packet.Sum (c => c) & 0xFF;
 			var data = Encoding.ASCII.GetBytes ($"+${packet}#{checksum:x2}");
 			try {
 				lock (stream)

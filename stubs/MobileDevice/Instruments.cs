@@ -47,7 +47,7 @@ namespace MobileDeviceStandIn {
 
 	// A client's request to hear of an extension: it runs with the client's environment, arguments and options.
 	class Observation {
-		public string Device;
+		public string DeviceIdentifier;
 		public string BundleIdentifier;
 		public Channel Channel;
 		public int RequestingProcess;
@@ -123,7 +123,7 @@ namespace MobileDeviceStandIn {
 			if (AppRunner.FindExecutable (extension) is null)
 				return Message.Failure ($"The extension '{id}' has no executable that can run on this machine.");
 			var observation = new Observation {
-				Device = device.Identifier,
+				DeviceIdentifier = device.Identifier,
 				BundleIdentifier = id,
 				Channel = channel,
 				RequestingProcess = (int) arguments [1],
@@ -145,7 +145,7 @@ namespace MobileDeviceStandIn {
 			var id = AppRunner.GetBundleIdentifier (extension);
 			Observation observation;
 			lock (observations)
-				observation = observations.LastOrDefault (v => v.Device == device.Identifier && v.BundleIdentifier == id);
+				observation = observations.LastOrDefault (v => v.DeviceIdentifier == device.Identifier && v.BundleIdentifier == id);
 			var suspended = observation is not null && (observation.Options? ["StartSuspendedKey"] as NSNumber)?.BoolValue != false;
 			new Thread (() => {
 				var executable = AppRunner.FindExecutable (extension);

@@ -218,7 +218,7 @@ namespace MobileDeviceStandIn {
 		{
 			var rv = new List<object> ();
 			for (var i = 0; i + 1 < args.Length && (int) args [i] != 0; i += 2)
-				rv.Add ((int) args [i] == 3 ? (object) (int) args [i + 1] : Runtime.GetNSObject (args [i + 1]));
+				rv.Add ((int) args [i] == 3 ? (int) args [i + 1] : Runtime.GetNSObject (args [i + 1]));
 			return rv.ToArray ();
 		}
 

@@ -83,7 +83,7 @@ namespace MobileDeviceStandIn {
 			if (socketpair (1 /* AF_UNIX */, 1 /* SOCK_STREAM */, 0, fds) != 0)
 				return;
 			service.Socket = fds [0];
-			var stream = new NetworkStream (new Socket (new SafeSocketHandle ((IntPtr) fds [1], true)), true);
+			var stream = new NetworkStream (new Socket (new SafeSocketHandle (fds [1], true)), true);
 			var thread = new Thread (() => {
 				try {
 					using (stream)

@@ -65,7 +65,7 @@ namespace ObjCRuntime {
 
 		public static IntPtr dlsym (RTLD handle, string symbol)
 		{
-			return Lookup ((IntPtr) (int) handle, symbol);
+			return Lookup ((int) handle, symbol);
 		}
 
 		public static IntPtr GetIntPtr (IntPtr handle, string symbol)
@@ -78,7 +78,7 @@ namespace ObjCRuntime {
 		{
 			if (handle == IntPtr.Zero)
 				return IntPtr.Zero;
-			if (handle != (IntPtr) (int) RTLD.Default)
+			if (handle != (int) RTLD.Default)
 				return NativeLibrary.TryGetExport (handle, symbol, out var address) ? address : IntPtr.Zero;
 			var handles = new List<IntPtr> { NativeLibrary.GetMainProgramHandle () };
 			lock (loaded)
