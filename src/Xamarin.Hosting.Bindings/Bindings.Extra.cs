@@ -268,8 +268,7 @@ namespace Xamarin.Hosting.Bindings {
 		}
 
 		public static DVTDeveloperPaths DefaultPaths { [Export ("defaultPaths")] get {
-				DVTDeveloperPaths ret = Runtime.GetNSObject<DVTDeveloperPaths> (CoreSimulator.Messaging.IntPtr_objc_msgSend (class_ptr, selDefaultPathsHandle));
-				return ret;
+				return Runtime.GetNSObject<DVTDeveloperPaths> (CoreSimulator.Messaging.IntPtr_objc_msgSend (class_ptr, selDefaultPathsHandle));
 			}
 		}
 	}

@@ -43,8 +43,7 @@ namespace Xamarin.Hosting.Bindings {
 		}
 
 		public static DVTPlatform[] AllPlatforms { [Export ("allPlatforms")] get {
-				DVTPlatform[] ret = CoreFoundation.CFArray.ArrayFromHandle<DVTPlatform> (CoreSimulator.Messaging.IntPtr_objc_msgSend (class_ptr, selAllPlatformsHandle));
-				return ret;
+				return CoreFoundation.CFArray.ArrayFromHandle<DVTPlatform> (CoreSimulator.Messaging.IntPtr_objc_msgSend (class_ptr, selAllPlatformsHandle));
 			}
 		}
 
@@ -96,18 +95,17 @@ namespace Xamarin.Hosting.Bindings {
 		}
 
 		[Export ("scanForPlugIns:")]
-		public virtual bool ScanForPlugIns (out IntPtr handle)
+		public virtual bool ScanForPlugIns (out IntPtr error)
 		{
 			if (IsDirectBinding) {
-				return CoreSimulator.Messaging.bool_objc_msgSend_out_IntPtr (this.Handle, selScanForPlugIns_Handle, out handle);
+				return CoreSimulator.Messaging.bool_objc_msgSend_out_IntPtr (this.Handle, selScanForPlugIns_Handle, out error);
 			} else {
-				return CoreSimulator.Messaging.bool_objc_msgSendSuper_out_IntPtr (this.SuperHandle, selScanForPlugIns_Handle, out handle);
+				return CoreSimulator.Messaging.bool_objc_msgSendSuper_out_IntPtr (this.SuperHandle, selScanForPlugIns_Handle, out error);
 			}
 		}
 
 		public static DVTPlugInManager DefaultPluginManager { [Export ("defaultPlugInManager")] get {
-				DVTPlugInManager ret = Runtime.GetNSObject<DVTPlugInManager> (CoreSimulator.Messaging.IntPtr_objc_msgSend (class_ptr, selDefaultPlugInManagerHandle));
-				return ret;
+				return Runtime.GetNSObject<DVTPlugInManager> (CoreSimulator.Messaging.IntPtr_objc_msgSend (class_ptr, selDefaultPlugInManagerHandle));
 			}
 		}
 
@@ -443,8 +441,7 @@ namespace Xamarin.Hosting.Bindings {
 		}
 
 		public static SimVerifier SharedVerifier { [Export ("sharedVerifier")] get {
-				SimVerifier ret = Runtime.GetNSObject<SimVerifier> (CoreSimulator.Messaging.IntPtr_objc_msgSend (class_ptr, selSharedVerifierHandle));
-				return ret;
+				return Runtime.GetNSObject<SimVerifier> (CoreSimulator.Messaging.IntPtr_objc_msgSend (class_ptr, selSharedVerifierHandle));
 			}
 		}
 	}

@@ -144,7 +144,7 @@ namespace Xamarin.Hosting.Bindings {
 				Messaging.void_objc_msgSendSuper (this.SuperHandle, selUpdateDefaultDevicesHandle);
 			}
 		}
-		
+
 		/// <summary>An array of device pairs (watch and phone) managed by this set.</summary>
 		public virtual SimDevicePair[] AvailableDevicePairs {
 			[Export ("availableDevicePairs")]
@@ -178,7 +178,7 @@ namespace Xamarin.Hosting.Bindings {
 				return CFString.FromHandle (Messaging.IntPtr_objc_msgSend (class_ptr, selDefaultSetPathHandle));
 			}
 		}
-		
+
 		/// <summary>Array of all devices</summary>
 		public virtual SimDevice[] Devices {
 			[Export ("devices")]
@@ -186,7 +186,7 @@ namespace Xamarin.Hosting.Bindings {
 				return CFArray.ArrayFromHandle<SimDevice> (IsDirectBinding ? Messaging.IntPtr_objc_msgSend (this.Handle, selDevicesHandle) : Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selDevicesHandle));
 			}
 		}
-		
+
 		/// <summary>Dictionary of devices indexed by their UDID</summary>
 		public virtual NSDictionary DevicesByUDID {
 			[Export ("devicesByUDID")]
@@ -313,21 +313,21 @@ namespace Xamarin.Hosting.Bindings {
 		}
 
 		[Export ("remoteCapabilityVersion:")]
-		public unsafe virtual long RemoteCapabilityVersion (string arg)
+		public unsafe virtual long RemoteCapabilityVersion (string capability)
 		{
-			if (arg == null)
-				throw new ArgumentNullException ("arg");
-			IntPtr native_arg = CFString.CreateNative (arg);
+			if (capability == null)
+				throw new ArgumentNullException ("capability");
+			IntPtr native_capability = CFString.CreateNative (capability);
 			long __ret;
 			if (IsDirectBinding) {
-				__ret = Messaging.Int64_objc_msgSend_IntPtr (this.Handle, selRemoteCapabilityVersion_Handle, native_arg);
+				__ret = Messaging.Int64_objc_msgSend_IntPtr (this.Handle, selRemoteCapabilityVersion_Handle, native_capability);
 			} else {
-				__ret = Messaging.Int64_objc_msgSendSuper_IntPtr (this.SuperHandle, selRemoteCapabilityVersion_Handle, native_arg);
+				__ret = Messaging.Int64_objc_msgSendSuper_IntPtr (this.SuperHandle, selRemoteCapabilityVersion_Handle, native_capability);
 			}
-			CFString.ReleaseNative (native_arg);
+			CFString.ReleaseNative (native_capability);
 			return __ret;
 		}
-		
+
 		[Export ("resume")]
 		public virtual void Resume ()
 		{
@@ -337,7 +337,7 @@ namespace Xamarin.Hosting.Bindings {
 				Messaging.void_objc_msgSendSuper (this.SuperHandle, selResumeHandle);
 			}
 		}
-		
+
 		[Export ("setDispatchTarget:")]
 		public virtual void SetDispatchTarget (NSObject obj)
 		{
@@ -349,22 +349,22 @@ namespace Xamarin.Hosting.Bindings {
 				Messaging.void_objc_msgSendSuper_IntPtr (this.SuperHandle, selSetDispatchTarget_Handle, obj.Handle);
 			}
 		}
-		
+
 		[Export ("setMessageHandler:")]
-		public unsafe virtual void SetMessageHandler ([BlockProxy (typeof (Trampolines.NIDActionArity1V1))] Action<NSObject> unknown_func)
+		public unsafe virtual void SetMessageHandler ([BlockProxy (typeof (Trampolines.NIDActionArity1V1))] Action<NSObject> action)
 		{
-			if (unknown_func == null)
-				ObjCRuntime.ThrowHelper.ThrowArgumentNullException (nameof (unknown_func));
-			BlockLiteral bl_unknown_func;
-			bl_unknown_func = new BlockLiteral ();
-			bl_unknown_func.SetupBlockUnsafe (Trampolines.SDActionArity1V1.Handler, unknown_func);
+			if (action == null)
+				ObjCRuntime.ThrowHelper.ThrowArgumentNullException (nameof (action));
+			BlockLiteral bl_action;
+			bl_action = new BlockLiteral ();
+			bl_action.SetupBlockUnsafe (Trampolines.SDActionArity1V1.Handler, action);
 			if (IsDirectBinding) {
-				Messaging.void_objc_msgSend_IntPtr (this.Handle, selSetMessageHandler_Handle, (IntPtr) (&bl_unknown_func));
+				Messaging.void_objc_msgSend_IntPtr (this.Handle, selSetMessageHandler_Handle, (IntPtr) (&bl_action));
 			} else {
-				Messaging.void_objc_msgSendSuper_IntPtr (this.SuperHandle, selSetMessageHandler_Handle, (IntPtr) (&bl_unknown_func));
+				Messaging.void_objc_msgSendSuper_IntPtr (this.SuperHandle, selSetMessageHandler_Handle, (IntPtr) (&bl_action));
 			}
-			 
-			bl_unknown_func.CleanupBlock ();
+
+			bl_action.CleanupBlock ();
 		}
 	}
 
@@ -460,7 +460,7 @@ namespace Xamarin.Hosting.Bindings {
 			}
 			bl_replyHandler.CleanupBlock ();
 		}
-		
+
 		[Export ("setDispatchTarget:")]
 		public virtual void SetDispatchTarget (NSObject obj)
 		{
@@ -472,7 +472,7 @@ namespace Xamarin.Hosting.Bindings {
 				Messaging.void_objc_msgSendSuper_IntPtr (this.SuperHandle, selSetDispatchTarget_Handle, obj.Handle);
 			}
 		}
-		
+
 		/// <summary> Registers a message handler.</summary>
 		/// <param name="action">Message handler action.</param>
 		[Export ("setMessageHandler:")]
@@ -488,7 +488,7 @@ namespace Xamarin.Hosting.Bindings {
 			} else {
 				Messaging.void_objc_msgSendSuper_IntPtr (this.SuperHandle, selSetMessageHandler_Handle, (IntPtr) (&bl_action));
 			}
-			 
+
 			bl_action.CleanupBlock ();
 		}
 	}

@@ -1,11 +1,11 @@
 using System;
- using CoreFoundation;
- using Foundation;
- using AppKit;
- using ObjCRuntime;
- using System.ComponentModel;
- using CoreGraphics;
- using ImageIO;
+using CoreFoundation;
+using Foundation;
+using AppKit;
+using ObjCRuntime;
+using System.ComponentModel;
+using CoreGraphics;
+using ImageIO;
 using Messaging = CoreSimulator.Messaging;
 
 namespace Xamarin.Hosting.Bindings {
@@ -107,13 +107,13 @@ namespace Xamarin.Hosting.Bindings {
 			}
 		}
 		[Export ("mountDeveloperDiskImage:withError:")]
-		public virtual bool MountDeveloperDiskImage (NSObject obj, ref IntPtr err)
+		public virtual bool MountDeveloperDiskImage (NSObject developerDiskImage, ref IntPtr err)
 		{
-			var nsobj = obj.GetNonNullHandle (nameof (obj));
+			var nsdeveloperDiskImage = developerDiskImage.GetNonNullHandle (nameof (developerDiskImage));
 			if (IsDirectBinding) {
-				return Messaging.bool_objc_msgSend_IntPtr_ref_IntPtr (this.Handle, selMountDeveloperDiskImage_WithError_Handle, nsobj, ref err);
+				return Messaging.bool_objc_msgSend_IntPtr_ref_IntPtr (this.Handle, selMountDeveloperDiskImage_WithError_Handle, nsdeveloperDiskImage, ref err);
 			} else {
-				return Messaging.bool_objc_msgSendSuper_IntPtr_ref_IntPtr (this.SuperHandle, selMountDeveloperDiskImage_WithError_Handle, nsobj, ref err);
+				return Messaging.bool_objc_msgSendSuper_IntPtr_ref_IntPtr (this.SuperHandle, selMountDeveloperDiskImage_WithError_Handle, nsdeveloperDiskImage, ref err);
 			}
 		}
 		[Export ("startSpringboardService")]
@@ -145,9 +145,9 @@ namespace Xamarin.Hosting.Bindings {
 					ret = Runtime.GetNSObject<NSSet>(Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selApplicationsHandle));
 				}
 				return ret;
- 			}
- 			[Export ("setApplications:")]
- 			set {
+			}
+			[Export ("setApplications:")]
+			set {
 				var nsvalue = value.GetNonNullHandle (nameof (value));
 				if (IsDirectBinding) {
 					Messaging.void_objc_msgSend_IntPtr (this.Handle, selSetApplications_Handle, nsvalue);
@@ -164,9 +164,9 @@ namespace Xamarin.Hosting.Bindings {
 				} else {
 					return CFString.FromHandle (Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selBuildVersionHandle));
 				}
- 			}
- 			[Export ("setBuildVersion:")]
- 			set {
+			}
+			[Export ("setBuildVersion:")]
+			set {
 				if (value == null)
 					throw new ArgumentNullException (nameof (value));
 				var nsvalue = CFString.CreateNative (value);
@@ -186,9 +186,9 @@ namespace Xamarin.Hosting.Bindings {
 				} else {
 					return CFString.FromHandle (Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selDeviceClassHandle));
 				}
- 			}
- 			[Export ("setDeviceClass:")]
- 			set {
+			}
+			[Export ("setDeviceClass:")]
+			set {
 				if (value == null)
 					throw new ArgumentNullException (nameof (value));
 				var nsvalue = CFString.CreateNative (value);
@@ -208,9 +208,9 @@ namespace Xamarin.Hosting.Bindings {
 				} else {
 					return CFString.FromHandle (Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selDeviceIdentifierHandle));
 				}
- 			}
- 			[Export ("setDeviceIdentifier:")]
- 			set {
+			}
+			[Export ("setDeviceIdentifier:")]
+			set {
 				if (value == null)
 					throw new ArgumentNullException (nameof (value));
 				var nsvalue = CFString.CreateNative (value);
@@ -230,9 +230,9 @@ namespace Xamarin.Hosting.Bindings {
 				} else {
 					return Messaging.bool_objc_msgSendSuper (this.SuperHandle, selDeviceIsPairedHandle);
 				}
- 			}
- 			[Export ("setDeviceIsPaired:")]
- 			set {
+			}
+			[Export ("setDeviceIsPaired:")]
+			set {
 				if (IsDirectBinding) {
 					Messaging.void_objc_msgSend_bool (this.Handle, selSetDeviceIsPaired_Handle, value);
 				} else {
@@ -248,9 +248,9 @@ namespace Xamarin.Hosting.Bindings {
 				} else {
 					return CFString.FromHandle (Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selDeviceNameHandle));
 				}
- 			}
- 			[Export ("setDeviceName:")]
- 			set {
+			}
+			[Export ("setDeviceName:")]
+			set {
 				if (value == null)
 					throw new ArgumentNullException (nameof (value));
 				var nsvalue = CFString.CreateNative (value);
@@ -272,9 +272,9 @@ namespace Xamarin.Hosting.Bindings {
 					ret = Runtime.GetNSObject<NSNumber>(Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selIsPasscodeLockedObjHandle));
 				}
 				return ret;
- 			}
- 			[Export ("setIsPasscodeLockedObj:")]
- 			set {
+			}
+			[Export ("setIsPasscodeLockedObj:")]
+			set {
 				var nsvalue = value.GetNonNullHandle (nameof (value));
 				if (IsDirectBinding) {
 					Messaging.void_objc_msgSend_IntPtr (this.Handle, selSetIsPasscodeLockedObj_Handle, nsvalue);
@@ -286,8 +286,7 @@ namespace Xamarin.Hosting.Bindings {
 		static public NSObject KeyPathsForValuesAffectingApplications {
 			[Export ("keyPathsForValuesAffectingApplications")]
 			get {
-				var __ret = Runtime.GetNSObject (Messaging.IntPtr_objc_msgSend (class_ptr, selKeyPathsForValuesAffectingApplicationsHandle));
-				return __ret;
+				return Runtime.GetNSObject (Messaging.IntPtr_objc_msgSend (class_ptr, selKeyPathsForValuesAffectingApplicationsHandle));
 			}
 		}
 		virtual public DTXConnection PrimaryInstrumentsServer {
@@ -310,9 +309,9 @@ namespace Xamarin.Hosting.Bindings {
 				} else {
 					return CFString.FromHandle (Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selProductVersionHandle));
 				}
- 			}
- 			[Export ("setProductVersion:")]
- 			set {
+			}
+			[Export ("setProductVersion:")]
+			set {
 				if (value == null)
 					throw new ArgumentNullException (nameof (value));
 				var nsvalue = CFString.CreateNative (value);
@@ -346,9 +345,9 @@ namespace Xamarin.Hosting.Bindings {
 					ret = Runtime.GetNSObject<NSSet>(Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selSystemApplicationsHandle));
 				}
 				return ret;
- 			}
- 			[Export ("setSystemApplications:")]
- 			set {
+			}
+			[Export ("setSystemApplications:")]
+			set {
 				var nsvalue = value.GetNonNullHandle (nameof (value));
 				if (IsDirectBinding) {
 					Messaging.void_objc_msgSend_IntPtr (this.Handle, selSetSystemApplications_Handle, nsvalue);

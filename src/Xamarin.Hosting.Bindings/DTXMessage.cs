@@ -10,7 +10,7 @@ namespace Xamarin.Hosting.Bindings {
 
 		public static DTXMessage Create (string selector, nint arg1, nint arg2)
 		{
-			return MessageWithSelector (new Selector (selector), (IntPtr) arg1, (IntPtr) arg2, IntPtr.Zero);
+			return MessageWithSelector (new Selector (selector), arg1, arg2, IntPtr.Zero);
 		}
 	}
 }

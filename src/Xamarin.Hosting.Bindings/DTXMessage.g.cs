@@ -49,16 +49,16 @@ namespace Xamarin.Hosting.Bindings {
 			return __ret;
 		}
 		[Export ("messageWithSelector:objectArguments:")]
-		public static DTXMessage MessageWithSelector (Selector selector, string path, NSDictionary arg1, IntPtr zero)
+		public static DTXMessage MessageWithSelector (Selector selector, string identifier, NSDictionary options, IntPtr zero)
 		{
 			if (selector == null)
 				throw new ArgumentNullException (nameof (selector));
-			if (path == null)
-				throw new ArgumentNullException (nameof (path));
-			var nsarg1 = arg1.GetNonNullHandle (nameof (arg1));
-			var nspath = CFString.CreateNative (path);
-			var __ret = Runtime.GetNSObject<DTXMessage> (Messaging.IntPtr_objc_msgSend_IntPtr_IntPtr_IntPtr_IntPtr (class_ptr, selMessageWithSelector_ObjectArguments_Handle, selector.Handle, nspath, nsarg1, zero));
-			CFString.ReleaseNative (nspath);
+			if (identifier == null)
+				throw new ArgumentNullException (nameof (identifier));
+			var nsoptions = options.GetNonNullHandle (nameof (options));
+			var nsidentifier = CFString.CreateNative (identifier);
+			var __ret = Runtime.GetNSObject<DTXMessage> (Messaging.IntPtr_objc_msgSend_IntPtr_IntPtr_IntPtr_IntPtr (class_ptr, selMessageWithSelector_ObjectArguments_Handle, selector.Handle, nsidentifier, nsoptions, zero));
+			CFString.ReleaseNative (nsidentifier);
 			return __ret;
 		}
 		[Export ("messageWithSelector:objectArguments:")]

@@ -38,13 +38,13 @@ namespace Xamarin.Hosting.Bindings {
 			IsDirectBinding = GetType ().Assembly == Messaging.this_assembly;
 		}
 		[Export ("specifierWithApplicationBundleIdentifier:")]
-		public static DTiPhoneSimulatorApplicationSpecifier FromBundleIdentifier (string path)
+		public static DTiPhoneSimulatorApplicationSpecifier FromBundleIdentifier (string bundleIdentifier)
 		{
-			if (path == null)
-				throw new ArgumentNullException (nameof (path));
-			var nspath = CFString.CreateNative (path);
-			var __ret = Runtime.GetNSObject<DTiPhoneSimulatorApplicationSpecifier>(Messaging.IntPtr_objc_msgSend_IntPtr (class_ptr, selSpecifierWithApplicationBundleIdentifier_Handle, nspath));
-			CFString.ReleaseNative (nspath);
+			if (bundleIdentifier == null)
+				throw new ArgumentNullException (nameof (bundleIdentifier));
+			var nsbundleIdentifier = CFString.CreateNative (bundleIdentifier);
+			var __ret = Runtime.GetNSObject<DTiPhoneSimulatorApplicationSpecifier>(Messaging.IntPtr_objc_msgSend_IntPtr (class_ptr, selSpecifierWithApplicationBundleIdentifier_Handle, nsbundleIdentifier));
+			CFString.ReleaseNative (nsbundleIdentifier);
 			return __ret;
 		}
 		[Export ("specifierWithApplicationPath:")]
@@ -65,9 +65,9 @@ namespace Xamarin.Hosting.Bindings {
 				} else {
 					return CFString.FromHandle (Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selAppPathHandle));
 				}
- 			}
- 			[Export ("setAppPath:")]
- 			set {
+			}
+			[Export ("setAppPath:")]
+			set {
 				if (value == null)
 					throw new ArgumentNullException (nameof (value));
 				var nsvalue = CFString.CreateNative (value);
@@ -87,9 +87,9 @@ namespace Xamarin.Hosting.Bindings {
 				} else {
 					return CFString.FromHandle (Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, selBundleIDHandle));
 				}
- 			}
- 			[Export ("setBundleID:")]
- 			set {
+			}
+			[Export ("setBundleID:")]
+			set {
 				if (value == null)
 					throw new ArgumentNullException (nameof (value));
 				var nsvalue = CFString.CreateNative (value);

@@ -57,7 +57,7 @@ namespace Xamarin.Hosting.Bindings {
 		public DTiPhoneSimulatorSession () : base (NSObjectFlag.Empty)
 		{
 			IsDirectBinding = GetType ().Assembly == Messaging.this_assembly;
-			
+
 			if (IsDirectBinding) {
 				InitializeHandle (Messaging.IntPtr_objc_msgSend (this.Handle, Selector.GetHandle ("init")), "init");
 			} else {
@@ -72,7 +72,10 @@ namespace Xamarin.Hosting.Bindings {
 		}
 
 		[EditorBrowsable (EditorBrowsableState.Advanced)]
-		protected internal DTiPhoneSimulatorSession (IntPtr handle) : base (handle) { IsDirectBinding = GetType ().Assembly == CoreSimulator.Messaging.this_assembly; }
+		protected internal DTiPhoneSimulatorSession (IntPtr handle) : base (handle)
+		{
+			IsDirectBinding = GetType ().Assembly == CoreSimulator.Messaging.this_assembly;
+		}
 
 		[Export ("backgroundAllApps:")]
 		public virtual void BackgroundAllApps (int pid)
@@ -85,7 +88,7 @@ namespace Xamarin.Hosting.Bindings {
 		}
 
 		[Export ("doFetchEventForPID:")]
-		public virtual void DoFetchEventForForPid (int pid)
+		public virtual void DoFetchEventForPid (int pid)
 		{
 			if (IsDirectBinding) {
 				CoreSimulator.Messaging.void_objc_msgSend_int (this.Handle, selDoFetchEventForPID_Handle, pid);

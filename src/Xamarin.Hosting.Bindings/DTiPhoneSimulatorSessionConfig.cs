@@ -48,7 +48,7 @@ namespace Xamarin.Hosting.Bindings
 		static readonly IntPtr selSimulatedSystemRootHandle = Selector.GetHandle ("simulatedSystemRoot");
 		public override IntPtr ClassHandle { get { return class_ptr; } }
 		static readonly IntPtr class_ptr = Class.GetHandle ("DTiPhoneSimulatorSessionConfig");
-		
+
 		[EditorBrowsable(EditorBrowsableState.Advanced)]
 		[Export ("init")]
 		public DTiPhoneSimulatorSessionConfig () : base (NSObjectFlag.Empty)
@@ -60,19 +60,19 @@ namespace Xamarin.Hosting.Bindings
 				InitializeHandle(Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, Selector.GetHandle ("init")), "init");
 			}
 		}
-		
+
 		[EditorBrowsable(EditorBrowsableState.Advanced)]
 		protected DTiPhoneSimulatorSessionConfig (NSObjectFlag t) : base (t)
 		{
 			IsDirectBinding = GetType ().Assembly == Messaging.this_assembly;
 		}
-		
+
 		[EditorBrowsable(EditorBrowsableState.Advanced)]
 		protected internal DTiPhoneSimulatorSessionConfig (IntPtr handle) : base (handle)
 		{
 			IsDirectBinding = GetType ().Assembly == Messaging.this_assembly;
 		}
-		
+
 		public virtual DTiPhoneSimulatorApplicationSpecifier ApplicationToSimulateOnStart {
 			[Export ("applicationToSimulateOnStart")]
 			get {
@@ -95,7 +95,7 @@ namespace Xamarin.Hosting.Bindings
 				}
 			}
 		}
-		
+
 		public virtual NSString Architecture {
 			[Export ("simulatedArchitecture")]
 			get {
@@ -118,7 +118,7 @@ namespace Xamarin.Hosting.Bindings
 				}
 			}
 		}
-		
+
 		public virtual NSNumber DeviceFamily {
 			[Export ("simulatedDeviceFamily")]
 			get {
@@ -141,7 +141,7 @@ namespace Xamarin.Hosting.Bindings
 				}
 			}
 		}
-		
+
 		public virtual NSString DeviceInfoName {
 			[Export ("simulatedDeviceInfoName")]
 			get {
@@ -164,7 +164,7 @@ namespace Xamarin.Hosting.Bindings
 				}
 			}
 		}
-		
+
 		public virtual NSNumber DisplayHeight {
 			[Export ("simulatedDisplayHeight")]
 			get {
@@ -187,7 +187,7 @@ namespace Xamarin.Hosting.Bindings
 				}
 			}
 		}
-		
+
 		public virtual NSNumber DisplayScale {
 			[Export ("simulatedDisplayScale")]
 			get {
@@ -210,7 +210,7 @@ namespace Xamarin.Hosting.Bindings
 				}
 			}
 		}
-		
+
 		public virtual bool LaunchForBackgroundFetch {
 			[Export ("launchForBackgroundFetch")]
 			get {
@@ -230,7 +230,7 @@ namespace Xamarin.Hosting.Bindings
 				}
 			}
 		}
-		
+
 		public virtual string LocalizedClientName {
 			[Export ("localizedClientName")]
 			get {
@@ -254,7 +254,7 @@ namespace Xamarin.Hosting.Bindings
 				CoreFoundation.CFString.ReleaseNative (arg0);
 			}
 		}
-		
+
 		public virtual bool ShouldInstallApplicationToSimulate {
 			[Export ("shouldInstallApplicationToSimulate")]
 			get {
@@ -274,7 +274,7 @@ namespace Xamarin.Hosting.Bindings
 				}
 			}
 		}
-		
+
 		public virtual SimDevice SimDevice {
 			[Export ("device")]
 			get {
@@ -297,7 +297,7 @@ namespace Xamarin.Hosting.Bindings
 				}
 			}
 		}
-		
+
 		public virtual SimRuntime SimRuntime {
 			[Export ("runtime")]
 			get {
@@ -320,7 +320,7 @@ namespace Xamarin.Hosting.Bindings
 				}
 			}
 		}
-		
+
 		public virtual string[] SimulatedApplicationLaunchArgs {
 			[Export ("simulatedApplicationLaunchArgs")]
 			get {
@@ -344,7 +344,7 @@ namespace Xamarin.Hosting.Bindings
 				nsa_value.Dispose ();
 			}
 		}
-		
+
 		public virtual NSDictionary SimulatedApplicationLaunchEnvironment {
 			[Export ("simulatedApplicationLaunchEnvironment")]
 			get {
@@ -367,7 +367,7 @@ namespace Xamarin.Hosting.Bindings
 				}
 			}
 		}
-		
+
 		public virtual bool SimulatedApplicationShouldWaitForDebugger {
 			[Export ("simulatedApplicationShouldWaitForDebugger")]
 			get {
@@ -387,7 +387,7 @@ namespace Xamarin.Hosting.Bindings
 				}
 			}
 		}
-		
+
 		public virtual string SimulatedApplicationStdErrPath {
 			[Export ("simulatedApplicationStdErrPath")]
 			get {
@@ -411,7 +411,7 @@ namespace Xamarin.Hosting.Bindings
 				CoreFoundation.CFString.ReleaseNative (arg0);
 			}
 		}
-		
+
 		public virtual string SimulatedApplicationStdOutPath {
 			[Export ("simulatedApplicationStdOutPath")]
 			get {
@@ -435,7 +435,7 @@ namespace Xamarin.Hosting.Bindings
 				CoreFoundation.CFString.ReleaseNative (arg0);
 			}
 		}
-		
+
 		public virtual DTiPhoneSimulatorSystemRoot SimulatedSystemRoot {
 			[Export ("simulatedSystemRoot")]
 			get {

@@ -17,7 +17,7 @@ namespace Xamarin.Hosting.Bindings {
 			foreach (var key in dictionary.Keys) {
 				var value = dictionary [key];
 
-				dict.Add (key.ToString (), (T)(object) value);
+				dict.Add (key.ToString (), (T) value);
 			}
 
 			return dict;
@@ -44,7 +44,7 @@ namespace Xamarin.Hosting.Bindings {
 
 			IndentMultiline (indent, obj.ToString ());
 		}
-				
+
 		public static void Dump (this NSArray obj, string property, int indent)
 		{
 			if (obj == null) {

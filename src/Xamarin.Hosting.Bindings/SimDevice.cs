@@ -268,7 +268,7 @@ namespace Xamarin.Hosting.Bindings {
 		}
 
 
-		// The IntPtr constructor is required to create an %TypeName% instance for an existing native handle. This is the constructor used when dealing with Objective-C instances of subclasses.
+		// The IntPtr constructor is required to create a SimDevice instance for an existing native handle. This is the constructor used when dealing with Objective-C instances of subclasses.
 		[EditorBrowsable (EditorBrowsableState.Advanced)]
 		protected internal SimDevice (IntPtr handle) : base (handle)
 		{
@@ -280,13 +280,12 @@ namespace Xamarin.Hosting.Bindings {
 		[Export ("bootWithOptions:error:")]
 		public virtual bool Boot (NSDictionary options, out IntPtr error)
 		{
-			// tb is client side here
-			var tb = options.GetNonNullHandle ("options");
+			var nsoptions = options.GetNonNullHandle ("options");
 
 			if (IsDirectBinding) {
-				return CoreSimulator.Messaging.bool_objc_msgSend_IntPtr_out_IntPtr (this.Handle, selBootWithOptions_Error_Handle, tb, out error);
+				return CoreSimulator.Messaging.bool_objc_msgSend_IntPtr_out_IntPtr (this.Handle, selBootWithOptions_Error_Handle, nsoptions, out error);
 			} else {
-				return CoreSimulator.Messaging.bool_objc_msgSendSuper_IntPtr_out_IntPtr (this.SuperHandle, selBootWithOptions_Error_Handle, tb, out error);
+				return CoreSimulator.Messaging.bool_objc_msgSendSuper_IntPtr_out_IntPtr (this.SuperHandle, selBootWithOptions_Error_Handle, nsoptions, out error);
 			}
 		}
 
@@ -299,12 +298,12 @@ namespace Xamarin.Hosting.Bindings {
 			if (setPath == null)
 				throw new ArgumentNullException ("setPath");
 
-			var tb = deviceType.GetNonNullHandle ("deviceType");
-			var tb2 = runtime.GetNonNullHandle ("runtime");
+			var nsdeviceType = deviceType.GetNonNullHandle ("deviceType");
+			var nsruntime = runtime.GetNonNullHandle ("runtime");
 
-			IntPtr nstr = CoreFoundation.CFString.CreateNative (name), nsetPath = CoreFoundation.CFString.CreateNative (setPath);
-			var returnValue = Runtime.GetNSObject<SimDevice> (CoreSimulator.Messaging.IntPtr_objc_msgSend_IntPtr_IntPtr_IntPtr_IntPtr (class_ptr, selCreateDeviceWithName_SetPath_DeviceType_Runtime_Handle, nstr, nsetPath, tb, tb2));
-			CoreFoundation.CFString.ReleaseNative (nstr);
+			IntPtr nsname = CoreFoundation.CFString.CreateNative (name), nsetPath = CoreFoundation.CFString.CreateNative (setPath);
+			var returnValue = Runtime.GetNSObject<SimDevice> (CoreSimulator.Messaging.IntPtr_objc_msgSend_IntPtr_IntPtr_IntPtr_IntPtr (class_ptr, selCreateDeviceWithName_SetPath_DeviceType_Runtime_Handle, nsname, nsetPath, nsdeviceType, nsruntime));
+			CoreFoundation.CFString.ReleaseNative (nsname);
 			CoreFoundation.CFString.ReleaseNative (nsetPath);
 			return returnValue;
 		}
@@ -326,30 +325,26 @@ namespace Xamarin.Hosting.Bindings {
 		[Export ("installApplication:withOptions:error:")]
 		public virtual bool InstallApplication (NSUrl app, NSDictionary options, out IntPtr error)
 		{
-			// ta is client side here
-			var ta = app.GetNonNullHandle ("app");
-			// tb is client side here
-			var tb = options.GetNonNullHandle ("options");
+			var nsapp = app.GetNonNullHandle ("app");
+			var nsoptions = options.GetNonNullHandle ("options");
 
 			if (IsDirectBinding) {
-				return CoreSimulator.Messaging.bool_objc_msgSend_IntPtr_IntPtr_out_IntPtr (this.Handle, selInstallApplication_WithOptions_Error_Handle, ta, tb, out error);
+				return CoreSimulator.Messaging.bool_objc_msgSend_IntPtr_IntPtr_out_IntPtr (this.Handle, selInstallApplication_WithOptions_Error_Handle, nsapp, nsoptions, out error);
 			} else {
-				return CoreSimulator.Messaging.bool_objc_msgSendSuper_IntPtr_IntPtr_out_IntPtr (this.SuperHandle, selInstallApplication_WithOptions_Error_Handle, ta, tb, out error);
+				return CoreSimulator.Messaging.bool_objc_msgSendSuper_IntPtr_IntPtr_out_IntPtr (this.SuperHandle, selInstallApplication_WithOptions_Error_Handle, nsapp, nsoptions, out error);
 			}
 		}
 
 		[Export ("launchApplicationWithID:options:error:")]
 		public virtual Int32 LaunchApplication (NSString id, NSDictionary options, out IntPtr error)
 		{
-			// ta is client side here
-			var ta = id.GetNonNullHandle ("id");
-			// tb is client side here
-			var tb = options.GetNonNullHandle ("options");
+			var nsid = id.GetNonNullHandle ("id");
+			var nsoptions = options.GetNonNullHandle ("options");
 
 			if (IsDirectBinding) {
-				return CoreSimulator.Messaging.int_objc_msgSend_IntPtr_IntPtr_out_IntPtr (this.Handle, selLaunchApplicationWithID_Options_Error_Handle, ta, tb, out error);
+				return CoreSimulator.Messaging.int_objc_msgSend_IntPtr_IntPtr_out_IntPtr (this.Handle, selLaunchApplicationWithID_Options_Error_Handle, nsid, nsoptions, out error);
 			} else {
-				return CoreSimulator.Messaging.int_objc_msgSendSuper_IntPtr_IntPtr_out_IntPtr (this.SuperHandle, selLaunchApplicationWithID_Options_Error_Handle, ta, tb, out error);
+				return CoreSimulator.Messaging.int_objc_msgSendSuper_IntPtr_IntPtr_out_IntPtr (this.SuperHandle, selLaunchApplicationWithID_Options_Error_Handle, nsid, nsoptions, out error);
 			}
 		}
 
@@ -358,10 +353,8 @@ namespace Xamarin.Hosting.Bindings {
 		{
 			if (id == null)
 				throw new ArgumentNullException ("id");
-			// tb is client side here
-			var tb = options.GetNonNullHandle ("options");
-			// tc is client side here
-			var tc = completionQueue.GetHandle ();
+			var nsoptions = options.GetNonNullHandle ("options");
+			var nscompletionQueue = completionQueue.GetHandle ();
 			if (callback == null)
 				throw new ArgumentNullException ("callback");
 			var nsid = CoreFoundation.CFString.CreateNative (id);
@@ -370,9 +363,9 @@ namespace Xamarin.Hosting.Bindings {
 				BlockLiteral* block_ptr_callback = &__blockLiteral;
 				__blockLiteral.SetupBlockUnsafe (Trampolines.SDActionArity2V0.Handler, callback);
 				if (IsDirectBinding) {
-					CoreSimulator.Messaging.void_objc_msgSend_IntPtr_IntPtr_IntPtr_IntPtr (this.Handle, selLaunchApplicationAsyncWithID_Options_CompletionQueue_CompletionHandler_Handle, nsid, tb, tc, (IntPtr) block_ptr_callback);
+					CoreSimulator.Messaging.void_objc_msgSend_IntPtr_IntPtr_IntPtr_IntPtr (this.Handle, selLaunchApplicationAsyncWithID_Options_CompletionQueue_CompletionHandler_Handle, nsid, nsoptions, nscompletionQueue, (IntPtr) block_ptr_callback);
 				} else {
-					CoreSimulator.Messaging.void_objc_msgSendSuper_IntPtr_IntPtr_IntPtr_IntPtr (this.SuperHandle, selLaunchApplicationAsyncWithID_Options_CompletionQueue_CompletionHandler_Handle, nsid, tb, tc, (IntPtr) block_ptr_callback);
+					CoreSimulator.Messaging.void_objc_msgSendSuper_IntPtr_IntPtr_IntPtr_IntPtr (this.SuperHandle, selLaunchApplicationAsyncWithID_Options_CompletionQueue_CompletionHandler_Handle, nsid, nsoptions, nscompletionQueue, (IntPtr) block_ptr_callback);
 				}
 				CoreFoundation.CFString.ReleaseNative (nsid);
 				block_ptr_callback->CleanupBlock ();
@@ -400,8 +393,7 @@ namespace Xamarin.Hosting.Bindings {
 		[Export ("registerNotificationHandlerOnQueue:handler:")]
 		public virtual ulong RegisterNotificationHandler (DispatchQueue queue, [BlockProxy (typeof (Trampolines.NIDActionArity1V2))] Action<NSDictionary> handler)
 		{
-			// tb is client side here
-			var tb = queue.GetNonNullHandle ("queue");
+			var nsqueue = queue.GetNonNullHandle ("queue");
 			if (handler == null)
 				throw new ArgumentNullException ("handler");
 			unsafe {
@@ -410,9 +402,9 @@ namespace Xamarin.Hosting.Bindings {
 				__blockLiteral.SetupBlockUnsafe (Trampolines.SDActionArity1V2.Handler, handler);
 				ulong returnValue;
 				if (IsDirectBinding) {
-					returnValue = CoreSimulator.Messaging.UInt64_objc_msgSend_IntPtr_IntPtr (this.Handle, selRegisterNotificationHandlerOnQueue_Handler_Handle, queue.Handle, (IntPtr) block_ptr_handler);
+					returnValue = CoreSimulator.Messaging.UInt64_objc_msgSend_IntPtr_IntPtr (this.Handle, selRegisterNotificationHandlerOnQueue_Handler_Handle, nsqueue, (IntPtr) block_ptr_handler);
 				} else {
-					returnValue = CoreSimulator.Messaging.UInt64_objc_msgSendSuper_IntPtr_IntPtr (this.SuperHandle, selRegisterNotificationHandlerOnQueue_Handler_Handle, queue.Handle, (IntPtr) block_ptr_handler);
+					returnValue = CoreSimulator.Messaging.UInt64_objc_msgSendSuper_IntPtr_IntPtr (this.SuperHandle, selRegisterNotificationHandlerOnQueue_Handler_Handle, nsqueue, (IntPtr) block_ptr_handler);
 				}
 
 
@@ -546,12 +538,11 @@ namespace Xamarin.Hosting.Bindings {
 			}
 			[Export ("setDeviceType:")]
 			set {
-				// ta is not client side here
-				var ta = value.GetNonNullHandle ("value");
+				var nsvalue = value.GetNonNullHandle ("value");
 				if (IsDirectBinding) {
-					CoreSimulator.Messaging.void_objc_msgSend_IntPtr (this.Handle, selSetDeviceType_Handle, ta);
+					CoreSimulator.Messaging.void_objc_msgSend_IntPtr (this.Handle, selSetDeviceType_Handle, nsvalue);
 				} else {
-					CoreSimulator.Messaging.void_objc_msgSendSuper_IntPtr (this.SuperHandle, selSetDeviceType_Handle, ta);
+					CoreSimulator.Messaging.void_objc_msgSendSuper_IntPtr (this.SuperHandle, selSetDeviceType_Handle, nsvalue);
 				}
 			}
 		}
@@ -580,7 +571,7 @@ namespace Xamarin.Hosting.Bindings {
 			}
 		}
 
-		public virtual string [] LaunchDeamonsPaths {
+		public virtual string [] LaunchDaemonsPaths {
 			[Export ("launchDaemonsPaths")]
 			get {
 				if (IsDirectBinding) {
@@ -663,12 +654,11 @@ namespace Xamarin.Hosting.Bindings {
 			}
 			[Export ("setRuntime:")]
 			set {
-				// ta is not client side here
-				var ta = value.GetNonNullHandle ("value");
+				var nsvalue = value.GetNonNullHandle ("value");
 				if (IsDirectBinding) {
-					CoreSimulator.Messaging.void_objc_msgSend_IntPtr (this.Handle, selSetRuntime_Handle, ta);
+					CoreSimulator.Messaging.void_objc_msgSend_IntPtr (this.Handle, selSetRuntime_Handle, nsvalue);
 				} else {
-					CoreSimulator.Messaging.void_objc_msgSendSuper_IntPtr (this.SuperHandle, selSetRuntime_Handle, ta);
+					CoreSimulator.Messaging.void_objc_msgSendSuper_IntPtr (this.SuperHandle, selSetRuntime_Handle, nsvalue);
 				}
 			}
 		}
@@ -697,12 +687,11 @@ namespace Xamarin.Hosting.Bindings {
 			}
 			[Export ("setUDID:")]
 			set {
-				// ta is not client side here
-				var ta = value.GetNonNullHandle ("value");
+				var nsvalue = value.GetNonNullHandle ("value");
 				if (IsDirectBinding) {
-					CoreSimulator.Messaging.void_objc_msgSend_IntPtr (this.Handle, selSetUDID_Handle, ta);
+					CoreSimulator.Messaging.void_objc_msgSend_IntPtr (this.Handle, selSetUDID_Handle, nsvalue);
 				} else {
-					CoreSimulator.Messaging.void_objc_msgSendSuper_IntPtr (this.SuperHandle, selSetUDID_Handle, ta);
+					CoreSimulator.Messaging.void_objc_msgSendSuper_IntPtr (this.SuperHandle, selSetUDID_Handle, nsvalue);
 				}
 			}
 		}

@@ -238,9 +238,9 @@ namespace Xamarin.Hosting.Bindings {
 			set {
 				var valueHandle = value.GetNonNullHandle (nameof (value));
 				if (IsDirectBinding) {
-					Messaging.void_objc_msgSend_IntPtr (this.Handle, selSetDeviceClass_Handle, value.Handle);
+					Messaging.void_objc_msgSend_IntPtr (this.Handle, selSetDeviceClass_Handle, valueHandle);
 				} else {
-					Messaging.void_objc_msgSendSuper_IntPtr (this.SuperHandle, selSetDeviceClass_Handle, value.Handle);
+					Messaging.void_objc_msgSendSuper_IntPtr (this.SuperHandle, selSetDeviceClass_Handle, valueHandle);
 				}
 			}
 		}
@@ -549,8 +549,7 @@ namespace Xamarin.Hosting.Bindings {
 		public static SimDeviceType [] SupportedDeviceTypes {
 			[Export ("supportedDeviceTypes")]
 			get {
-				SimDeviceType [] retval = CFArray.ArrayFromHandle<SimDeviceType> (Messaging.IntPtr_objc_msgSend (class_ptr, selSupportedDeviceTypesHandle));
-				return retval;
+				return CFArray.ArrayFromHandle<SimDeviceType> (Messaging.IntPtr_objc_msgSend (class_ptr, selSupportedDeviceTypesHandle));
 			}
 			[Export ("setSupportedDeviceTypes:")]
 			set {
@@ -565,8 +564,7 @@ namespace Xamarin.Hosting.Bindings {
 		public static NSDictionary SupportedDeviceTypesByAlias {
 			[Export ("supportedDeviceTypesByAlias")]
 			get {
-				NSDictionary retval = Runtime.GetNSObject<NSDictionary> (Messaging.IntPtr_objc_msgSend (class_ptr, selSupportedDeviceTypesByAliasHandle));
-				return retval;
+				return Runtime.GetNSObject<NSDictionary> (Messaging.IntPtr_objc_msgSend (class_ptr, selSupportedDeviceTypesByAliasHandle));
 			}
 			[Export ("setSupportedDeviceTypesByAlias:")]
 			set {
@@ -578,8 +576,7 @@ namespace Xamarin.Hosting.Bindings {
 		public static NSDictionary SupportedDeviceTypesByIdentifier {
 			[Export ("supportedDeviceTypesByIdentifier")]
 			get {
-				NSDictionary retval = Runtime.GetNSObject<NSDictionary> (Messaging.IntPtr_objc_msgSend (class_ptr, selSupportedDeviceTypesByIdentifierHandle));
-				return retval;
+				return Runtime.GetNSObject<NSDictionary> (Messaging.IntPtr_objc_msgSend (class_ptr, selSupportedDeviceTypesByIdentifierHandle));
 			}
 			[Export ("setSupportedDeviceTypesByIdentifier:")]
 			set {
@@ -591,8 +588,7 @@ namespace Xamarin.Hosting.Bindings {
 		public static NSArray SupportedDevices {
 			[Export ("supportedDevices")]
 			get {
-				NSArray retval = Runtime.GetNSObject<NSArray> (Messaging.IntPtr_objc_msgSend (class_ptr, selSupportedDevicesHandle));
-				return retval;
+				return Runtime.GetNSObject<NSArray> (Messaging.IntPtr_objc_msgSend (class_ptr, selSupportedDevicesHandle));
 			}
 			[Export ("setSupportedDevices:")]
 			set {
@@ -670,8 +666,7 @@ namespace Xamarin.Hosting.Bindings {
 		internal static NSDictionary _SupportedDeviceTypesByName {
 			[Export ("supportedDeviceTypesByName")]
 			get {
-				NSDictionary retval = Runtime.GetNSObject<NSDictionary> (Messaging.IntPtr_objc_msgSend (class_ptr, selSupportedDeviceTypesByNameHandle));
-				return retval;
+				return Runtime.GetNSObject<NSDictionary> (Messaging.IntPtr_objc_msgSend (class_ptr, selSupportedDeviceTypesByNameHandle));
 			}
 			[Export ("setSupportedDeviceTypesByName:")]
 			set {

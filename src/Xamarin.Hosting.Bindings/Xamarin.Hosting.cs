@@ -19,7 +19,7 @@ namespace Xamarin.Hosting.Bindings {
 
 		[Export ("messageWithSelector:objectArguments:", ArgumentSemantic.Retain, IsVariadic = true)]
 		[Static]
-		DTXMessage MessageWithSelector (Selector selector, string path, NSDictionary arg1, IntPtr zero);
+		DTXMessage MessageWithSelector (Selector selector, string identifier, NSDictionary options, IntPtr zero);
 
 		[Export ("messageWithSelector:objectArguments:", ArgumentSemantic.Retain, IsVariadic = true)]
 		[Static]
