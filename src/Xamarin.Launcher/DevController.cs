@@ -502,11 +502,11 @@ namespace Xamarin.Launcher {
 
 			DeviceDiscovery.IncludeWirelessDevices = !Driver.ExcludeWirelessDevices;
 			var t = DeviceDiscovery.EnumerateDevicesAsync (Driver.Timeout ?? (Driver.ExcludeWirelessDevices ? TimeSpan.FromSeconds (2) : TimeSpan.FromSeconds (20)), (RealDevice dev) => {
-				var task = System.Threading.Tasks.Task.Factory.StartNew (delegate {
+				var task = Task.Factory.StartNew (delegate {
 					return GetDeviceInfoAsync (dev, list_extra_data).Result;
 				}, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 				tasks.Add (task);
-				return System.Threading.Tasks.Task.CompletedTask;
+				return Task.CompletedTask;
 			}).ContinueWith (delegate {
 				tasks.CompleteAdding ();
 			});
